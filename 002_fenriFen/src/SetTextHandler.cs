@@ -1,0 +1,7 @@
+namespace fenriFen
+{
+    /// <summary>
+    /// Receives a single text value.
+    /// </summary>
+    public delegate void SetTextHandler(string str);
+}
