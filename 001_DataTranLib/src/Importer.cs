@@ -181,7 +181,7 @@ namespace DataTranLib
                 // Only the schema matters here. AllowDBNull decides whether an empty cell becomes
                 // NULL.
                 MySqlDataAdapter adapter = new MySqlDataAdapter($"select * from {tableName} limit 1", conn);
-                adapter.Fill(table);
+                adapter.FillSchema(table, SchemaType.Source);
                 foreach (DataColumn column in table.Columns)
                 {
                     allowDbNulls[column.ColumnName] = column.AllowDBNull;

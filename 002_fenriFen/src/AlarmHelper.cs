@@ -11,14 +11,9 @@ using ArcSoftFace.SDKUtil;
 using MySql.Data.MySqlClient;
 using System.Windows;
 using DevExpress.Xpf.LayoutControl;
-using DeviceManager;
-using DevMgr;
-using DH_Find;
-using HikIsapi;
 using System.IO;
 using wpf = System.Windows.Controls;
 using fms = System.Windows.Forms;
-using fenriFen.Running;
 
 namespace fenriFen
 {

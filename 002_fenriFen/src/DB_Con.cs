@@ -85,7 +85,7 @@ namespace fenriFen
                 }
                 catch (Exception E)
                 {
-                    Log.log("GetDataReader ", E.Message);
+                    Log.WriteLogEntry("GetDataReader ", E.Message);
                 }
                 return myReader;
             }
@@ -106,7 +106,7 @@ namespace fenriFen
                         {
                             ada.Fill(Dset);
                         }
-                        catch (System.Data.SqlClient.SqlException E)
+                        catch (MySqlException E)
                         {
                             throw new Exception(E.Message);
                         }
@@ -135,7 +135,7 @@ namespace fenriFen
                     }
                     catch (Exception E)
                     {
-                        Log.log("ExecuteSQL ", E.Message);
+                        Log.WriteLogEntry("ExecuteSQL ", E.Message);
                     }
                     return MyReturn;
                 }

@@ -100,7 +100,7 @@ namespace fenriFen
                             // Fill opens and closes mycon itself, so no explicit Open is needed.
                             da.Fill(dt);
                         }
-                        catch (System.Data.SqlClient.SqlException ex)
+                        catch (MySqlException ex)
                         {
                             Log.WriteLogEntry("Query()", ex.Message);
                             throw new Exception(ex.Message);

@@ -9,11 +9,21 @@ using vgs;
 namespace fenriFen
 {
     /// <summary>
-    /// Builds one column of switch check boxes per szl group, polls the lighting controllers and
+    /// Builds one column of switch check boxes per controller IP, polls the lighting controllers and
     /// turns their replies into per-button on/off state.
     /// </summary>
-    class DengKongHelper
+    public class DengKongHelper
     {
+        /// <summary>
+        /// 灯控命令：全开、全关，及三种模式（软件自动、手动干预、强制关闭）
+        /// </summary>
+        public enum CommandType { ALL_ON, ALL_OFF, SOFT, MAN, FORCE_OFF }
+
+        /// <summary>
+        /// The mode last set by SendCmd (SOFT, MAN or FORCE_OFF).
+        /// </summary>
+        private CommandType mode = CommandType.SOFT;
+
         /// <summary>
         /// One receive cache per controller IP, created on first data from that IP and never
         /// removed.
@@ -24,7 +34,7 @@ namespace fenriFen
 
         /// 给定一个parent控件（StackPanel）
         public void CreateButtons(StackPanel parent) {
-            GetColumns(pub.l_dksb).ForEach(c => {
+            GetColumns(AppState.SwitchDevices).ForEach(c => {
                 CreateOneColumn(parent, c); // 创建一列灯控
             });
         }
@@ -38,8 +48,8 @@ namespace fenriFen
             // Fixed 8-byte query frame; the last two bytes are its CRC16, so changing any earlier
             // byte needs a new checksum.
             byte[] data = new byte[] {0xFE, 0x04, 0x03, 0xE8, 0x00, 0x04, 0x65, 0xB6 };
-            pub.l_tcp_dksb.ForEach(t => {
-                pub.server_dksb.Send(t, data);
+            AppState.l_tcp_dksb.ForEach(t => {
+                AppState.server_dksb.Send(t, data);
             });
         }
 
@@ -61,10 +71,10 @@ namespace fenriFen
                     foreach (var button in parentSP.Children) { // 循环这一列控制单元下的控制按钮
                         if ( button.GetType() == typeof(CheckBox)) {
                             CheckBox cb = button as CheckBox;
-                            DKSB dksb = cb.Tag as DKSB;
-                            DKCache cache = caches.Find(c => c.ip == dksb.ipdz);    // cache中的status数据类似“GKGK”的4个字符表示4个开闭值
+                            SwitchDevice dksb = cb.Tag as SwitchDevice;
+                            DKCache cache = caches.Find(c => c.ip == dksb.IpAddress);    // cache中的status数据类似“GKGK”的4个字符表示4个开闭值
                             // Throws when tdh is not a number.
-                            int index = Convert.ToInt32(dksb.tdh);
+                            int index = Convert.ToInt32(dksb.ChannelNo);
                             // Any bad channel number, missing cache or short status string shows
                             // the button as off. With status "KGKG" and tdh 2, index 2 is 'K', so
                             // status becomes 1.
@@ -93,7 +103,7 @@ namespace fenriFen
         }
         protected void OnCheckBoxClick(object sender, RoutedEventArgs e) {
             CheckBox cb = sender as CheckBox;
-            DKSB d = cb.Tag as DKSB;
+            SwitchDevice d = cb.Tag as SwitchDevice;
             // Click has already toggled IsChecked once, so this flips it back; the box keeps its
             // old look until the next status poll.
             cb.IsChecked = !cb.IsChecked;
@@ -103,51 +113,84 @@ namespace fenriFen
             SendCommand(d);
         }
         
-        private void SendCommand(DKSB d){
-            TcpClient tc = comm.getTCP(pub.l_tcp_dksb, d.ipdz);
+        private void SendCommand(SwitchDevice d){
+            TcpClient tc = CameraCommands.getTCP(AppState.l_tcp_dksb, d.IpAddress);
             if (tc != null) {
-                byte[] dt = dk.WriteDO(Convert.ToInt32(d.tdh), d.status == 1);
-                pub.server_dksb.Send(tc, dt);
+                byte[] dt = DoCommandFrames.WriteDO(Convert.ToInt32(d.ChannelNo), d.status == 1);
+                AppState.server_dksb.Send(tc, dt);
                 // Puts status back to the old value, so the display only changes when the
                 // controller reports the new state.
                 d.status = d.status == 1 ? 0 : 1;
             }
         }
 
+        /// <summary>
+        /// ALL_ON / ALL_OFF switch every relay; SOFT, MAN and FORCE_OFF set the mode, and
+        /// FORCE_OFF also switches every relay off.
+        /// </summary>
+        public void SendCmd(CommandType cmd) {
+            switch (cmd) {
+                case CommandType.ALL_ON:
+                    SwitchAll(true);
+                    break;
+                case CommandType.ALL_OFF:
+                    SwitchAll(false);
+                    break;
+                default:
+                    mode = cmd;
+                    if (cmd == CommandType.FORCE_OFF) SwitchAll(false);
+                    break;
+            }
+        }
+
+        // 输出当前模式和各灯控器状态到日志
+        public void PrintStatus() {
+            Log.WriteLogEntry("PrintStatus()", "mode=" + mode + " " + string.Join(" ", caches.Select(c => c.ip + "=" + c.status)));
+        }
+
         #endregion
 
 
         #region 内部函数
-        private List<string> GetColumns(List<DKSB> lstAll) {
+        private void SwitchAll(bool on) {
+            AppState.SwitchDevices.ForEach(d => {
+                TcpClient tc = CameraCommands.getTCP(AppState.l_tcp_dksb, d.IpAddress);
+                try {
+                    if (tc != null) AppState.server_dksb.Send(tc, DoCommandFrames.WriteDO(Convert.ToInt32(d.ChannelNo), on));
+                } catch { }
+            });
+        }
+
+        private List<string> GetColumns(List<SwitchDevice> lstAll) {
             List<string> lst = new List<string>();
-            // GroupBy already yields one group per distinct szl, in first-seen order, which sets
+            // GroupBy already yields one group per distinct IP, in first-seen order, which sets
             // the left-to-right order of the columns.
-            lstAll.GroupBy(p => p.szl).Select(g => g).Distinct().ToList().ForEach(g => {
+            lstAll.GroupBy(p => p.IpAddress).Select(g => g).Distinct().ToList().ForEach(g => {
                 lst.Add(g.Key);
             });
             return lst;
         }
 
-        // 给定szl（层级，对应UI上的灯控器左侧一列按钮），创建一串按钮
-        private void CreateOneColumn(StackPanel parent, string szl)
+        // 给定灯控器IP（对应UI上的灯控器左侧一列按钮），创建一串按钮
+        private void CreateOneColumn(StackPanel parent, string ip)
         {
             // 左侧一列子控件，包含上方一个其所有灯的按钮、下方依次排列的一列灯控
             StackPanel sp = new StackPanel { HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(8, 0, 8, 0), Orientation = Orientation.Vertical };
 
             // 上方按钮
             Button btn = new Button();
-            btn.Content = szl;
+            btn.Content = ip;
             btn.FontSize = 14;
             btn.Click += OnHeadClick;
             sp.Children.Add(btn);
 
             // 下方一列灯控
-            pub.l_dksb.FindAll(d => d.szl == szl).ForEach(d => {
+            AppState.SwitchDevices.FindAll(d => d.IpAddress == ip).ForEach(d => {
                 CreateOneColumnButtons(sp, d);
             });
             parent.Children.Add(sp);
         }
-        private void CreateOneColumnButtons(StackPanel parent, DKSB dk) {
+        private void CreateOneColumnButtons(StackPanel parent, SwitchDevice dk) {
             CheckBox cb = new CheckBox();
             cb.Tag = dk;
             // The name uses the device ID so a box can be found by name later; an ID that is not a
@@ -229,7 +272,7 @@ namespace fenriFen
         private bool ValidateCRC16(DKCache cache, int index, int size) { // CRC16校验
             byte[] d = new byte[size - 2];
             Array.Copy(cache.buffer, index, d, 0, size - 2);
-            ushort CRC16 = comm.CalculateCrc(d, size - 2);
+            ushort CRC16 = CameraCommands.CalculateCrc(d, size - 2);
             // The CRC is stored low byte first, then high byte.
             return (CRC16 & 0x0ff) == cache.buffer[index + size - 2] && (CRC16 >> 8) == cache.buffer[index + size - 1];
         }

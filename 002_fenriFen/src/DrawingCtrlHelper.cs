@@ -296,7 +296,7 @@ namespace fenriFen
         }
 
         /// <summary>
-        /// Builds the air-conditioner tab. ChannelStates[baddr].on is a nullable bool. When it is
+        /// Builds the air-conditioner tab. ChannelStates[baddr].IsOn is a nullable bool. When it is
         /// null, the label and button are empty. When it is true, the label shows "开" and the
         /// button offers "关"; when false, the reverse. The button name carries kt.ID as
         /// "btnKT_&lt;id&gt;", which btnKT_Click parses back.
@@ -312,7 +312,7 @@ namespace fenriFen
             if (dz.Length >= 2)
             {
                 int baddr = Convert.ToInt32(dz[0]);
-                var on = AppState.ChannelStates.ContainsKey(baddr) ? AppState.ChannelStates[baddr].on : null;
+                var on = AppState.ChannelStates.ContainsKey(baddr) ? AppState.ChannelStates[baddr].IsOn : null;
                 string zt = on == null ? "" : (on == true ? "开" : "关");
                 tb.Text = string.Format("{0}: {1}, 分组号: {2}", kt.Name, zt, dz[1]);
                 btn.Content = on == null ? "" : (on == true ? "关" : "开");

@@ -14,7 +14,7 @@ namespace fenriFen
             {
                 // The address is built from the settings chosen at startup, so the list can only
                 // be fetched after an environment is selected.
-                string url = "ftp://" + pub.Server + ":" + pub.FtpPort + "//" + RequedstPath;
+                string url = "ftp://" + AppState.Server + ":" + AppState.FtpPort + "//" + RequedstPath;
                 FtpWebRequest reqFTP = (FtpWebRequest)WebRequest.Create(new Uri(url));
                 reqFTP.Credentials = new NetworkCredential("admin", "<ftp-password>");
                 //设置方式为列出文件的详细信息

@@ -61,7 +61,7 @@ namespace fenriFen
                     }
                     else
                     {
-                        comm.ShowError("配置文件出错。");
+                        CameraCommands.ShowError("配置文件出错。");
                         Environment.Exit(0);
                     }
                 }
@@ -73,7 +73,7 @@ namespace fenriFen
             }
             catch (Exception ee)
             {
-                comm.ShowError(ee.Message);
+                CameraCommands.ShowError(ee.Message);
                 Environment.Exit(0);
             }
         }
@@ -81,7 +81,7 @@ namespace fenriFen
         private void DXWindow_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
             // Declining the prompt cancels the close and keeps the window open.
-            if (comm.ShowAsk("是否退出系统?", "系统退出警告"))
+            if (CameraCommands.ShowAsk("是否退出系统?", "系统退出警告"))
             {
                 GC.Collect();
                 Environment.Exit(0);
@@ -100,19 +100,19 @@ namespace fenriFen
                     // The fields are path|czIP|center|IsTransform|localIP|sjgIP|FtpPort, so index
                     // 1 is the server and index 6 is the port.
                     string[] str = ((ComboxItem)comboBox_name.Items[comboBox_name.SelectedIndex]).Value.ToString().Trim().Split('|');
-                    pub.CAD_Path = str[0].ToString().Trim();
-                    pub.center = str[2].ToString().Trim();
-                    pub.FilePath = Environment.CurrentDirectory;
-                    pub.FtpPort = str[6].ToString().Trim();
+                    AppState.CAD_Path = str[0].ToString().Trim();
+                    AppState.center = str[2].ToString().Trim();
+                    AppState.FilePath = Environment.CurrentDirectory;
+                    AppState.FtpPort = str[6].ToString().Trim();
 
-                    pub.Server = str[1].ToString().Trim();
-                    pub.localIP = str[4].ToString().Trim();
-                    pub.sjgIP = str[5].ToString().Trim();
+                    AppState.Server = str[1].ToString().Trim();
+                    AppState.localIP = str[4].ToString().Trim();
+                    AppState.sjgIP = str[5].ToString().Trim();
                     // Only "true", in any case, enables IsTransform; any other text disables it.
                     if (str[3].ToString().ToLower().Trim() == "true")
-                        pub.IsTransform = true;
+                        AppState.IsTransform = true;
                     else
-                        pub.IsTransform = false;
+                        AppState.IsTransform = false;
 
                     // The shared settings must be filled before the sign-in window is created.
                     Frm_Login f = new Frm_Login();

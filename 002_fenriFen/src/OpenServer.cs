@@ -5,7 +5,6 @@ using System.Linq;
 using System.Net.Sockets;
 using System.Text;
 using MySql.Data.MySqlClient;
-using Communal;
 
 namespace fenriFen
 {

@@ -431,10 +431,10 @@ namespace fenriFen
                     }
                 }
                 Frm_Video_Preview frm = new Frm_Video_Preview();
-                frm.zh = t_zh.Text.Trim();
-                frm.mm = t_mm.Text.Trim();
-                frm.dkh = t_dkh.Text.Trim();
-                frm.ipdz = t_IPdz.Text.Trim();
+                frm.UserName = t_zh.Text.Trim();
+                frm.Password = t_mm.Text.Trim();
+                frm.DevicePort = t_dkh.Text.Trim();
+                frm.DeviceIp = t_IPdz.Text.Trim();
                 // Types whose name contains 红外 get last = 1, all others get 2.
                 if (t_sblx.Text.Trim().IndexOf("红外") >= 0)
                 {

@@ -8,7 +8,6 @@ using System.Threading;
 using MySql.Data.MySqlClient;
 using System.Data;
 using vgs;
-using DevExpress.Xpf.Grid.TreeList;
 using System.Windows.Threading;
 
 namespace fenriFen
@@ -39,7 +38,7 @@ namespace fenriFen
                 thread_1.Start();
                 // Filling the division list runs at once on the UI thread; the child lists stay
                 // empty until a division is chosen.
-                comm.LoadComm(t_dwdmc, "sys_dwd", "dwdmc", "ID", "", "");
+                CameraCommands.LoadComm(t_dwdmc, "sys_dwd", "dwdmc", "ID", "", "");
             }
             catch
             {
@@ -55,7 +54,7 @@ namespace fenriFen
         {
             try
             {
-                MySqlDataAdapter adapter = new MySqlDataAdapter("select dwdid,dwdmc,cjid,cjmc,gqid,gqmc,czid,czmc,tz_Path from v_sys_dept order by dwdid", DB_Con.DBConfig.ConString);
+                MySqlDataAdapter adapter = new MySqlDataAdapter("select dwdid,dwdmc,cjid,cjmc,gqid,gqmc,czid,czmc,tz_Path from v_sys_dept order by dwdid", DatabaseHelper.DBConfig.ConString);
                 System.Data.DataTable dataTable = new System.Data.DataTable();
                 adapter.Fill(dataTable);
                 // Invoke blocks until the grid is given the table, so the Dispose calls below run
@@ -126,7 +125,7 @@ namespace fenriFen
             {
                 // When SelectedIndex is -1, as after Init, SelectedItem is null, the cast throws
                 // and the catch leaves the workshop list as it was.
-                comm.LoadComm(t_cjmc, "sys_cj", "cjmc", "ID", " and did = " + ((ComboxItem)t_dwdmc.SelectedItem).Value.ToString().Trim() ?? "", "");
+                CameraCommands.LoadComm(t_cjmc, "sys_cj", "cjmc", "ID", " and did = " + ((ComboxItem)t_dwdmc.SelectedItem).Value.ToString().Trim() ?? "", "");
                 if (t_gqmc.Items.Count > 0)
                     t_gqmc.Items.Clear();
                 if (t_czmc.Items.Count > 0)
@@ -142,7 +141,7 @@ namespace fenriFen
         {
             try
             {
-                comm.LoadComm(t_gqmc, "sys_gq", "gqmc", "ID", " and cId = " + ((ComboxItem)t_cjmc.SelectedItem).Value.ToString().Trim() ?? "", "");
+                CameraCommands.LoadComm(t_gqmc, "sys_gq", "gqmc", "ID", " and cId = " + ((ComboxItem)t_cjmc.SelectedItem).Value.ToString().Trim() ?? "", "");
                 if (t_czmc.Items.Count > 0)
                     t_czmc.Items.Clear();
             }
@@ -156,7 +155,7 @@ namespace fenriFen
         {
             try
             {
-                comm.LoadComm(t_czmc, "sys_cz", "czmc", "ID", " and gId = " + ((ComboxItem)t_gqmc.SelectedItem).Value.ToString().Trim() ?? "", "");
+                CameraCommands.LoadComm(t_czmc, "sys_cz", "czmc", "ID", " and gId = " + ((ComboxItem)t_gqmc.SelectedItem).Value.ToString().Trim() ?? "", "");
             }
             catch
             {
@@ -187,10 +186,10 @@ namespace fenriFen
                 // czid stays -1 when no row is selected, so nothing is asked or deleted.
                 if (czid > 0)
                 {
-                    if (comm.ShowAsk("是否删除车站 " + czmc + "？", "删除警告"))
+                    if (CameraCommands.ShowAsk("是否删除车站 " + czmc + "？", "删除警告"))
                     {
                         int result = -1;
-                        result = DB_Con.DBAPI.ExecuteSQL("delete from sys_cz where ID = " + czid + "" == null ? "" : "delete from sys_cz where ID = " + czid + "");
+                        result = DatabaseHelper.DBAPI.ExecuteSQL("delete from sys_cz where ID = " + czid + "" == null ? "" : "delete from sys_cz where ID = " + czid + "");
                         if (result > 0)
                         {
                             Init();
@@ -220,25 +219,25 @@ namespace fenriFen
                 // insert.
                 if (t_dwdmc.Text.Trim() == "")
                 {
-                    comm.ShowError("请选择或输入电务段名称");
+                    CameraCommands.ShowError("请选择或输入电务段名称");
                     t_dwdmc.Focus();
                     return;
                 }
                 if (t_cjmc.Text.Trim() == "")
                 {
-                    comm.ShowError("请选择或输入车间名称");
+                    CameraCommands.ShowError("请选择或输入车间名称");
                     t_cjmc.Focus();
                     return;
                 }
                 if (t_gqmc.Text.Trim() == "")
                 {
-                    comm.ShowError("请选择或输入工区名称");
+                    CameraCommands.ShowError("请选择或输入工区名称");
                     t_gqmc.Focus();
                     return;
                 }
                 if (t_czmc.Text.Trim() == "")
                 {
-                    comm.ShowError("请选择或输入车站名称");
+                    CameraCommands.ShowError("请选择或输入车站名称");
                     t_czmc.Focus();
                     return;
                 }
@@ -251,28 +250,28 @@ namespace fenriFen
                 // division row is created.
                 if (t_dwdmc.SelectedIndex < 0)
                 {
-                    i = DB_Con.DBAPI.ExecuteSQL("INSERT INTO sys_dwd (dwdmc) VALUES ('" + MySqlHelper.EscapeString(t_dwdmc.Text.Trim()) + "')");
+                    i = DatabaseHelper.DBAPI.ExecuteSQL("INSERT INTO sys_dwd (dwdmc) VALUES ('" + MySqlHelper.EscapeString(t_dwdmc.Text.Trim()) + "')");
                     // The new ID is looked up by name; if the name already exists more than once,
                     // getSQLReturn decides which ID is used.
-                    dwdid = DB_Con.DBAPI.getSQLReturn("select id from sys_dwd where dwdmc = '" + MySqlHelper.EscapeString(t_dwdmc.Text.Trim()) + "'").ToString();
+                    dwdid = DatabaseHelper.DBAPI.getSQLReturn("select id from sys_dwd where dwdmc = '" + MySqlHelper.EscapeString(t_dwdmc.Text.Trim()) + "'").ToString();
                 }
                 else
                     dwdid = ((ComboxItem)t_dwdmc.SelectedItem).Value.ToString().Trim();
 
                 if (t_cjmc.SelectedIndex < 0)
                 {
-                    i = DB_Con.DBAPI.ExecuteSQL("INSERT INTO sys_cj (did,cjmc) VALUES (" + dwdid + ",'" + MySqlHelper.EscapeString(t_cjmc.Text.Trim()) + "')");
+                    i = DatabaseHelper.DBAPI.ExecuteSQL("INSERT INTO sys_cj (did,cjmc) VALUES (" + dwdid + ",'" + MySqlHelper.EscapeString(t_cjmc.Text.Trim()) + "')");
                     // The lookup also filters on did, so a workshop name that is used under other
                     // divisions still resolves to the one just inserted.
-                    cjid = DB_Con.DBAPI.getSQLReturn("select id from sys_cj where cjmc = '" + MySqlHelper.EscapeString(t_cjmc.Text.Trim()) + "' and did = " + dwdid + "" == null ? "" : "select id from sys_cj where cjmc = '" + MySqlHelper.EscapeString(t_cjmc.Text.Trim()) + "' and did = " + dwdid + "").ToString();
+                    cjid = DatabaseHelper.DBAPI.getSQLReturn("select id from sys_cj where cjmc = '" + MySqlHelper.EscapeString(t_cjmc.Text.Trim()) + "' and did = " + dwdid + "" == null ? "" : "select id from sys_cj where cjmc = '" + MySqlHelper.EscapeString(t_cjmc.Text.Trim()) + "' and did = " + dwdid + "").ToString();
                 }
                 else
                     cjid = ((ComboxItem)t_cjmc.SelectedItem).Value.ToString().Trim();
 
                 if (t_gqmc.SelectedIndex < 0)
                 {
-                    i = DB_Con.DBAPI.ExecuteSQL("INSERT INTO sys_gq (cid,gqmc) VALUES (" + cjid + ",'" + MySqlHelper.EscapeString(t_gqmc.Text.Trim()) + "')");
-                    gqid = DB_Con.DBAPI.getSQLReturn("select id from sys_gq where gqmc = '" + MySqlHelper.EscapeString(t_gqmc.Text.Trim()) + "' and cid = " + cjid + "" == null ? "" : "select id from sys_gq where gqmc = '" + MySqlHelper.EscapeString(t_gqmc.Text.Trim()) + "' and cid = " + cjid + "").ToString();
+                    i = DatabaseHelper.DBAPI.ExecuteSQL("INSERT INTO sys_gq (cid,gqmc) VALUES (" + cjid + ",'" + MySqlHelper.EscapeString(t_gqmc.Text.Trim()) + "')");
+                    gqid = DatabaseHelper.DBAPI.getSQLReturn("select id from sys_gq where gqmc = '" + MySqlHelper.EscapeString(t_gqmc.Text.Trim()) + "' and cid = " + cjid + "" == null ? "" : "select id from sys_gq where gqmc = '" + MySqlHelper.EscapeString(t_gqmc.Text.Trim()) + "' and cid = " + cjid + "").ToString();
                 }
                 else
                     gqid = ((ComboxItem)t_gqmc.SelectedItem).Value.ToString().Trim();
@@ -281,18 +280,18 @@ namespace fenriFen
                 // name and drawing path in place.
                 if (t_czmc.SelectedIndex < 0)
                 {
-                    i = DB_Con.DBAPI.ExecuteSQL("INSERT INTO sys_cz (gId,czmc,tz_Path) VALUES (" + gqid + ",'" + MySqlHelper.EscapeString(t_czmc.Text.Trim()) + "','" + MySqlHelper.EscapeString(t_tzlj.Text.Trim()) + "')");
+                    i = DatabaseHelper.DBAPI.ExecuteSQL("INSERT INTO sys_cz (gId,czmc,tz_Path) VALUES (" + gqid + ",'" + MySqlHelper.EscapeString(t_czmc.Text.Trim()) + "','" + MySqlHelper.EscapeString(t_tzlj.Text.Trim()) + "')");
                 }
                 else
                 {
                     czid = ((ComboxItem)t_czmc.SelectedItem).Value.ToString().Trim();
-                    i = DB_Con.DBAPI.ExecuteSQL("update sys_cz set czmc = '" + MySqlHelper.EscapeString(t_czmc.Text.Trim()) + "',tz_Path = '" + MySqlHelper.EscapeString(t_tzlj.Text.Trim()) + "' where id = " + czid + "" == null ? "" : "update sys_cz set czmc = '" + MySqlHelper.EscapeString(t_czmc.Text.Trim()) + "',tz_Path = '" + MySqlHelper.EscapeString(t_tzlj.Text.Trim()) + "' where id = " + czid + "");
+                    i = DatabaseHelper.DBAPI.ExecuteSQL("update sys_cz set czmc = '" + MySqlHelper.EscapeString(t_czmc.Text.Trim()) + "',tz_Path = '" + MySqlHelper.EscapeString(t_tzlj.Text.Trim()) + "' where id = " + czid + "" == null ? "" : "update sys_cz set czmc = '" + MySqlHelper.EscapeString(t_czmc.Text.Trim()) + "',tz_Path = '" + MySqlHelper.EscapeString(t_tzlj.Text.Trim()) + "' where id = " + czid + "");
                 }
                 // i holds only the result of the last statement, the station insert or update, so
                 // this check says nothing of the parent inserts.
                 if (i >= 0)
                 {
-                    comm.ShowWarning("保存成功！");
+                    CameraCommands.ShowWarning("保存成功！");
                     Init();
                     // The grid is reloaded on a background thread, the same as on page load.
                     Thread thread_1 = new Thread(LoadData);
@@ -312,9 +311,9 @@ namespace fenriFen
             {
                 System.Windows.Forms.OpenFileDialog fo = new System.Windows.Forms.OpenFileDialog();
                 fo.Filter = "dxf文件|*.dxf";
-                // The dialog opens in vgs.pub.FilePath and only .dxf files are offered; the full
+                // The dialog opens in AppState.FilePath and only .dxf files are offered; the full
                 // path chosen is stored as tz_Path.
-                fo.InitialDirectory = vgs.pub.FilePath;
+                fo.InitialDirectory = AppState.FilePath;
                 if (fo.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                 {
                     t_tzlj.Text = fo.FileName;

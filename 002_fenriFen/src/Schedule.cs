@@ -8,7 +8,6 @@ using System.Windows.Threading;
 using System.Net.Sockets;
 using System.Collections.Concurrent;
 using MySql.Data.MySqlClient;
-using Communal;
 
 namespace fenriFen
 {

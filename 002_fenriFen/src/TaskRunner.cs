@@ -1,4 +1,3 @@
-using fenriFen.实时播显;
 using System;
 using System.Collections.Generic;
 using System.Data.Common;

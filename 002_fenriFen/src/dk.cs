@@ -22,7 +22,7 @@ namespace fenriFen
             temp[4] = 0x00;
             temp[5] = (byte)donum;
 
-            ushort crc = comm.CalculateCrc(temp, 6);
+            ushort crc = CameraCommands.CalculateCrc(temp, 6);
             temp[6] = (byte)(crc & (0xff));
             temp[7] = (byte)(crc >> 8);
             return temp;
@@ -49,7 +49,7 @@ namespace fenriFen
             temp[3] = (byte)io;
             temp[4] = (byte)(openclose ? 0xff : 0x00);
             temp[5] = 0x00;
-            ushort crc = comm.CalculateCrc(temp, 6);
+            ushort crc = CameraCommands.CalculateCrc(temp, 6);
             temp[6] = (byte)(crc & (0xff));
             temp[7] = (byte)(crc >> 8);
             return temp;

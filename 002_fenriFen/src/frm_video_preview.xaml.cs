@@ -15,7 +15,6 @@ using System.Windows.Forms;
 using System.Threading;
 using DevExpress.Xpf.LayoutControl;
 using DevExpress.Xpf.Core;
-using vgs_Class;
 using System.Data.SqlClient;
 namespace fenriFen
 {

@@ -35,6 +35,9 @@ namespace fenriFen
 
         public static string Server { get; set; }//数据库IP地址
         public static string localIP { get; set; }//本机IP地址
+        public static string sjgIP { get; set; }
+        public static string FtpPort { get; set; }//FTP端口
+        public static bool IsTransform { get; set; }
         #endregion
 
         #region 用户变量

@@ -1,6 +1,5 @@
 using DevExpress.Xpf.Charts;
 using MySql.Data.MySqlClient;
-using fenriFen.來電顯示;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -11,9 +10,7 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using WPF_Test;
 using static ArcSoftFace.SDKUtil.ASFFunctions;
-using static fenriFen.comm;
 
 namespace fenriFen
 {
@@ -61,7 +58,7 @@ namespace fenriFen
                 // hex digit string, not over the spaced text.
                 string input = "21 01 60 50 00 00";
                 input = input.Replace(" ", "");
-                string Checkstreing_ = comm.CheckSum(input);
+                string Checkstreing_ = CameraCommands.CheckSum(input);
                 byte[] asciiBytes = System.Text.Encoding.ASCII.GetBytes(input);
                 string qt1 = Checkstreing_.Substring(0, 2);
             }
@@ -100,7 +97,7 @@ namespace fenriFen
             if (sbin[4] != "00")
             {
                 ushort v1 = (ushort)Convert.ToInt16(sbin[4]);
-                string dec_ = comm.GetValue1(v1);
+                string dec_ = GetValue1(v1);
                 string sb = "";
                 for (int i = 0; i < sbin.Length; i++)
                 {
@@ -122,7 +119,7 @@ namespace fenriFen
             }
             input = input.Replace(" ", "");
 
-            string Checkstreing_ = comm.CheckSum(input);
+            string Checkstreing_ = CameraCommands.CheckSum(input);
 
             // The checksum is appended to the hex text before framing, so both outputs below
             // include it.
@@ -163,7 +160,7 @@ namespace fenriFen
             ushort v = (ushort)Convert.ToInt16(b_send.Text.Trim());
 
             string _s = "";
-            string Checkstreing_ = comm.LCheckSum(v);
+            string Checkstreing_ = CameraCommands.LCheckSum(v);
 
             for (int i = 0; i < Checkstreing_.Length; i += 2)
             {
@@ -270,7 +267,7 @@ namespace fenriFen
             if (b_send_sc.Text.Trim() != "")
                 b_send_sc.AppendText("\r\n");
             string input = b_send.Text.Trim();
-            byte[] bs = dlhljc.StrToHexByte(input);
+            byte[] bs = SensorValueConverter.StrToHexByte(input);
             int l = bs.Length;
 
             // A frame is five overhead bytes plus two-byte readings, so an odd remainder is
@@ -287,7 +284,7 @@ namespace fenriFen
                     byte a = bs[i];
                     byte b = bs[i + 1];
                     double qt = 0.0;
-                    qt = dlhljc.GetCurrentValue(a, b);
+                    qt = SensorValueConverter.GetCurrentValue(a, b);
                     b_send_sc.AppendText(qt.ToString() + "\r\n");
                 }
 
@@ -297,7 +294,7 @@ namespace fenriFen
         private void button3_Click(object sender, RoutedEventArgs e)
         {
             byte ud = 5;
-            string _s = comm.ByteToStr_E(ud);
+            string _s = CameraCommands.ByteToStr_E(ud);
             b_send_sc.AppendText(_s + "\r\n");
         }
 
@@ -343,7 +340,7 @@ namespace fenriFen
                             {
                                 image = ArcSoftFace.Utils.ImageUtil.ScaleImage(image, image.Width - image.Width % 4, image.Height);
                             }
-                            ArcSoftFace.SDKModels.ASF_MultiFaceInfo multiFaceInfo = ArcSoftFace.Utils.FaceUtil.DetectFace(pub.pImageEngine, image);
+                            ArcSoftFace.SDKModels.ASF_MultiFaceInfo multiFaceInfo = ArcSoftFace.Utils.FaceUtil.DetectFace(AppState.pImageEngine, image);
                             if (multiFaceInfo.faceNum > 0)
                             {
                                 // Only the first face rectangle is read, although several faces
@@ -372,7 +369,7 @@ namespace fenriFen
                             {
                                 continue;
                             }
-                            IntPtr feature = ArcSoftFace.Utils.FaceUtil.ExtractFeature(pub.pImageEngine, image, out singleFaceInfo);
+                            IntPtr feature = ArcSoftFace.Utils.FaceUtil.ExtractFeature(AppState.pImageEngine, image, out singleFaceInfo);
                             // Invoke is synchronous, so the loop index and singleFaceInfo read
                             // here are the current iteration's values.
                             Dispatcher.Invoke(new Action(delegate

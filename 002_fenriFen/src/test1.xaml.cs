@@ -20,7 +20,7 @@ namespace fenriFen
         {
             try
             {
-                comm.ShowError(textBox.Text);
+                CameraCommands.ShowError(textBox.Text);
                 byte[] bytes = new byte[1] { 0x32 };
                 string str1 = Encoding.ASCII.GetString(bytes);
                 // The single ASCII byte is parsed as a hexadecimal digit string.
@@ -28,7 +28,7 @@ namespace fenriFen
             }
             catch(Exception ee)
             {
-                comm.ShowError(ee.Message + " " +textBox.Text);
+                CameraCommands.ShowError(ee.Message + " " +textBox.Text);
             }
         }
     }

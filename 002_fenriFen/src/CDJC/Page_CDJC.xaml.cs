@@ -9,7 +9,7 @@ using System.Windows.Media;
 using MySql.Data.MySqlClient;
 using DevExpress.Xpf.Charts;
 using DevExpress.Xpf.Editors.Settings;
-using fenriFen.DatabaseHelper;
+using static fenriFen.DatabaseHelper;
 
 namespace fenriFen.CDJC
 {
@@ -61,7 +61,7 @@ namespace fenriFen.CDJC
                         // end.
                         this.Dispatcher.Invoke((new Action(() =>
                         {
-                            DeviceComboSettings.Items.Add(new ComboxItem(AppState.MeasureDevices[i].wzmc + "-" + AppState.MeasureDevices[i].DeviceName, AppState.MeasureDevices[i].ID));
+                            DeviceComboSettings.Items.Add(new ComboxItem(AppState.MeasureDevices[i].wzmc + "-" + AppState.MeasureDevices[i].sbmc, AppState.MeasureDevices[i].ID));
 
                         })));
                     }

@@ -1,4 +1,4 @@
-using fenriFen.DatabaseHelper;
+using static fenriFen.DatabaseHelper;
 using DevExpress.Xpf.Bars;
 using DevExpress.Xpf.Charts;
 using MySql.Data.MySqlClient;

@@ -11,7 +11,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Windows.Forms.Integration;
-using Misalor.Common.Util;
 using System.Windows.Resources;
 using System.Runtime.InteropServices.ComTypes;
 

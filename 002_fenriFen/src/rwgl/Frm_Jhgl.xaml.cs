@@ -5,14 +5,10 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
-using DB_Con;
 using System.Data;
 using MySql.Data.MySqlClient;
-using wtl;
-using Softwarevallidation;
 using System.Threading;
 using vgs;
-using fenriFen.frm;
 
 namespace fenriFen.rwgl
 {
@@ -22,9 +18,9 @@ namespace fenriFen.rwgl
     public partial class Frm_Jhgl : DevExpress.Xpf.Core.DXWindow
     {
         /// <summary>
-        /// Window that lists the run plans of one task (str_rwId) for the current pub.u_cz and
-        /// edits them in the right-hand panel. The grid shows plans joined from rwb and rwjhb;
-        /// saving writes one rwjhb row.
+        /// Window that lists the run plans of one task (str_rwId) for the current
+        /// AppState.StationId and edits them in the right-hand panel. The grid shows plans joined
+        /// from rwb and rwjhb; saving writes one rwjhb row.
         /// </summary>
         public Frm_Jhgl()
         {
@@ -54,7 +50,7 @@ namespace fenriFen.rwgl
         {
             try
             {
-                if (comm.ShowAsk("是否关闭窗口？", "关闭"))
+                if (CameraCommands.ShowAsk("是否关闭窗口？", "关闭"))
                 {
                     this.DialogResult = false;
                 }
@@ -201,9 +197,9 @@ namespace fenriFen.rwgl
                                                                 from rwb a
                                                                 INNER JOIN rwjhb b ON a.id = b.rwId
                                                                 where b.rwId = @rwId and b.czId = @czId"
-                                                               + " order by b.id desc", DB_Con.DBConfig.ConString);
+                                                               + " order by b.id desc", DatabaseHelper.DBConfig.ConString);
                 dda.SelectCommand.Parameters.AddWithValue("@rwId", str_rwId);
-                dda.SelectCommand.Parameters.AddWithValue("@czId", pub.u_cz);
+                dda.SelectCommand.Parameters.AddWithValue("@czId", AppState.StationId);
                 DataTable dt = new DataTable();
                 dda.Fill(dt);
 
@@ -360,8 +356,8 @@ namespace fenriFen.rwgl
         }
 
         /// <summary>
-        /// Deletes the first selected plan. The czId filter stops a plan of another pub.u_cz from
-        /// being removed even if its ID is in the grid.
+        /// Deletes the first selected plan. The czId filter stops a plan of another
+        /// AppState.StationId from being removed even if its ID is in the grid.
         /// </summary>
         private void BarButtonItem_ItemClick_1(object sender, DevExpress.Xpf.Bars.ItemClickEventArgs e)
         {
@@ -380,13 +376,13 @@ namespace fenriFen.rwgl
                 // for editing is the one offered for deletion.
                 if (sel_Index > 0)
                 {
-                    if (comm.ShowAsk("是否删除测试任务计划： " + str_name + " " + sbh + "？", "删除警告"))
+                    if (CameraCommands.ShowAsk("是否删除测试任务计划： " + str_name + " " + sbh + "？", "删除警告"))
                     {
                         int n = -1;
-                        n = DB_Con.DBAPI.ExecuteSQL("delete from rwjhb where ID = " + sel_Index + " and czId = " + pub.u_cz);
+                        n = DatabaseHelper.DBAPI.ExecuteSQL("delete from rwjhb where ID = " + sel_Index + " and czId = " + AppState.StationId);
                         if (n > 0)
                         {
-                            comm.saveLog(1, "删除任务计划", "rwjhb", "删除任务计划" + sel_Index, 0);
+                            CameraCommands.saveLog(1, "删除任务计划", "rwjhb", "删除任务计划" + sel_Index, 0);
                             // After a delete the panel must go back to add mode; otherwise a later
                             // save would UPDATE an ID that no longer exists.
                             Init();
@@ -427,7 +423,7 @@ namespace fenriFen.rwgl
                     jhlx = "1";
                     if (t_q_h1.Text.Trim() == "" || t_q_m1.Text.Trim() == "")
                     {
-                        comm.ShowError("请输入启动时间！");
+                        CameraCommands.ShowError("请输入启动时间！");
                         t_q_h1.Focus();
                         return;
                     }
@@ -437,7 +433,7 @@ namespace fenriFen.rwgl
                         lxf = "1";
                         if (t_zx1.SelectedIndex == -1)
                         {
-                            comm.ShowError("请选择轮询类型！");
+                            CameraCommands.ShowError("请选择轮询类型！");
                             t_zx1.Focus();
                             return;
                         }
@@ -446,13 +442,13 @@ namespace fenriFen.rwgl
                         {
                             if (t_zxcs1.Text.Trim() == "")
                             {
-                                comm.ShowError("请输入轮询次数！");
+                                CameraCommands.ShowError("请输入轮询次数！");
                                 t_zxcs1.Focus();
                                 return;
                             }
-                            if (!comm.IsNum(t_zxcs1.Text.Trim()))
+                            if (!CameraCommands.IsNum(t_zxcs1.Text.Trim()))
                             {
-                                comm.ShowError("轮询次数输入必须为数字！");
+                                CameraCommands.ShowError("轮询次数输入必须为数字！");
                                 t_zxcs1.Focus();
                                 return;
                             }
@@ -461,16 +457,16 @@ namespace fenriFen.rwgl
                         {
                             if (t_zxcs1.Text.Trim() == "")
                             {
-                                comm.ShowError("请输入终止时间！");
+                                CameraCommands.ShowError("请输入终止时间！");
                                 t_zxcs1.Focus();
                                 return;
                             }
                             // IsTime puts the normalised time into yz; the text box is overwritten
                             // with it so the stored jssj is in the "00:00" form the error message
                             // asks for.
-                            if (!comm.IsTime(t_zxcs1.Text.Trim(), ref yz))
+                            if (!CameraCommands.IsTime(t_zxcs1.Text.Trim(), ref yz))
                             {
-                                comm.ShowError("终止时间格式输入有误，格式为 00:00 ！");
+                                CameraCommands.ShowError("终止时间格式输入有误，格式为 00:00 ！");
                                 t_zxcs1.Focus();
                                 return;
                             }
@@ -491,12 +487,12 @@ namespace fenriFen.rwgl
                     zxzq = getCheck(SP_zhou);
                     if (zxzq == "")
                     {
-                        comm.ShowError("请选择要执行计划日期！");
+                        CameraCommands.ShowError("请选择要执行计划日期！");
                         return;
                     }
                     if (t_q_h2.Text.Trim() == "" || t_q_m2.Text.Trim() == "")
                     {
-                        comm.ShowError("请输入启动时间！");
+                        CameraCommands.ShowError("请输入启动时间！");
                         t_q_h2.Focus();
                         return;
                     }
@@ -506,7 +502,7 @@ namespace fenriFen.rwgl
                         lxf = "1";
                         if (t_zx2.SelectedIndex == -1)
                         {
-                            comm.ShowError("请选择轮询类型！");
+                            CameraCommands.ShowError("请选择轮询类型！");
                             t_zx2.Focus();
                             return;
                         }
@@ -515,13 +511,13 @@ namespace fenriFen.rwgl
                         {
                             if (t_zxcs2.Text.Trim() == "")
                             {
-                                comm.ShowError("请输入轮询次数！");
+                                CameraCommands.ShowError("请输入轮询次数！");
                                 t_zxcs2.Focus();
                                 return;
                             }
-                            if (!comm.IsNum(t_zxcs2.Text.Trim()))
+                            if (!CameraCommands.IsNum(t_zxcs2.Text.Trim()))
                             {
-                                comm.ShowError("轮询次数输入必须为数字！");
+                                CameraCommands.ShowError("轮询次数输入必须为数字！");
                                 t_zxcs2.Focus();
                                 return;
                             }
@@ -530,13 +526,13 @@ namespace fenriFen.rwgl
                         {
                             if (t_zxcs2.Text.Trim() == "")
                             {
-                                comm.ShowError("请输入终止时间！");
+                                CameraCommands.ShowError("请输入终止时间！");
                                 t_zxcs2.Focus();
                                 return;
                             }
-                            if (!comm.IsTime(t_zxcs2.Text.Trim(), ref yz))
+                            if (!CameraCommands.IsTime(t_zxcs2.Text.Trim(), ref yz))
                             {
-                                comm.ShowError("终止时间格式输入有误，格式为 00:00 ！");
+                                CameraCommands.ShowError("终止时间格式输入有误，格式为 00:00 ！");
                                 t_zxcs2.Focus();
                                 return;
                             }
@@ -555,12 +551,12 @@ namespace fenriFen.rwgl
                     zxzq = getCheck(SP_yue);
                     if (zxzq == "")
                     {
-                        comm.ShowError("请选择要执行计划日期！");
+                        CameraCommands.ShowError("请选择要执行计划日期！");
                         return;
                     }
                     if (t_q_h3.Text.Trim() == "" || t_q_m3.Text.Trim() == "")
                     {
-                        comm.ShowError("请输入启动时间！");
+                        CameraCommands.ShowError("请输入启动时间！");
                         t_q_h3.Focus();
                         return;
                     }
@@ -570,7 +566,7 @@ namespace fenriFen.rwgl
                         lxf = "1";
                         if (t_zx3.SelectedIndex == -1)
                         {
-                            comm.ShowError("请选择轮询类型！");
+                            CameraCommands.ShowError("请选择轮询类型！");
                             t_zx3.Focus();
                             return;
                         }
@@ -579,13 +575,13 @@ namespace fenriFen.rwgl
                         {
                             if (t_zxcs3.Text.Trim() == "")
                             {
-                                comm.ShowError("请输入轮询次数！");
+                                CameraCommands.ShowError("请输入轮询次数！");
                                 t_zxcs3.Focus();
                                 return;
                             }
-                            if (!comm.IsNum(t_zxcs3.Text.Trim()))
+                            if (!CameraCommands.IsNum(t_zxcs3.Text.Trim()))
                             {
-                                comm.ShowError("轮询次数输入必须为数字！");
+                                CameraCommands.ShowError("轮询次数输入必须为数字！");
                                 t_zxcs3.Focus();
                                 return;
                             }
@@ -594,13 +590,13 @@ namespace fenriFen.rwgl
                         {
                             if (t_zxcs3.Text.Trim() == "")
                             {
-                                comm.ShowError("请输入终止时间！");
+                                CameraCommands.ShowError("请输入终止时间！");
                                 t_zxcs3.Focus();
                                 return;
                             }
-                            if (!comm.IsTime(t_zxcs3.Text.Trim(), ref yz))
+                            if (!CameraCommands.IsTime(t_zxcs3.Text.Trim(), ref yz))
                             {
-                                comm.ShowError("终止时间格式输入有误，格式为 00:00 ！");
+                                CameraCommands.ShowError("终止时间格式输入有误，格式为 00:00 ！");
                                 t_zxcs3.Focus();
                                 return;
                             }
@@ -645,7 +641,7 @@ namespace fenriFen.rwgl
                     bool b = false;
                     try
                     {
-                        using (MySqlConnection conn = new MySqlConnection(DB_Con.DBConfig.ConString))
+                        using (MySqlConnection conn = new MySqlConnection(DatabaseHelper.DBConfig.ConString))
                         {
                             conn.Open();
                             using (MySqlTransaction tran = conn.BeginTransaction())
@@ -659,7 +655,7 @@ namespace fenriFen.rwgl
                                 cmd.Parameters.AddWithValue("@jssj", jssj);
                                 cmd.Parameters.AddWithValue("@zxzq", zxzq);
                                 cmd.Parameters.AddWithValue("@bz", bz);
-                                cmd.Parameters.AddWithValue("@czId", pub.u_cz);
+                                cmd.Parameters.AddWithValue("@czId", AppState.StationId);
                                 // @ID is added for INSERT too; it is simply not referenced there,
                                 // with sel_Index being 0.
                                 cmd.Parameters.AddWithValue("@ID", sel_Index);
@@ -681,17 +677,17 @@ namespace fenriFen.rwgl
                         string str_log = "";
                         if (sel_Index > 0)
                         {
-                            Monitor.MonitorCenter("用户" + pub.u_name + "编辑任务计划数据保存成功");
+                            Monitor.MonitorCenter("用户" + AppState.u_name + "编辑任务计划数据保存成功");
                            
                             str_log = "编辑任务" + sel_Index + "计划数据保存";
                         }
                         else
                         {
-                            Monitor.MonitorCenter("用户" + pub.u_name + "新增任务计划数据保存成功");
+                            Monitor.MonitorCenter("用户" + AppState.u_name + "新增任务计划数据保存成功");
                             str_log = "新增任务计划数据保存";
                         }
-                        comm.ShowWarning("保存成功！");
-                        comm.saveLog(1, "任务计划保存", "rwjhb", str_log, 0);
+                        CameraCommands.ShowWarning("保存成功！");
+                        CameraCommands.saveLog(1, "任务计划保存", "rwjhb", str_log, 0);
                         // On success the panel returns to add mode and the grid reloads in the
                         // background, so the new or edited row shows at the top by ID descending.
                         Init();
@@ -701,12 +697,12 @@ namespace fenriFen.rwgl
                     }
                     else
                     {
-                        comm.ShowError("保存失败，请与管理员联系！");
+                        CameraCommands.ShowError("保存失败，请与管理员联系！");
                     }
                 }
                 else
                 {
-                    comm.ShowError("保存失败，请与管理员联系！");
+                    CameraCommands.ShowError("保存失败，请与管理员联系！");
                 }
 
             }
