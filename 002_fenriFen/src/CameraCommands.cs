@@ -307,5 +307,20 @@ public static class CameraCommands
         foreach (char c in s) sum += c;
         return ((-sum) & 0xFFFF).ToString("X4");
     }
+
+    /// <summary>时间 "H:m"（如 7:5、07:05）有效时归一为 "HH:mm" 放入 time。</summary>
+    public static bool IsTime(string s, ref string time)
+    {
+        if (!DateTime.TryParseExact(s, "H:m", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out DateTime t)) return false;
+        time = t.ToString("HH:mm");
+        return true;
+    }
+
+    /// <summary>LENGTH 字段（LCHKSUM + LENID），4 位十六进制（同 GetValue1）。</summary>
+    public static string LCheckSum(ushort len) => GetValue1(len).PadLeft(4, '0');
+
+    /// <summary>一个字节的 ASCII 十六进制两字符，如 5 为 "05"。</summary>
+    public static string ByteToStr_E(byte b) => b.ToString("X2");
+
     #endregion
 }
