@@ -177,11 +177,11 @@ namespace fenriFen
         {
             for (int i = 0, n = 0; i <= cache.dataLength - size; i++, n = i)
             {
-                if (head.All(b => b == cache.buffer[n++]))
+                // A header whose CRC does not match is skipped, so a damaged packet does not hold
+                // back the packets after it; its bytes stay buffered until the buffer is cleared.
+                if (head.All(b => b == cache.buffer[n++]) && ValidateCRC16(cache, i, size))
                 {
-                    // Only the earliest header is checked. If its CRC does not match, the search
-                    // ends with -1 and the bytes stay buffered.
-                    return ValidateCRC16(cache, i, size) ? i : -1;
+                    return i;
                 }
             }
             return -1;

@@ -47,7 +47,7 @@ namespace fenriFen.Tests
             {
                 client.GetStream().Write(bad);
                 Assert.True(Net.Silent(client));
-                Assert.Equal(0, reports.Count);
+                Assert.Empty(reports);
 
                 client.GetStream().Write(good);
                 Assert.Equal(good, Net.Read(client, 7));
