@@ -105,6 +105,17 @@ public class DataTranLibTests : IDisposable
     }
 
     [Fact]
+    public void EmptyStringCells_BecomeNullOnlyInColumnsThatAllowNull()
+    {
+        var allowDbNull = (Dictionary<string, bool>)typeof(Importer)
+            .GetMethod("GetColumnAllowDBNull", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+            .Invoke(new Importer(Conn), new object[] { "whb_sb" });
+
+        Assert.False(allowDbNull["ID"]);
+        Assert.True(allowDbNull["bz"]);
+    }
+
+    [Fact]
     public void Import_SheetWithNoRows_ReturnsMinusOne_AfterClearingTheTable()
     {
         MiniExcel.SaveAs(path, new Dictionary<string, object> { ["设备类型"] = new Dictionary<string, object>[0] });
