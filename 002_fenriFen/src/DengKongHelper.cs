@@ -9,7 +9,7 @@ using vgs;
 namespace fenriFen
 {
     /// <summary>
-    /// Builds one column of switch check boxes per controller IP, polls the lighting controllers and
+    /// Builds one column of switch check boxes per szl group, polls the lighting controllers and
     /// turns their replies into per-button on/off state.
     /// </summary>
     public class DengKongHelper
@@ -163,29 +163,29 @@ namespace fenriFen
 
         private List<string> GetColumns(List<SwitchDevice> lstAll) {
             List<string> lst = new List<string>();
-            // GroupBy already yields one group per distinct IP, in first-seen order, which sets
+            // GroupBy already yields one group per distinct szl, in first-seen order, which sets
             // the left-to-right order of the columns.
-            lstAll.GroupBy(p => p.IpAddress).Select(g => g).Distinct().ToList().ForEach(g => {
+            lstAll.GroupBy(p => p.NegativePole).Select(g => g).Distinct().ToList().ForEach(g => {
                 lst.Add(g.Key);
             });
             return lst;
         }
 
-        // 给定灯控器IP（对应UI上的灯控器左侧一列按钮），创建一串按钮
-        private void CreateOneColumn(StackPanel parent, string ip)
+        // 给定szl（层级，对应UI上的灯控器左侧一列按钮），创建一串按钮
+        private void CreateOneColumn(StackPanel parent, string szl)
         {
             // 左侧一列子控件，包含上方一个其所有灯的按钮、下方依次排列的一列灯控
             StackPanel sp = new StackPanel { HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(8, 0, 8, 0), Orientation = Orientation.Vertical };
 
             // 上方按钮
             Button btn = new Button();
-            btn.Content = ip;
+            btn.Content = szl;
             btn.FontSize = 14;
             btn.Click += OnHeadClick;
             sp.Children.Add(btn);
 
             // 下方一列灯控
-            AppState.SwitchDevices.FindAll(d => d.IpAddress == ip).ForEach(d => {
+            AppState.SwitchDevices.FindAll(d => d.NegativePole == szl).ForEach(d => {
                 CreateOneColumnButtons(sp, d);
             });
             parent.Children.Add(sp);

@@ -219,7 +219,7 @@ namespace fenriFen
             AppState.CameraInfos.ForEach(c => c.l_dklb = links.Where(l => l.Item1 == c.sxtId).Select(l => l.Item2).ToList());
             AppState.SwitchDevices = Query("select * from dksbb where czId = @cz", r => new SwitchDevice
             {
-                ID = S(r, "ID"), IpAddress = S(r, "ipdz"), ChannelNo = S(r, "tdh"), BoardNo = S(r, "dzh"), ObjectId = S(r, "ObjectId"), q_ipdz = S(r, "q_ipdz"), q_tdh = S(r, "q_tdh")
+                ID = S(r, "ID"), DeviceType = S(r, "sbId"), PositivePole = S(r, "szp"), NegativePole = S(r, "szl"), IpAddress = S(r, "ipdz"), ChannelNo = S(r, "tdh"), BoardNo = S(r, "dzh"), ObjectId = S(r, "ObjectId"), q_ipdz = S(r, "q_ipdz"), q_tdh = S(r, "q_tdh")
             });
             AppState.Ips = AppState.SwitchDevices.Select(d => d.IpAddress).Distinct().ToList();
             AppState.QueryIps = AppState.SwitchDevices.Select(d => d.q_ipdz).Where(ip => ip != "").Distinct().ToList();
