@@ -214,7 +214,8 @@ namespace fenriFen
             AppState.CameraInfos = Query("select * from jksbb where czId = @cz order by pxh", r => new CameraInfo
             {
                 sxtId = S(r, "ID"), CameraName = S(r, "sbmc"), IpAddress = S(r, "ipdz"), PortNo = S(r, "dkh"), Account = S(r, "zh"), Password = S(r, "mm"),
-                yxj = N(r, "yxj"), sbId = N(r, "sbId"), ObjectId = S(r, "ObjectId"), Init_wz = S(r, "wzxx_h"), Init_cz_wz = S(r, "wzxx_v")
+                yxj = N(r, "yxj"), sbId = N(r, "sbId"), ObjectId = S(r, "ObjectId"), Init_wz = S(r, "wzxx_h"), Init_cz_wz = S(r, "wzxx_v"),
+                IR = S(r, "sbmc").IndexOf("红外") >= 0
             });
             AppState.CameraInfos.ForEach(c => c.l_dklb = links.Where(l => l.Item1 == c.sxtId).Select(l => l.Item2).ToList());
             AppState.SwitchDevices = Query("select * from dksbb where czId = @cz", r => new SwitchDevice
