@@ -22,23 +22,12 @@ namespace fenriFen
     }
 
     /// <summary>
-    /// 列表框项：显示文本 + 值
+    /// 列表框项：显示文本 + 值（同下拉框项）
     /// </summary>
-    public class ListboxItem
+    public class ListboxItem : ComboxItem
     {
-        public string Text { get; set; }
-
-        public string Value { get; set; }
-
-        public ListboxItem(string text, string value)
+        public ListboxItem(string text, string value) : base(text, value)
         {
-            Text = text;
-            Value = value;
-        }
-
-        public override string ToString()
-        {
-            return Text;
         }
     }
 }
