@@ -25,8 +25,8 @@ namespace fenriFen
         public PlanEntry GetRWJHBegin()
         {
             // Only plans that are idle (zxzt null or 0) and still have runs left (zjzxcs below
-            // zxcs) are loaded. AtTime then selects by clock.
-            var sql = string.Format("select a.*, b.rwmc from rwjhb a inner join rwb b on a.rwid=b.id where a.czId='{0}' and ifnull(zxzt, 0)=0 and ifnull(zjzxcs,0) < ifnull(zxcs, 0)", MySqlHelper.EscapeString(AppState.StationId ?? string.Empty));
+            // zxcs, or an end time jssj) are loaded. AtTime then selects by clock.
+            var sql = string.Format("select a.*, b.rwmc from rwjhb a inner join rwb b on a.rwid=b.id where a.czId='{0}' and ifnull(zxzt, 0)=0 and (ifnull(zjzxcs,0) < ifnull(zxcs, 0) or ifnull(jssj, '') <> '')", MySqlHelper.EscapeString(AppState.StationId ?? string.Empty));
             var list = new List<PlanEntry>();
             var cnt = DatabaseHelper.DBAPI.QueryEach(sql, sr => list.Add(CreateRWJH(sr)));
             // Returns the first due plan in query order, or null when none is due.
@@ -147,7 +147,9 @@ namespace fenriFen
             // qdsj is "HH:mm"; for example, "08:30" gives h=8 and m=30. A non-numeric part throws
             // out of GetRWJHBegin.
             var s = jh.qdsj.Split(':');
-            if (jh.zxcs > 0 && jh.zxcs > jh.zjzxcs && s.Length >= 2)
+            // A polling plan saved with an end time ("HH:mm", zxcs 0) runs until that minute.
+            var e = jh.jssj.Split(':');
+            if ((jh.zxcs > 0 && jh.zxcs > jh.zjzxcs || e.Length >= 2) && s.Length >= 2)
             {
                 var h = Convert.ToInt32(s[0]);
                 var m = Convert.ToInt32(s[1]);
@@ -158,6 +160,7 @@ namespace fenriFen
                 // and start + 8 h. For 08:30 that is minute-of-day 511 to 989, i.e. 08:31 to
                 // 16:29. The window does not wrap past midnight.
                 var ok = jh.zxcs > 1 && jh.zjzxcs < jh.zxcs && now.Hour * 60 + now.Minute > h * 60 + m && now.Hour * 60 + now.Minute < (h + 8) * 60 + m;
+                if (e.Length >= 2) ok = now.Hour * 60 + now.Minute > h * 60 + m && now.Hour * 60 + now.Minute < Convert.ToInt32(e[0]) * 60 + Convert.ToInt32(e[1]);
                 // jhlx values other than 1, 2 and 3 never match here.
                 if (jh.jhlx == 1) // 0 立即执行 1 计划任务 2 每周 3 每月
                 {
@@ -165,12 +168,12 @@ namespace fenriFen
                 }
                 else if (jh.jhlx == 2)
                 {
-                    // 2 每周 eg : "星期一,星期二,星期三,星期四,星期五,星期六,星期日"
-                    var from = "星期一,星期二,星期三,星期四,星期五,星期六,星期日".Split(',');
+                    // 2 每周 eg : "星期一,星期二,星期三" or, as Frm_Jhgl saves it, "日,一,三"
+                    var from = "一,二,三,四,五,六,日".Split(',');
                     var to = "Monday,Tuesday,Wednesday,Thursday,Friday,Saturday,Sunday".Split(',');
                     var curr = jh.zxzq;
                     for (int i = 0; i < 7; i++) {
-                        // Chinese day names are replaced by DayOfWeek names, then matched by
+                        // Chinese day characters are replaced by DayOfWeek names, then matched by
                         // substring.
                         curr = curr.Replace(from[i], to[i]);
                     }

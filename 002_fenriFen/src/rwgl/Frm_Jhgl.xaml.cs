@@ -412,11 +412,11 @@ namespace fenriFen.rwgl
                 string zxzq = "";
                 string jssj = "";
                 string yz = "";
-                // tizz is the poll count written to zxcs; it is 0 when polling is by end time or
-                // off.
+                // tizz is the poll count written to zxcs; it is 0 when polling is by end time and 1
+                // when polling is off.
                 int tizz = 0;
                 // Polling mode: 0 = execution count, 1 = end time. It stays 0 when polling is off,
-                // which sends such plans down the count branch below with an empty zxcs.
+                // which sends such plans down the count branch below with an empty zxcs (one run).
                 int zxcsclx = 0;
                 if (t_rb1.IsChecked == true)
                 {
@@ -616,7 +616,7 @@ namespace fenriFen.rwgl
                 // the outer catch then drops the save with no message.
                 if (zxcsclx == 0)
                 {
-                    tizz = zxcs == "" ? 0 : Convert.ToInt16(zxcs);
+                    tizz = zxcs == "" ? 1 : Convert.ToInt16(zxcs);
                     jssj = "";
                 }
                 else
