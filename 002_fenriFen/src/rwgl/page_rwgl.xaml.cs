@@ -312,14 +312,14 @@ namespace fenriFen.rwgl
                 this.grid_xb.ItemsSource = DatabaseHelper.DBAPI.Query(strSql);
 
                 // These two queries split the station's positions: those not linked to this task
-                // fill l_wzb and those linked fill l_yxwzb. Item text is the ID, name and object,
-                // so ID 12, dwmc "A" and jcdxmc "B" give "12 A (B)". MySQL CONCAT returns NULL if
-                // any part is NULL, and the item text is then empty.
+                // fill l_wzb and those linked fill l_yxwzb, in rwxb.xh order. Item text is the ID,
+                // name and object, so ID 12, dwmc "A" and jcdxmc "B" give "12 A (B)". MySQL CONCAT
+                // returns NULL if any part is NULL, and the item text is then empty.
                 strSql = string.Format(@"select a.ID, concat(ID, ' ', a.dwmc, ' (', a.jcdxmc, ')') text from jcdwb a where a.czId='{0}' and a.ID not in (select b.wzid from rwxb b where b.czId='{1}' and rwId='{2}' ) ", AppState.StationId, AppState.StationId, rwId);
                 System.Data.DataTable dt = DatabaseHelper.DBAPI.Query(strSql);
                 CreateListItems(dt, l_wzb.Items, "text", "ID");
 
-                strSql = string.Format(@"select a.ID, concat(ID, ' ', a.dwmc, ' (', a.jcdxmc, ')') text from jcdwb a where a.czId='{0}' and a.ID in (select b.wzid from rwxb b where b.czId='{1}' and rwId='{2}') ", AppState.StationId, AppState.StationId, rwId);
+                strSql = string.Format(@"select a.ID, concat(a.ID, ' ', a.dwmc, ' (', a.jcdxmc, ')') text from jcdwb a inner join rwxb b on a.ID = b.wzid where a.czId='{0}' and b.czId='{1}' and b.rwId='{2}' order by b.xh ", AppState.StationId, AppState.StationId, rwId);
                 dt = DatabaseHelper.DBAPI.Query(strSql);
                 CreateListItems(dt, l_yxwzb.Items, "text", "ID");
             }
