@@ -86,7 +86,7 @@ namespace fenriFen.norrifen
                 string sql = "select a.ID, CONCAT(xh, ' ', b.dwmc, '(', b.jcdxmc, ')') as mc, a.wzId from rwb c INNER JOIN rwxb a ON c.rwId = a.rwId INNER JOIN jcdwb b ON a.wzId = b.id "
                     + " where c.Id = '" + MySqlHelper.EscapeString(Convert.ToString(rwId)) + "' and a.czId = " + AppState.StationId + " order by xh";
                 DataTable dt = DatabaseHelper.DBAPI.Query(sql);
-                CreateListItems(dt, l_wzlb.Items, "mc", "ID");
+                CreateListItems(dt, l_wzlb.Items, "mc", "wzId");
             }
             catch (Exception err)
             {
@@ -519,6 +519,14 @@ namespace fenriFen.norrifen
                                     CameraCommands.StartRecord(m_userId, RealHandle, AppState.FilePath + @"\rwjl\" + dirName + @"\" + ts.ToString() + ".mp4", 1);
                                     l_File.Add(AppState.FilePath + @"\rwjl\" + dirName + @"\" + ts.ToString() + ".mp4");
                                 }
+                                // The PTZ control of this tab follows the camera the run is on.
+                                CameraInfo cam = AppState.CameraInfos.Find(c => c.sxtId == l_rwxx[i].CameraId);
+                                this.Dispatcher.Invoke(new Action(() =>
+                                {
+                                    ucCamCtlAuto.Settings = cam;
+                                    ucCamCtlAuto.m_lUserID = m_userId;
+                                    ucCamCtlAuto.m_lRealHandle = RealHandle;
+                                }));
                             }
                             TaskRunner.CamMove(m_userId, l_rwxx[i].data.Trim(), true);
                             sxtId = l_rwxx[i].CameraId;
