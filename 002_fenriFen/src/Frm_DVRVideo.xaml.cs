@@ -129,6 +129,9 @@ namespace fenriFen
         {
             if (!timerEvent)
             {
+                // The slider is in seconds; LOCATE takes the position as a percentage, as
+                // UpdatePosText shows it.
+                MStationLib.DVRPlayerControl(player, MStationLib.DVRControlCode.LOCATE, (int)(100.0 * e.NewValue / totalTimes));
             }
         }
 

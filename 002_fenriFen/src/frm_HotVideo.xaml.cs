@@ -333,13 +333,13 @@ namespace fenriFen
         private void VideoBox_MouseDoubleClick(object sender, System.Windows.Forms.MouseEventArgs e)
         {
             int id = -1;
-            // Names that are not "box_" plus a number are ignored. The number is checked against
-            // the list length and then used as a list index.
+            // Names that are not "box_" plus a number are ignored. Thumbnail box_s shows
+            // lstCamera[s + 1] (entry 0 is the large feed), so that entry is enlarged.
             if (int.TryParse((sender as PictureBox)?.Name.Replace("box_", ""), out id))
             {
-                if (id >= 0 && id < this.lstCamera.Count)
+                if (id >= 0 && id + 1 < this.lstCamera.Count)
                 {
-                    this.Update(this.lstCamera[id]);
+                    this.Update(this.lstCamera[id + 1]);
                 }
             }
         }
