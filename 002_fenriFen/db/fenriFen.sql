@@ -452,9 +452,16 @@ INSERT IGNORE INTO roles (ID, RoleName, gnmk, bz) VALUES
 INSERT IGNORE INTO users (ID, u_name, userName, u_pass, u_role, RoleID, u_gnmk, u_dwd, u_cj, u_gq, u_cz, bz) VALUES
   (1, 'admin', '管理员', '21232F297A57A5A743894A0E4A801FC3', '管理员', 1, '', 1, 1, 1, 1, '');
 
+-- Camera kinds go by the type name: 红外 (ID 6 is the IRNet kind of Page_Main), 人脸, 门禁.
 INSERT IGNORE INTO whb_sb (ID, sbmc, lx, czId) VALUES
   (1, '灯光控制', '灯光控制', 1),
   (2, '电缆成端监测', '电缆成端监测', 1),
+  (3, '传感器', '传感器', 1),
+  (4, '摄像头', '摄像头', 1),
+  (5, '人脸摄像头', '摄像头', 1),
+  (6, '红外摄像头', '摄像头', 1),
+  (7, '门禁摄像头', '摄像头', 1),
+  (8, '声光报警器', '声光报警器', 1),
   (17, '硬盘录像机', '录像机', 1);
 
 INSERT IGNORE INTO lxdlb (ID, dlmc) VALUES
