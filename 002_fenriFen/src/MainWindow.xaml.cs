@@ -29,6 +29,7 @@ namespace fenriFen
         OpenServer openServer;
         Frm_HotVideo hotVideo;
         Timer timer;
+        Timer readingTimer;
 
         public MainWindow()
         {
@@ -59,7 +60,7 @@ namespace fenriFen
                 AppState.server_cdsb = StartServer(AppState.port_cdsb, AppState.l_tcp_cdsb = new List<TcpClient>());
                 AppState.server_cjzd = StartServer(AppState.port_cjzd, AppState.SiteClients = new List<TcpClient>());
                 openServer = new OpenServer(AppState.port_open);
-                openServer.RunHandler += (ip, code) => Log.WriteLogEntry("OpenServer", $"{ip}: {code}");
+                openServer.RunHandler += (ip, code) => { Log.WriteLogEntry("OpenServer", $"{ip}: {code}"); alarmHelper.HandleInvadeEvent(); };
                 new TaskRunner();
                 alarmHelper = new AlarmHelper(this);
                 new Thread(() => alarmHelper.StartAll()) { IsBackground = true }.Start();
@@ -79,6 +80,7 @@ namespace fenriFen
             try
             {
                 timer?.Dispose();
+                readingTimer?.Dispose();
                 alarmHelper?.StopAll();
                 hotVideo?.CloseAll();
             }
@@ -210,14 +212,23 @@ namespace fenriFen
         {
             l_jcsb = Query("select a.ID, a.sbmc, a.wzmc, (select csmc from whb_cslx where sbId = a.sbId limit 1) csmc from jcsbb a where a.czId = @cz",
                 r => new InspectionDevice { ID = S(r, "ID"), DeviceName = S(r, "sbmc"), wzmc = S(r, "wzmc"), csmc = S(r, "csmc") });
+            readingTimer = new Timer(LoadReadings, null, 0, 3000);
             List<Tuple<string, int>> links = Query("select jkId, dkId from jk_dk_zb", r => Tuple.Create(S(r, "jkId"), N(r, "dkId")));
-            AppState.CameraInfos = Query("select * from jksbb where czId = @cz order by pxh", r => new CameraInfo
+            // The kind goes by the device type's name (whb_sb.sbmc), infrared also by the camera's name.
+            AppState.CameraInfos = Query("select a.*, b.sbmc sblx from jksbb a left join whb_sb b on a.sbId = b.ID where a.czId = @cz order by a.pxh", r => new CameraInfo
             {
                 sxtId = S(r, "ID"), CameraName = S(r, "sbmc"), IpAddress = S(r, "ipdz"), PortNo = S(r, "dkh"), Account = S(r, "zh"), Password = S(r, "mm"),
                 yxj = N(r, "yxj"), sbId = N(r, "sbId"), ObjectId = S(r, "ObjectId"), Init_wz = S(r, "wzxx_h"), Init_cz_wz = S(r, "wzxx_v"),
-                IR = S(r, "sbmc").IndexOf("红外") >= 0
+                IR = S(r, "sbmc").IndexOf("红外") >= 0 || S(r, "sblx").IndexOf("红外") >= 0,
+                Face = S(r, "sblx").IndexOf("人脸") >= 0, Gate = S(r, "sblx").IndexOf("门禁") >= 0, kjg_ipdz = S(r, "kjgIP")
             });
             AppState.CameraInfos.ForEach(c => c.l_dklb = links.Where(l => l.Item1 == c.sxtId).Select(l => l.Item2).ToList());
+            AppState.l_IRNetCam = AppState.CameraInfos.Where(c => c.IR).Select(c => new IRNetCam
+            {
+                ID = Convert.ToInt32(c.sxtId), dev = new DeviceCfg { devname = c.CameraName, devip = c.IpAddress, usr = c.Account, pwd = c.Password, port = int.TryParse(c.PortNo, out int port) ? port : 0 },
+                ObjectId = c.ObjectId, typeId = c.sbId, KJG_ID = Convert.ToInt32(AppState.CameraInfos.Find(k => k.IpAddress == c.kjg_ipdz)?.sxtId ?? "-1")
+            }).ToList();
+            AppState.has_IRNET = AppState.l_IRNetCam.Count > 0;
             AppState.SwitchDevices = Query("select * from dksbb where czId = @cz", r => new SwitchDevice
             {
                 ID = S(r, "ID"), DeviceType = S(r, "sbId"), PositivePole = S(r, "szp"), NegativePole = S(r, "szl"), IpAddress = S(r, "ipdz"), ChannelNo = S(r, "tdh"), BoardNo = S(r, "dzh"), ObjectId = S(r, "ObjectId"), q_ipdz = S(r, "q_ipdz"), q_tdh = S(r, "q_tdh")
@@ -235,6 +246,32 @@ namespace fenriFen
                 if (r["rytx"] is byte[] photo) System.IO.File.WriteAllBytes(ry.str_Path, photo);
                 return ry;
             });
+        }
+
+        /// <summary>
+        /// Every 3 s: the newest jcsb_recordtest row of each sensor of the station, keyed by jcsbb.ID,
+        /// as values with the units of whb_cslx (the home page's panel) and as the record (the pop-up).
+        /// </summary>
+        private void LoadReadings(object state)
+        {
+            try
+            {
+                // csdw lists the units of the type's parameters in ID order, paired with sz1 and sz2.
+                var rows = Query("select a.*, (select group_concat(csdw order by ID) from whb_cslx where sbId = b.sbId) csdw from jcsbb b" +
+                    " join jcsb_recordtest a on a.ID = (select ID from jcsb_recordtest where jcsbId = b.ID order by TestTime desc, ID desc limit 1) where b.czId = @cz", r => Tuple.Create(new JC_TestRecord
+                {
+                    ID = S(r, "ID"), TestTime = S(r, "TestTime"), jcsbId = S(r, "jcsbId"), ViewStatus = S(r, "ViewStatus"), TestTypeId = S(r, "TestTypeId"), PoliceRankID = S(r, "PoliceRankID"),
+                    DisposeStatus = S(r, "DisposeStatus"), bz = S(r, "bz"), czId = S(r, "czId"), IsSend = S(r, "IsSend"), PoliceDetails = S(r, "PoliceDetails"),
+                    sz1 = S(r, "sz1"), MAX_sz1 = S(r, "MAX_sz1"), MIN_sz1 = S(r, "MIN_sz1"), sz2 = S(r, "sz2"), MAX_sz2 = S(r, "MAX_sz2"), MIN_sz2 = S(r, "MIN_sz2")
+                }, S(r, "csdw").Split(',')));
+                // New dictionaries replace the old ones whole, so a reader never sees one half filled.
+                AppState.dictJCSBReading = rows.ToDictionary(t => Convert.ToInt32(t.Item1.jcsbId), t => t.Item2.Length > 1 ? $"{t.Item1.sz1} {t.Item2[0]}, {t.Item1.sz2} {t.Item2[1]}" : $"{t.Item1.sz1} {t.Item2[0]}");
+                AppState.dictJCTestData = rows.ToDictionary(t => Convert.ToInt32(t.Item1.jcsbId), t => t.Item1);
+            }
+            catch (Exception ex)
+            {
+                Log.WriteLogEntry("LoadReadings()", ex.Message);
+            }
         }
 
         /// <summary>
