@@ -86,7 +86,13 @@ namespace fenriFen
                     {
                         BuildOneJCSB_Text(list, sb);
                         CreateOneTabItem_Text(tab, "监测设备", sb.ToString());
+                        list.ForEach(o => CreateOneTabItem_JCSB_Chart(tab, o));
                     }
+
+                    var cam = lstCameras.Find(c => c.ObjectId.Trim() == objId.ToString().Trim());
+                    if (cam != null) CreateOneTabItem_Camera(tab, cam);
+                    var ir = lstIRCameras.Find(c => c.ObjectId.Trim() == objId.ToString().Trim());
+                    if (ir != null) CreateOneTabItem_IRCamera(tab, ir);
 
                     // Only the first air conditioner with this ObjectId gets a tab.
                     if (lstKTSB.Exists(k => k.ObjectId.Trim() == objId.ToString().Trim()))
@@ -187,7 +193,7 @@ namespace fenriFen
                         string[] mc = sr["csmc"].ToString().Split(',');
                         string[] bj = sr["BJMaxValue"].ToString().Split(',');
                         txt = string.Format("{0}: {1}, 是否报警: {2} 最小: {3}, 最大: {4}, 门限值:{5}; \t\n", mc[0], sr["sz1"], rank > 1 ? "是" : "否", sr["MIN_sz1"], sr["MAX_sz1"], bj[0]);
-                        txt += string.Format("{0}: {1}, 是否报警: {2} 最小: {3}, 最大: {4}, 门限值:{5}. \t\n {6}", mc[1], sr["sz2"], rank > 1 ? "是" : "否", sr["MIN_sz2"], sr["MAX_sz2"], bj[2], sr["PoliceDetails"]);
+                        txt += string.Format("{0}: {1}, 是否报警: {2} 最小: {3}, 最大: {4}, 门限值:{5}. \t\n {6}", mc[1], sr["sz2"], rank > 1 ? "是" : "否", sr["MIN_sz2"], sr["MAX_sz2"], bj[1], sr["PoliceDetails"]);
                     }
                     else
                     {
@@ -255,7 +261,7 @@ namespace fenriFen
                                     if (rank > 1)
                                     {
                                         txt = string.Format("{0}: {1} {2}, 报警等级{3}, 最小: {4}, 最大: {5}, 门限值:{6}; \t\n", mc[0], rec.sz1, dw[0], rank, rec.MIN_sz1, rec.MAX_sz1, bj[0]);
-                                        txt += string.Format("{0}: {1} {2}, 报警等级{3}, 最小: {4}, 最大: {5}, 门限值:{6}. \t\n {7}", mc[1], rec.sz2, dw[1], rank, rec.MIN_sz2, rec.MAX_sz2, bj[2], rec.PoliceDetails);
+                                        txt += string.Format("{0}: {1} {2}, 报警等级{3}, 最小: {4}, 最大: {5}, 门限值:{6}. \t\n {7}", mc[1], rec.sz2, dw[1], rank, rec.MIN_sz2, rec.MAX_sz2, bj[1], rec.PoliceDetails);
                                     }
                                     else
                                     {
@@ -298,15 +304,15 @@ namespace fenriFen
         /// <summary>
         /// Builds the air-conditioner tab. ChannelStates[baddr].IsOn is a nullable bool. When it is
         /// null, the label and button are empty. When it is true, the label shows "开" and the
-        /// button offers "关"; when false, the reverse. The button name carries kt.ID as
-        /// "btnKT_&lt;id&gt;", which btnKT_Click parses back.
+        /// button offers "关"; when false, the reverse. The button name carries the address (tdh) as
+        /// "btnKT_&lt;tdh&gt;", which btnKT_Click parses back.
         /// </summary>
         private void CreateOneTabitem_KTSB(TabControl tab, string head, ObjectInfo kt)
         {
             var tabItem = new TabItem() { Header = head };
             var sl = new StackPanel();
             var tb = new TextBlock();
-            var btn = new Button() { Name = string.Format("btnKT_{0}", kt.ID), HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Width = 60, Margin = new Thickness(5) };
+            var btn = new Button() { Name = string.Format("btnKT_{0}", kt.ExData.Split(',')[0]), HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Width = 60, Margin = new Thickness(5) };
 
             var dz = kt.ExData.Split(',');
             if (dz.Length >= 2)
@@ -339,7 +345,7 @@ namespace fenriFen
             var tabItem = new TabItem() { Header = info.Name };
             var dg = new DataGrid { AutoGenerateColumns = true, Background = new SolidColorBrush(System.Windows.Media.Colors.Transparent) };
             var sql = "select DATE_FORMAT(a.TestTime,'%Y-%m-%d %H:%i:%s') 时间,\r\n    case when a.PoliceRankID = 0 then '正常'\r\n    when a.PoliceRankID = 1 then '预警'\r\n    when a.PoliceRankID = 2 then '报警'\r\n    else '' end 等级,\r\n    case when a.viewstatus = 1 then '是' else '否' end 已查看, \r\n    case when a.DisposeStatus = 1 then '是' else '否' end 已处理,\r\n    a.PoliceDetails 详细\t\r\n    from jksb_recordtest a\r\n\tinner join jksbb b on a.jcsbid = b.id\r\n    where b.ObjectId='{0}'\r\n    order by a.id desc\r\n    limit 10";
-            dg.ItemsSource = DatabaseHelper.DBAPI.Query(sql).DefaultView;
+            dg.ItemsSource = DatabaseHelper.DBAPI.Query(string.Format(sql, info.ObjectId)).DefaultView;
             tabItem.Content = dg;
             tab.Items.Add(tabItem);
         }
