@@ -114,6 +114,13 @@ namespace DevExpress.Xpf.Charts
         public ChartHitInfo CalcHitInfo(Point point) =>
             new ChartHitInfo { SeriesPoint = bars.LastOrDefault(b => b.Key.Contains(point)).Value };
 
+        /// <summary>Takes 500 x 300 where the space is unbounded (e.g. in a popup).</summary>
+        protected override Size MeasureOverride(Size constraint)
+        {
+            Size size = base.MeasureOverride(constraint);
+            return new Size(double.IsInfinity(constraint.Width) ? 500 : size.Width, double.IsInfinity(constraint.Height) ? 300 : size.Height);
+        }
+
         protected override void OnRender(DrawingContext dc)
         {
             bars.Clear();
