@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Builds everything and runs all tests. Needs: .NET SDK, mono, MariaDB server binaries.
+# Builds everything and runs all tests. Needs: .NET SDK, mono, a C compiler, MariaDB server binaries.
 # Database: MariaDB on 127.0.0.1:3306, database/user/password fenrifen, lower_case_table_names=1.
 # If nothing answers on that port, a private server is started under .work/ for this run.
 set -euo pipefail
@@ -48,6 +48,13 @@ SQL
 
 for p in 002_fenriFen/fenriFen.csproj 001_DataTranLib/example/*.csproj; do
     [ -f "$p" ] && dotnet build "$p"
+done
+
+# The device libraries' stand-ins, under the names .NET probes on Linux for MStationLib.dll and IRNetSDK.
+for d in 002_fenriFen/bin/Debug/net10.0-windows tests/fenriFen.Tests/bin/Debug/net10.0-windows; do
+    mkdir -p "$d"
+    cc -shared -fPIC -o "$d/libMStationLib.dll.so" stubs/DeviceSdks/MStationLib.c
+    cc -shared -fPIC -o "$d/libIRNetSDK.so" stubs/DeviceSdks/IRNetSDK.c
 done
 
 # WinForms under Mono wants a display.
