@@ -72,8 +72,30 @@ namespace fenriFen
             }
         }
 
+        /// <summary>
+        /// Fills the form from the first selected row. Each SelectedValue loads the list below it
+        /// before the lower unit is picked from that list.
+        /// </summary>
         private void grid_MouseDown(object sender, MouseButtonEventArgs e)
         {
+            try
+            {
+                int[] rowHandles = grid.GetSelectedRowHandles();
+
+                foreach (int rowHandle in rowHandles)
+                {
+                    t_dwdmc.SelectedValue = grid.GetCellValue(rowHandle, "dwdId").ToString().Trim();
+                    t_cjmc.SelectedValue = grid.GetCellValue(rowHandle, "cjId").ToString().Trim();
+                    t_gqmc.SelectedValue = grid.GetCellValue(rowHandle, "gqId").ToString().Trim();
+                    t_czmc.SelectedValue = grid.GetCellValue(rowHandle, "czId").ToString().Trim();
+                    t_tzlj.Text = grid.GetCellValue(rowHandle, "tz_Path").ToString().Trim();
+                    title.Header = "编辑";
+                    break;
+                }
+            }
+            catch
+            {
+            }
         }
 
         /// <summary>
@@ -291,6 +313,9 @@ namespace fenriFen
                 // this check says nothing of the parent inserts.
                 if (i >= 0)
                 {
+                    // The user's own station also carries its drawing to the CAD pick buttons.
+                    if (czid == AppState.StationId)
+                        AppState.CAD_Path = t_tzlj.Text.Trim();
                     CameraCommands.ShowWarning("保存成功！");
                     Init();
                     // The grid is reloaded on a background thread, the same as on page load.

@@ -115,13 +115,13 @@ namespace fenriFen
         #endregion
         /// <summary>
         /// These server, client and device-list properties have no initializer and are null until
-        /// assigned, so check them before use.
+        /// assigned, so check them before use. SwitchDevices alone starts empty.
         /// </summary>
         public static AsyncTcpServer server_jcsb { get; set; }
         public static AsyncTcpServer server_dksb { get; set; }
         public static List<TcpClient> l_tcp_jcsb { get; set; }
         public static List<TcpClient> l_tcp_dksb { get; set; }
-        public static List<SwitchDevice> SwitchDevices { get; set; }
+        public static List<SwitchDevice> SwitchDevices { get; set; } = new List<SwitchDevice>();
 
 
         /* 旋转变量 */
