@@ -439,6 +439,12 @@ namespace fenriFen
                 if (t_sblx.Text.Trim().IndexOf("红外") >= 0)
                 {
                     frm.last = 1;
+                    // The visible-light camera of an infrared unit is the selected row's kjgIP.
+                    foreach (int rowHandle in grid.GetSelectedRowHandles())
+                    {
+                        frm.SecondaryDeviceIp = grid.GetCellValue(rowHandle, "kjgIP").ToString().Trim();
+                        break;
+                    }
                 }
                 else
                 {
