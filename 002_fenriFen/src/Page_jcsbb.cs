@@ -90,6 +90,7 @@ namespace fenriFen
                 t_sbmc.Text = "";
                 t_tdh.Text = "1";
                 t_wzmc.Text = "";
+                t_fzmc.Text = "";
                 // Index 1 selects priority "2" of the three items.
                 t_yxj.SelectedIndex = 1;
                 t_ObjectId.Text = "";
@@ -183,6 +184,7 @@ namespace fenriFen
                     t_sbmc.Text = grid.GetCellValue(rowHandle, "sbmc").ToString().Trim();
                     t_tdh.Text = grid.GetCellValue(rowHandle, "tdh").ToString().Trim();
                     t_wzmc.Text = grid.GetCellValue(rowHandle, "wzmc").ToString().Trim();
+                    t_fzmc.Text = grid.GetCellValue(rowHandle, "fzmc").ToString().Trim();
                     t_yxj.Text = grid.GetCellValue(rowHandle, "yxj").ToString().Trim();
                     t_ObjectId.Text = grid.GetCellValue(rowHandle, "ObjectId").ToString().Trim();
                     title.Header = "编辑";
@@ -294,6 +296,7 @@ namespace fenriFen
 
                 string sbmc = MySqlHelper.EscapeString(t_sbmc.Text.Trim());
                 string wzmc = MySqlHelper.EscapeString(t_wzmc.Text.Trim());
+                string fzmc = MySqlHelper.EscapeString(t_fzmc.Text.Trim());
                 string ipdz = MySqlHelper.EscapeString(t_IPdz.Text.Trim());
                 string bz = MySqlHelper.EscapeString(t_bz.Text.Trim());
                 string objectId = MySqlHelper.EscapeString(t_ObjectId.Text.Trim());
@@ -302,11 +305,11 @@ namespace fenriFen
                 // An update leaves czId as stored; only an insert takes the current station.
                 if (sel_ID > 0)
                 {
-                    sqls.Add("update jcsbb set sbId = " + ((ComboxItem)t_sblx.SelectedItem).Value.ToString().Trim() + ",sbmc = '" + sbmc + "',wzmc = '" + wzmc + "',ipdz = '" + ipdz + "',bz = '" + bz + "',tdh = " + t_tdh.Text.Trim() + ",yxj = " + t_yxj.Text.Trim() + ",objectId = '" + objectId + "' where id = " + sel_ID + "");
+                    sqls.Add("update jcsbb set sbId = " + ((ComboxItem)t_sblx.SelectedItem).Value.ToString().Trim() + ",sbmc = '" + sbmc + "',wzmc = '" + wzmc + "',fzmc = '" + fzmc + "',ipdz = '" + ipdz + "',bz = '" + bz + "',tdh = " + t_tdh.Text.Trim() + ",yxj = " + t_yxj.Text.Trim() + ",objectId = '" + objectId + "' where id = " + sel_ID + "");
                 }
                 else
                 {
-                    sqls.Add("INSERT INTO jcsbb (czId,sbId,sbmc,wzmc,ipdz,bz,tdh,yxj,ObjectId) VALUES (" + AppState.StationId + "," + ((ComboxItem)t_sblx.SelectedItem).Value.ToString().Trim() + ",'" + sbmc + "','" + wzmc + "','" + ipdz + "','" + bz + "'," + t_tdh.Text.Trim() + "," + t_yxj.Text.Trim() + ",'" + objectId + "')");
+                    sqls.Add("INSERT INTO jcsbb (czId,sbId,sbmc,wzmc,fzmc,ipdz,bz,tdh,yxj,ObjectId) VALUES (" + AppState.StationId + "," + ((ComboxItem)t_sblx.SelectedItem).Value.ToString().Trim() + ",'" + sbmc + "','" + wzmc + "','" + fzmc + "','" + ipdz + "','" + bz + "'," + t_tdh.Text.Trim() + "," + t_yxj.Text.Trim() + ",'" + objectId + "')");
                 }
                 if (sqls.Count > 0)
                 {
