@@ -84,6 +84,8 @@ namespace fenriFen
         {
             try
             {
+                // Save updates the selected row, so the selection is cleared for an insert.
+                this.grid.SelectedItem = null;
                 this.Init();
             }
             catch
@@ -97,7 +99,7 @@ namespace fenriFen
             {
                 int rowHandle = this.grid.GetSelectedRowHandles()[0];
                 int num2 = Convert.ToInt16(this.grid.GetCellValue(rowHandle, "ID").ToString().Trim());
-                string str = this.grid.GetCellValue(rowHandle, "sbmc").ToString().Trim();
+                string str = this.grid.GetCellValue(rowHandle, "mc").ToString().Trim();
                 if (CameraCommands.ShowAsk($"是否删除：{str}？", "删除警告"))
                 {
                     int num3 = DatabaseHelper.DBAPI.ExecuteSQL($"delete from sgbjsbb where ID ={num2} ");
