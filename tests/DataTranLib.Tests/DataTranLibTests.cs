@@ -10,23 +10,31 @@ using MySql.Data.MySqlClient;
 using Xunit;
 
 // Drives the library's path-based calls (no dialogs) against the fenrifen schema, with the
-// settings in DataTranLib.dll.config. whb_sb is saved before each test and put back after it.
+// settings in DataTranLib.dll.config. whb_sb and rygkb are saved before each test and put back
+// after it.
 public class DataTranLibTests : IDisposable
 {
     static readonly string Conn = Environment.GetEnvironmentVariable("FENRIFEN_DB")
         ?? "server=127.0.0.1;port=3306;database=fenrifen;uid=fenrifen;pwd=fenrifen;charset=utf8mb4;SslMode=None";
     readonly DataTable saved = Query("select * from whb_sb order by ID");
+    readonly DataTable savedRygkb = Query("select * from rygkb order by ID");
     readonly string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xlsx");
 
     public void Dispose()
     {
         File.Delete(path);
+        Restore("whb_sb", saved);
+        Restore("rygkb", savedRygkb);
+    }
+
+    static void Restore(string table, DataTable saved)
+    {
         using (var c = new MySqlConnection(Conn))
         {
             c.Open();
-            new MySqlCommand("delete from whb_sb", c).ExecuteNonQuery();
+            new MySqlCommand($"delete from {table}", c).ExecuteNonQuery();
             var cols = saved.Columns.Cast<DataColumn>().Select(col => col.ColumnName).ToList();
-            var insert = new MySqlCommand($"insert into whb_sb({string.Join(",", cols)}) values({string.Join(",", cols.Select((_, i) => "@p" + i))})", c);
+            var insert = new MySqlCommand($"insert into {table}({string.Join(",", cols)}) values({string.Join(",", cols.Select((_, i) => "@p" + i))})", c);
             foreach (DataRow r in saved.Rows)
             {
                 insert.Parameters.Clear();
@@ -34,7 +42,7 @@ public class DataTranLibTests : IDisposable
                     insert.Parameters.AddWithValue("@p" + i, r[i]);
                 insert.ExecuteNonQuery();
             }
-            new MySqlCommand("alter table whb_sb auto_increment = 1", c).ExecuteNonQuery();
+            new MySqlCommand($"alter table {table} auto_increment = 1", c).ExecuteNonQuery();
         }
     }
 
@@ -73,6 +81,24 @@ public class DataTranLibTests : IDisposable
         Assert.Equal(2, Import(path));
 
         Assert.Equal(new[] { "901 温湿度 传感器", "902 球机 摄像头" }, Rows("select ID, sbmc, lx from whb_sb order by ID"));
+    }
+
+    [Fact]
+    public void ExportThenImport_KeepsThePersonPhoto()
+    {
+        var photo = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8DwHwAFBQIAX8jx0gAAAABJRU5ErkJggg==");
+        using (var c = new MySqlConnection(Conn))
+        {
+            c.Open();
+            var insert = new MySqlCommand("insert into rygkb(ID, ryxm, rytx, czId) values(901, '张三', @p, 1)", c);
+            insert.Parameters.AddWithValue("@p", photo);
+            insert.ExecuteNonQuery();
+        }
+
+        Assert.True(new Exporter(Conn).Export("rygkb", path, out var msg), msg);
+        Assert.True(new Importer(Conn).Import("rygkb", path, "人员", true, false, new StringBuilder()) > 0);
+
+        Assert.Equal(photo, (byte[])Query("select rytx from rygkb where ID = 901").Rows[0][0]);
     }
 
     [Fact]
