@@ -23,6 +23,7 @@ namespace fenriFen
         public List<PersonnelRecord> l_rygk = new List<PersonnelRecord>();
 
         readonly UC_Log ucLog = new UC_Log();
+        Page_Main pageMain;
         readonly Schedule schedule = new Schedule();
         readonly Dictionary<int, AsyncTcpServer> servers = new Dictionary<int, AsyncTcpServer>();
         AlarmHelper alarmHelper;
@@ -37,6 +38,7 @@ namespace fenriFen
 
         private void DXWindow_Loaded(object sender, RoutedEventArgs e)
         {
+            AppState.isFirstLoad = true;
             // Same match as page_xtgl: a module is granted when its name occurs in gnmk.
             string gnmk = AppState.FunctionModules ?? "";
             foreach (FrameworkElement b in menu.Children)
@@ -58,11 +60,25 @@ namespace fenriFen
                 AppState.server_sjsb = StartServer(AppState.port_sjsb, null);
                 AppState.server_cdsb = StartServer(AppState.port_cdsb, AppState.l_tcp_cdsb = new List<TcpClient>());
                 AppState.server_cjzd = StartServer(AppState.port_cjzd, AppState.SiteClients = new List<TcpClient>());
+            }
+            catch (Exception ex)
+            {
+                Log.WriteLogEntry("MainWindow.DXWindow_Loaded()", ex.Message);
+            }
+            try
+            {
                 openServer = new OpenServer(AppState.port_open);
                 openServer.RunHandler += (ip, code) => Log.WriteLogEntry("OpenServer", $"{ip}: {code}");
+            }
+            catch (Exception ex)
+            {
+                Log.WriteLogEntry($"OpenServer({AppState.port_open})", ex.Message);
+            }
+            try
+            {
                 new TaskRunner();
                 alarmHelper = new AlarmHelper(this);
-                new Thread(() => alarmHelper.StartAll()) { IsBackground = true }.Start();
+                new Thread(() => { try { alarmHelper.StartAll(); } catch (Exception ex) { Log.WriteLogEntry("AlarmHelper.StartAll()", ex.Message); } }) { IsBackground = true }.Start();
                 timer = new Timer(Schedule_Tick, null, 10000, 30000);
             }
             catch (Exception ex)
@@ -95,7 +111,7 @@ namespace fenriFen
             {
                 switch (((FrameworkElement)sender).Tag.ToString())
                 {
-                    case "首页": page_dl.Navigate(new Page_Main(this)); break;
+                    case "首页": page_dl.Navigate(pageMain = pageMain ?? new Page_Main(this)); break;
                     case "智能巡检": page_dl.Navigate(new norrifen.Page_norrifen("")); break;
                     case "任务管理": page_dl.Navigate(new rwgl.Page_rwgl(page_dl)); break;
                     case "人员管控": page_dl.Navigate(new Personnel.Page_rygk()); break;

@@ -119,8 +119,9 @@ namespace fenriFen
                 gb.FindOneChild<System.Windows.Controls.Label>("lblDKMS")?.SetValue(System.Windows.Controls.Page.ContentProperty, "灯控模式");
             }
 
-            // The air-conditioning panel shows the first control device only.
-            if (AppState.ControlDevices.Count > 0)
+            // The air-conditioning panel shows the first control device only. MainWindow keeps
+            // this page, so Loaded runs on each visit: the panel and the timers are made once.
+            if (AppState.ControlDevices.Count > 0 && p_kt.Content == null)
                 p_kt.Navigate(new Page_ktkz(AppState.ControlDevices[0].ID));
 
             Dispatcher.Invoke(() => LoginCam());
@@ -151,7 +152,7 @@ namespace fenriFen
                 Dispatcher.Invoke(() => IRNetAsNormal());
             }
 
-            TimeInit();
+            if (SendTimer == null) TimeInit();
 
             var a = FindFirstVisualChild<ComboBox>(g_dk, "t_dk");
             // SwitchPulseMs doubles as the light-mode combo index (0 auto, 1 manual, 2 forced
@@ -169,6 +170,8 @@ namespace fenriFen
                 cmb = UIHelper.FindOneChild<ComboBox>(g_jc, "cmbSensorGroup");
                 cmb.Items.Clear();
                 this.lstSensorGroupItem.Clear();
+                lstJCSBGroup.Clear();
+                lstJCSB.Clear();
 
                 string query;
 
