@@ -47,7 +47,8 @@ public static class CameraCommands
     #region 转换
     public static bool IsNum(string s) => double.TryParse(s, out _);
 
-    public static string GetGuid() => Guid.NewGuid().ToString();
+    /// <summary>A unique number of 19 digits: Frm_ZYD reads the work-order number (its first 10) with Convert.ToInt64.</summary>
+    public static string GetGuid() => (BitConverter.ToUInt64(Guid.NewGuid().ToByteArray(), 0) % 9000000000000000000UL + 1000000000000000000UL).ToString();
 
     /// <summary>UTF-8 的 MD5，32 位大写十六进制。</summary>
     public static string MD5_JM(string s) => Convert.ToHexString(MD5.HashData(Encoding.UTF8.GetBytes(s)));
@@ -238,7 +239,7 @@ public static class CameraCommands
 
     #region 调电库（同 TaskRunner.dk_Control / GetRelayIds / GetRelayDevices）
     /// <summary>按远端 IP 找连接，找不到返回 null。</summary>
-    public static TcpClient getTCP(List<TcpClient> clients, string ip) => clients.Find(t => ((IPEndPoint)t.Client.RemoteEndPoint).Address.ToString() == ip);
+    public static TcpClient getTCP(List<TcpClient> clients, string ip) => clients.Find(t => t.Client != null && ((IPEndPoint)t.Client.RemoteEndPoint).Address.ToString() == ip);
 
     public static List<int> getdkID(string sxtId) => AppState.CameraInfos?.Find(c => c.sxtId == sxtId)?.l_dklb ?? new List<int>();
 
