@@ -94,7 +94,7 @@ namespace fenriFen
                             {
                                 CameraCommands.RunExe(pathName,f);
                             }
-                            else Process.Start(f);
+                            else Process.Start(new ProcessStartInfo(f) { UseShellExecute = true });
                         }
                     }
                     else m_File.Visibility = Visibility.Collapsed;

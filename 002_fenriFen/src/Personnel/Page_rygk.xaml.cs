@@ -1105,7 +1105,7 @@ namespace fenriFen.Personnel
                 }
                 else
                 {
-                    Process.Start(vFile);                    
+                    Process.Start(new ProcessStartInfo(vFile) { UseShellExecute = true });                    
                 }
             }
             else

@@ -851,6 +851,7 @@ namespace fenriFen.norrifen
                 {
                     System.Diagnostics.Process myprocess = new System.Diagnostics.Process();
                     myprocess.StartInfo.FileName = path;
+                    myprocess.StartInfo.UseShellExecute = true;
                     myprocess.Start();
                     myprocess.Close();
                 }
@@ -1171,7 +1172,7 @@ namespace fenriFen.norrifen
                         }
                         else
                         {
-                            System.Diagnostics.Process.Start(path);
+                            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(path) { UseShellExecute = true });
                         }
                     }
                 }
@@ -1204,7 +1205,7 @@ namespace fenriFen.norrifen
                         }
                         else
                         {
-                            System.Diagnostics.Process.Start(path);
+                            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(path) { UseShellExecute = true });
                         }
                     }
                 }
