@@ -859,6 +859,7 @@ namespace fenriFen.norrifen
                 {
                     System.Diagnostics.Process myprocess = new System.Diagnostics.Process();
                     myprocess.StartInfo.FileName = path;
+                    myprocess.StartInfo.UseShellExecute = true;
                     myprocess.Start();
                     myprocess.Close();
                 }
@@ -1179,7 +1180,7 @@ namespace fenriFen.norrifen
                         }
                         else
                         {
-                            System.Diagnostics.Process.Start(path);
+                            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(path) { UseShellExecute = true });
                         }
                     }
                 }
@@ -1212,7 +1213,7 @@ namespace fenriFen.norrifen
                         }
                         else
                         {
-                            System.Diagnostics.Process.Start(path);
+                            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(path) { UseShellExecute = true });
                         }
                     }
                 }
