@@ -24,7 +24,7 @@ namespace fenriFen.Tests
         static DateTime SteadyNow()
         {
             var now = DateTime.Now;
-            while (now.Second >= 55 || now.TimeOfDay < TimeSpan.FromMinutes(2))
+            while (now.Second >= 55 || now.TimeOfDay < TimeSpan.FromMinutes(2) || now.TimeOfDay > new TimeSpan(23, 57, 0))
             {
                 Thread.Sleep(1000);
                 now = DateTime.Now;
@@ -32,14 +32,15 @@ namespace fenriFen.Tests
             return now;
         }
 
-        long AddPlan(int jhlx, string zxzq, string qdsj, int zxcs, int zjzxcs, int zxzt, DateTime? zjqdsj = null)
+        long AddPlan(int jhlx, string zxzq, string qdsj, int zxcs, int zjzxcs, int zxzt, DateTime? zjqdsj = null, string jssj = null)
         {
             long rw = Db.Exec("insert into rwb(rwId, rwmc, czId) values('h9', '巡检A', @p0)", Cz);
-            return Db.Exec("insert into rwjhb(rwId, jhlx, zxcs, qdsj, zxzq, zjzxcs, zxzt, zjqdsj, czId) values(@p0,@p1,@p2,@p3,@p4,@p5,@p6,@p7,@p8)",
-                rw, jhlx, zxcs, qdsj, zxzq, zjzxcs, zxzt, zjqdsj, Cz);
+            return Db.Exec("insert into rwjhb(rwId, jhlx, zxcs, qdsj, zxzq, zjzxcs, zxzt, zjqdsj, jssj, czId) values(@p0,@p1,@p2,@p3,@p4,@p5,@p6,@p7,@p8,@p9)",
+                rw, jhlx, zxcs, qdsj, zxzq, zjzxcs, zxzt, zjqdsj, jssj, Cz);
         }
 
-        // zxzq: "today"/"other" stand for today's / another weekday name (jhlx 2) or day of month (jhlx 3).
+        // zxzq: "today"/"other" stand for today's / another weekday name (jhlx 2) or day of month (jhlx 3);
+        // "box" for today's and another weekday as Frm_Jhgl saves them (the captions of its boxes).
         [Theory]
         [InlineData(1, "", 0, 1, 0, 0, true)]        // daily, first run in the start minute
         [InlineData(1, "", -1, 1, 0, 0, false)]      // single run: only in the start minute
@@ -48,12 +49,14 @@ namespace fenriFen.Tests
         [InlineData(1, "", 0, 1, 0, 1, false)]       // still running
         [InlineData(2, "today", 0, 1, 0, 0, true)]
         [InlineData(2, "other", 0, 1, 0, 0, false)]
+        [InlineData(2, "box", 0, 1, 0, 0, true)]
         [InlineData(3, "today", 0, 1, 0, 0, true)]
         [InlineData(3, "other", 0, 1, 0, 0, false)]
         public void GetRWJHBegin_returns_the_plan_only_when_due(int jhlx, string zxzq, int startMin, int zxcs, int zjzxcs, int zxzt, bool due)
         {
             var now = SteadyNow();
-            if (jhlx == 2) zxzq = Days[((int)now.DayOfWeek + (zxzq == "today" ? 0 : 1)) % 7] + "," + Days[((int)now.DayOfWeek + 3) % 7];
+            if (zxzq == "box") zxzq = "日一二三四五六"[(int)now.DayOfWeek] + "," + "日一二三四五六"[((int)now.DayOfWeek + 3) % 7];
+            else if (jhlx == 2) zxzq = Days[((int)now.DayOfWeek + (zxzq == "today" ? 0 : 1)) % 7] + "," + Days[((int)now.DayOfWeek + 3) % 7];
             if (jhlx == 3) zxzq = zxzq == "today" ? $"{(now.Day % 28) + 1},{now.Day:00}" : $"{(now.Day % 28) + 1}";
             long id = AddPlan(jhlx, zxzq, now.AddMinutes(startMin).ToString("HH:mm"), zxcs, zjzxcs, zxzt);
 
@@ -65,6 +68,18 @@ namespace fenriFen.Tests
                 Assert.Equal(id, plan.ID);
                 Assert.Equal("巡检A", plan.rwmc);
             }
+        }
+
+        [Theory]
+        [InlineData(1, true)]    // before the end time
+        [InlineData(0, false)]   // end minute reached
+        public void Polling_plan_with_an_end_time_repeats_until_that_time(int endMin, bool due)
+        {
+            var now = SteadyNow();
+            // As Frm_Jhgl saves it: zxcs 0 and jssj; its first run has been counted.
+            AddPlan(1, "", now.AddMinutes(-1).ToString("HH:mm"), 0, 1, 0, now, now.AddMinutes(endMin).ToString("HH:mm"));
+
+            Assert.Equal(due, new Schedule().GetRWJHBegin() != null);
         }
 
         [Fact]
