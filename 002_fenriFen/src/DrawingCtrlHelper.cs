@@ -312,9 +312,9 @@ namespace fenriFen
             var tabItem = new TabItem() { Header = head };
             var sl = new StackPanel();
             var tb = new TextBlock();
-            var btn = new Button() { Name = string.Format("btnKT_{0}", kt.ExData.Split(',')[0]), HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Width = 60, Margin = new Thickness(5) };
-
             var dz = kt.ExData.Split(',');
+            var btn = new Button() { Name = string.Format("btnKT_{0}", dz[0]), HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Width = 60, Margin = new Thickness(5) };
+
             if (dz.Length >= 2)
             {
                 int baddr = Convert.ToInt32(dz[0]);

@@ -158,9 +158,10 @@ namespace fenriFen
                 var okf = h == now.Hour && m == now.Minute && !(jh.zjzxcs > 0);
                 // Later runs of a multi-run plan may fire in any minute strictly between the start
                 // and start + 8 h. For 08:30 that is minute-of-day 511 to 989, i.e. 08:31 to
-                // 16:29. The window does not wrap past midnight.
-                var ok = jh.zxcs > 1 && jh.zjzxcs < jh.zxcs && now.Hour * 60 + now.Minute > h * 60 + m && now.Hour * 60 + now.Minute < (h + 8) * 60 + m;
-                if (e.Length >= 2) ok = now.Hour * 60 + now.Minute > h * 60 + m && now.Hour * 60 + now.Minute < Convert.ToInt32(e[0]) * 60 + Convert.ToInt32(e[1]);
+                // 16:29. A plan with an end time repeats until that minute instead. The window does
+                // not wrap past midnight.
+                var end = e.Length >= 2 ? Convert.ToInt32(e[0]) * 60 + Convert.ToInt32(e[1]) : (h + 8) * 60 + m;
+                var ok = (jh.zxcs > 1 && jh.zjzxcs < jh.zxcs || e.Length >= 2) && now.Hour * 60 + now.Minute > h * 60 + m && now.Hour * 60 + now.Minute < end;
                 // jhlx values other than 1, 2 and 3 never match here.
                 if (jh.jhlx == 1) // 0 立即执行 1 计划任务 2 每周 3 每月
                 {
