@@ -159,7 +159,7 @@ namespace DataTranLib
         /// </summary>
         private string GetDisplayName(string tableName)
         {
-            string excelSheetName = DllConfig.AppSettings["tables"].ToString()
+            string excelSheetName = DllConfig.AppSettings["tables"].Value
                                                           .Split(new char[] { ';', ',' })
                                                           .ToList()
                                                           .FirstOrDefault(s => s.Contains('=') && s.ToUpper().StartsWith(tableName.ToUpper()));
