@@ -190,7 +190,6 @@ namespace DataTranLib
             catch (Exception e)
             {
                 Log.Error(this, e);
-                conn.Close();
             }
             return allowDbNulls;
         }
