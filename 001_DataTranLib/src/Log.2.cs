@@ -62,7 +62,7 @@ namespace DataTranLib
             using (FileStream fs=File.Open(path, FileMode.Append,FileAccess.Write,FileShare.ReadWrite))
             using (StreamWriter sw=new StreamWriter(fs))
             {
-                sw.WriteAsync(msg);
+                sw.Write(msg);
                 sw.Close();
                 fs.Close();
             }
