@@ -73,7 +73,7 @@ namespace DataTranLib
             {
                 using (StreamWriter sw = new StreamWriter(fileStream))
                 {
-                    sw.WriteAsync(msg);
+                    sw.Write(msg);
                     sw.Close();
                     fileStream.Close();
                 }
