@@ -311,8 +311,8 @@ namespace fenriFen
 
         private bool TryStartGateRecord(DateTime time)
         {
-            int userId = alarmers.Keys.ToList().Find(k => alarmers[k].Gate);
-            string initwz = AppState.CameraInfos.Find(c => c.Gate).Init_wz;
+            int userId = alarmers.Keys.Where(k => alarmers[k].Gate).DefaultIfEmpty(-1).First();
+            string initwz = AppState.CameraInfos.Find(c => c.Gate)?.Init_wz;
             Log.WriteLogEntry($"{nameof(TryStartGateRecord)}()", $"userId={userId}, init_wz={initwz}.");
             if (userId >= 0 && !string.IsNullOrEmpty(initwz))
             {
@@ -484,7 +484,8 @@ namespace fenriFen
                 {
                     int cid = alarmers[userId].CamId;
                     int eid = recorders[userId].EventType;
-                    string sql = $"update jklog set rw_zz_Time=now() where eventId={eid} and rw_zz_Time is null and jkid like '{cid}-{eid}-%'";
+                    string jk = eid == 24849 ? "0" : $"{cid}-{eid}-%";
+                    string sql = $"update jklog set rw_zz_Time=now() where eventId={eid} and rw_zz_Time is null and jkid like '{jk}'";
                     int n = DatabaseHelper.DBAPI.ExecuteSQL(sql);
                     rst1 = recorders.Remove(userId);
                 }
@@ -932,7 +933,7 @@ namespace fenriFen
 
         private void TryCreateFaceDir(DateTime time)
         {
-            if (faceDir == "" || (Environment.TickCount - faceDirCreationTime) > 7200000/*2 hours*/)
+            if (faceDir == "" || (Environment.TickCount - (int)faceDirCreationTime) > 7200000/*2 hours*/)
             {
                 this.faceDir = $".\\pic\\{time.ToString("yyyyMMddHHmmss")}\\";
                 this.faceDirCreationTime = Environment.TickCount;
