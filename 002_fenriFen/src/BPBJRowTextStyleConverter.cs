@@ -27,7 +27,7 @@ namespace fenriFen
                     // exceed any interval.
                     DateTime jcrq = drv["jcrq"] != null && !(drv["jcrq"] is System.DBNull) ? (DateTime)drv["jcrq"] : DateTime.MinValue;
                     // A month counts as 30 days, so an interval of 6 gives 180 days.
-                    st = (DateTime.Now - jcrq).TotalDays < jcqx * 30 ? 1 : 0;
+                    st = (DateTime.Now - jcrq).TotalDays < jcqx * 30 ? 0 : 1;
                 }
                 else if (!xfsb)
                 {
