@@ -82,8 +82,8 @@ namespace fenriFen.CDJC
         }
         private void BarButtonItem_ItemClick(object sender, DevExpress.Xpf.Bars.ItemClickEventArgs e)
         {
-            // A null EditValue throws here before the empty-string check is reached.
-            if (b_sb.EditValue.ToString().Trim() == "")
+            // A null or empty EditValue means no device has been chosen.
+            if (b_sb.EditValue == null || b_sb.EditValue.ToString().Trim() == "")
             {
                 comm.ShowError("请选择设备！");
                 b_sb.Focus();
@@ -124,6 +124,7 @@ namespace fenriFen.CDJC
                     // chosen days are fully included.
                     qsrq = Convert.ToDateTime(sel_data_qs.EditValue).ToString("yyyy-MM-dd") + " 00:00:00";
                     zzrq = Convert.ToDateTime(sel_data_zz.EditValue).ToString("yyyy-MM-dd") + " 23:59:59";
+                    XY2D.Series.Clear();
                 }));
                 List<SeriesPoint> l_p_mkz = new List<SeriesPoint>();
                 List<SeriesPoint> l_p_max = new List<SeriesPoint>();
