@@ -82,7 +82,7 @@ namespace fenriFen.CDJC
 
         private void BarButtonItem_ItemClick(object sender, DevExpress.Xpf.Bars.ItemClickEventArgs e)
         {
-            if (DeviceSelector.EditValue.ToString().Trim() == "")
+            if (DeviceSelector.EditValue == null || DeviceSelector.EditValue.ToString().Trim() == "")
             {
                 CameraCommands.ShowError("请选择设备！");
                 DeviceSelector.Focus();
@@ -190,6 +190,7 @@ namespace fenriFen.CDJC
                 }
                 // Each series is added from its own thread through Invoke, so the order of curves
                 // and legend entries is not fixed.
+                this.Dispatcher.Invoke((new Action(() => XYDiagram.Series.Clear())));
                 Thread th_ser = null;
                 if (l_p_mkz.Count > 0)
                 {
