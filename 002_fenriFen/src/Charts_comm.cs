@@ -133,7 +133,7 @@ namespace fenriFen
                 {
                     if (jclxId == sr["cslxId"].ToString().Trim())
                     {
-                        lstMKZ1.Add(new SeriesPoint(time, Convert.ToDouble(sr["MaxValue"].ToString().Trim())));
+                        if (sr["MaxValue"].ToString().Trim() != "") lstMKZ1.Add(new SeriesPoint(time, Convert.ToDouble(sr["MaxValue"].ToString().Trim())));
                         lstMax1.Add(new SeriesPoint(time, Convert.ToDouble(sr["MAX_sz1"].ToString().Trim())));
                         lstMin1.Add(new SeriesPoint(time, Convert.ToDouble(sr["MIN_sz1"].ToString().Trim())));
                         lstSZ1.Add(new SeriesPoint(time, Convert.ToDouble(sr["sz1"].ToString().Trim())));
@@ -142,7 +142,7 @@ namespace fenriFen
                     }
                     else
                     {
-                        lstMKZ2.Add(new SeriesPoint(time, Convert.ToDouble(sr["MaxValue"].ToString().Trim())));
+                        if (sr["MaxValue"].ToString().Trim() != "") lstMKZ2.Add(new SeriesPoint(time, Convert.ToDouble(sr["MaxValue"].ToString().Trim())));
                         lstMax2.Add(new SeriesPoint(time, Convert.ToDouble(sr["MAX_sz2"].ToString().Trim())));
                         lstMin2.Add(new SeriesPoint(time, Convert.ToDouble(sr["MIN_sz2"].ToString().Trim())));
                         lstSZ2.Add(new SeriesPoint(time, Convert.ToDouble(sr["sz2"].ToString().Trim())));
@@ -153,7 +153,7 @@ namespace fenriFen
                 {
                     // Tests that are not type 1 always go to the first group and use the sz1
                     // columns, whatever their parameter type.
-                    lstMKZ1.Add(new SeriesPoint(time, Convert.ToDouble(sr["MaxValue"].ToString().Trim())));
+                    if (sr["MaxValue"].ToString().Trim() != "") lstMKZ1.Add(new SeriesPoint(time, Convert.ToDouble(sr["MaxValue"].ToString().Trim())));
                     lstMax1.Add(new SeriesPoint(time, Convert.ToDouble(sr["MAX_sz1"].ToString().Trim())));
                     lstMin1.Add(new SeriesPoint(time, Convert.ToDouble(sr["MIN_sz1"].ToString().Trim())));
                     lstSZ1.Add(new SeriesPoint(time, Convert.ToDouble(sr["sz1"].ToString().Trim())));
