@@ -88,6 +88,8 @@ namespace fenriFen.DHXT
             {
                // Cleared first so a reload does not list devices twice. Each entry's value is the
                // device ID, which the double-click and the search look up.
+               this.Dispatcher.Invoke((new Action(() =>
+               {
                if(DeviceComboSettings.Items.Count>0) DeviceComboSettings.Items.Clear();
                 if(Main.l_jcsb.Count>0)
                 {
@@ -96,6 +98,7 @@ namespace fenriFen.DHXT
                         DeviceComboSettings.Items.Add(new ComboxItem(Main.l_jcsb[i].wzmc + "-" + Main.l_jcsb[i].csmc, Main.l_jcsb[i].ID));
                     }
                 }
+               })));
             }
             catch { }
         }
@@ -135,7 +138,7 @@ namespace fenriFen.DHXT
 
         private void bbtnSearch_ItemClick(object sender, DevExpress.Xpf.Bars.ItemClickEventArgs e)
         {
-            if (DeviceSelector.EditValue.ToString().Trim() == "")
+            if (Convert.ToString(DeviceSelector.EditValue).Trim() == "")
             {
                 CameraCommands.ShowError("请选择设备！");
                 DeviceSelector.Focus();
