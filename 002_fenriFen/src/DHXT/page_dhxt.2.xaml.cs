@@ -56,6 +56,8 @@ namespace fenriFen.DHXT
         {
             try
             {
+                this.Dispatcher.Invoke(new Action(() =>
+                {
                 //设备类型
                 if (c_sb.Items.Count > 0) c_sb.Items.Clear();
 
@@ -68,6 +70,7 @@ namespace fenriFen.DHXT
                         c_sb.Items.Add(new ComboxItem(Main.l_jcsb[i].wzmc + "-" + Main.l_jcsb[i].csmc, Main.l_jcsb[i].ID));
                     }
                 }
+                }));
             }
             catch { }
         }
@@ -221,27 +224,27 @@ namespace fenriFen.DHXT
                             {
                                 if (cslxId_1 == sr["cslxId"].ToString().Trim())
                                 {
-                                    l_p_mkz.Add(new SeriesPoint(csj, Convert.ToDouble(sr["MaxValue"].ToString().Trim())));
-                                    l_p_max.Add(new SeriesPoint(csj, Convert.ToDouble(sr["MAX_sz1"].ToString().Trim())));
-                                    l_p_min.Add(new SeriesPoint(csj, Convert.ToDouble(sr["MIN_sz1"].ToString().Trim())));
-                                    l_p_sz.Add(new SeriesPoint(csj, Convert.ToDouble(sr["sz1"].ToString().Trim())));
+                                    AddPoint(l_p_mkz, csj, sr["MaxValue"]);
+                                    AddPoint(l_p_max, csj, sr["MAX_sz1"]);
+                                    AddPoint(l_p_min, csj, sr["MIN_sz1"]);
+                                    AddPoint(l_p_sz, csj, sr["sz1"]);
                                     csmc = sr["csmc"].ToString().Trim();
                                 }
                                 else
                                 {
-                                    l_p_max1.Add(new SeriesPoint(csj, Convert.ToDouble(sr["MAX_sz2"].ToString().Trim())));
-                                    l_p_min1.Add(new SeriesPoint(csj, Convert.ToDouble(sr["MIN_sz2"].ToString().Trim())));
-                                    l_p_sz1.Add(new SeriesPoint(csj, Convert.ToDouble(sr["sz2"].ToString().Trim())));
-                                    l_p_mkz1.Add(new SeriesPoint(csj, Convert.ToDouble(sr["MaxValue"].ToString().Trim())));
+                                    AddPoint(l_p_max1, csj, sr["MAX_sz2"]);
+                                    AddPoint(l_p_min1, csj, sr["MIN_sz2"]);
+                                    AddPoint(l_p_sz1, csj, sr["sz2"]);
+                                    AddPoint(l_p_mkz1, csj, sr["MaxValue"]);
                                     csmc1 = sr["csmc"].ToString().Trim();
                                 }
                             }
                             else
                             {
-                                l_p_mkz.Add(new SeriesPoint(csj, Convert.ToDouble(sr["MaxValue"].ToString().Trim())));
-                                l_p_max.Add(new SeriesPoint(csj, Convert.ToDouble(sr["MAX_sz1"].ToString().Trim())));
-                                l_p_min.Add(new SeriesPoint(csj, Convert.ToDouble(sr["MIN_sz1"].ToString().Trim())));
-                                l_p_sz.Add(new SeriesPoint(csj, Convert.ToDouble(sr["sz1"].ToString().Trim())));
+                                AddPoint(l_p_mkz, csj, sr["MaxValue"]);
+                                AddPoint(l_p_max, csj, sr["MAX_sz1"]);
+                                AddPoint(l_p_min, csj, sr["MIN_sz1"]);
+                                AddPoint(l_p_sz, csj, sr["sz1"]);
                                 csmc = sr["csmc"].ToString().Trim();
                             }
 
@@ -256,6 +259,7 @@ namespace fenriFen.DHXT
             // Each non-empty list is handed to its own background thread, and every thread
             // marshals back to the UI through Dispatcher.Invoke. The order in which the series are
             // added is therefore not fixed.
+            XY2D.Series.Clear();
             Thread t;
 
             //添加数据 门槛值
@@ -361,9 +365,7 @@ namespace fenriFen.DHXT
             {
                 this.Dispatcher.Invoke(new Action(() =>
                 {
-                    // Every query adds new series to XY2D without removing old ones. Only a change
-                    // of device in b_sb_EditValueChanged clears them, so repeated queries stack
-                    // duplicate lines.
+                    // The query clears XY2D's old series before these are added.
                     SplineSeries2D splineS1 = new SplineSeries2D();
                     splineS1.DisplayName = DisplayName;
                     // With a DateTime scale the "yyyy-MM-dd HH:mm" argument strings are read as
@@ -382,6 +384,12 @@ namespace fenriFen.DHXT
             catch
             {
             }
+        }
+
+        private static void AddPoint(List<SeriesPoint> l_p, string csj, object val)
+        {
+            string s = val.ToString().Trim();
+            if (s != "") l_p.Add(new SeriesPoint(csj, Convert.ToDouble(s)));
         }
 
         private void b_sb_EditValueChanged(object sender, RoutedEventArgs e)
