@@ -89,6 +89,7 @@ namespace fenriFen
             }
             else
             {
+                btnPlay.Content = "4";
                 res = MStationLib.DVRPlayerControl(player, MStationLib.DVRControlCode.PAUSE, 0);
             }
         }
