@@ -142,6 +142,8 @@ namespace fenriFen
             }
             catch
             {
+                CameraCommands.ShowError("读取关联数据失败！");
+                this.Close();
             }
         }
         /// <summary>
@@ -235,10 +237,6 @@ namespace fenriFen
                 List<string> l_handle = new List<string>();
                 for (int i = 0; i < l_select.Count; i++)
                 {
-                    if (i >= AppState.SwitchDevices.Count)
-                    {
-                        break;
-                    }
                     l_handle.Add(CameraCommands.Convert16(l_select[i]));
                 }
                 if (l_handle.Count > 0)
@@ -380,7 +378,9 @@ namespace fenriFen
                 }
             }
             catch
-            { }
+            {
+                CameraCommands.ShowError("保存失败！");
+            }
         }
 
         private void DXWindow_Closing(object sender, System.ComponentModel.CancelEventArgs e)
