@@ -312,7 +312,10 @@ namespace fenriFen
                         comm.ShowError("登录失败！");
                         // Setting DialogResult works only when the window was opened with
                         // ShowDialog; otherwise it throws, and the exception is swallowed.
-                        this.DialogResult = false;
+                        this.Dispatcher.Invoke(new Action(() =>
+                        {
+                            this.DialogResult = false;
+                        }));
                     }
                 }
                 else
