@@ -30,14 +30,10 @@ namespace fenriFen
         public CameraInfo InfraredCamera = new CameraInfo();
         public CameraInfo MonitorCamera = new CameraInfo();
         public List<SwitchDevice> ControlDevices = new List<SwitchDevice>();
+        private Thread ctrlThread;
         public Frm_Video()
         {
             InitializeComponent();
-            // Turning the switches on runs on a background thread so that construction does not
-            // wait on the per-device delays.
-            Thread tt = new Thread(new ParameterizedThreadStart(dk_Ctrl));
-            tt.IsBackground = true;
-            tt.Start(1);
         }
 
         private void dk_Ctrl(object o)
@@ -159,6 +155,12 @@ namespace fenriFen
         {
             try
             {
+                // Turning the switches on runs on a background thread so that loading does not
+                // wait on the per-device delays.
+                Thread tt = new Thread(new ParameterizedThreadStart(dk_Ctrl));
+                tt.IsBackground = true;
+                ctrlThread = tt;
+                tt.Start(1);
                 // Preview runs before LoadData. Load_Move runs last, synchronously, since Invoke
                 // is called on the UI thread.
                 Preview();
@@ -298,6 +300,8 @@ namespace fenriFen
         {
             try
             {
+                if (ctrlThread != null)
+                    ctrlThread.Join();
                 dk_Ctrl(0);
                 try
                 {
