@@ -40,13 +40,14 @@ namespace fenriFen
         private IntPtr mUserID = IntPtr.Zero;
         public CameraInfo Camera = new CameraInfo();
         public List<SwitchDevice> l_dk=new List<SwitchDevice>();
+        private System.Threading.Thread th1;
 
         public Frm_Video1()
         {
             InitializeComponent();
-            System.Threading.Thread th1 = new System.Threading.Thread(dk_Ctrl);
+            th1 = new System.Threading.Thread(dk_Ctrl);
             th1.IsBackground = true;
-            th1.Start(1);
+            Loaded += (s, e) => th1.Start(1);
         }
         /// <summary>
         /// This runs only when AppState.SwitchPulseMs is 0. o goes through Convert.ToInt16 and is
@@ -461,7 +462,7 @@ namespace fenriFen
             }
             catch (Exception ex)
             {
-                Log.WriteLogEntry(string.Format("{0}.Preview()", this.Name), ex.Message);
+                Log.WriteLogEntry(string.Format("{0}.Preview()", Dispatcher.Invoke(() => this.Name)), ex.Message);
             }
         }
 
@@ -509,6 +510,7 @@ namespace fenriFen
             {
                 // This runs synchronously, so the switches receive their 0 value before the camera
                 // session is released.
+                if (th1.IsAlive) th1.Join();
                 dk_Ctrl(0);
                 try
                 {
