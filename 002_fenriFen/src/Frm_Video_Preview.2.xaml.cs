@@ -98,6 +98,7 @@ namespace fenriFen
                             comm.StopPreview(m_lRealHandle);
                         comm.Logout(m_lUserID);
                         m_lUserID = -1;
+                        m_lRealHandle = -1;
                     }
                 }
 
@@ -140,7 +141,10 @@ namespace fenriFen
                         comm.Logout(m_lUserID);
 
                     if (mUserID != IntPtr.Zero)
+                    {
                         comm.ClientStop(mUserID);
+                        mUserID = IntPtr.Zero;
+                    }
 
 
                     m_lUserID = -1;
@@ -164,7 +168,7 @@ namespace fenriFen
         {
             try
             {
-                if ((WPanPos_str != "" || WTiltPos_str == "") || WZoomPos_str == "")
+                if (WPanPos_str != "" && WTiltPos_str != "" && WZoomPos_str != "")
                 {
                     comm.PtzSet(m_lUserID, WPanPos_str, WTiltPos_str, WZoomPos_str);
                 }
