@@ -30,7 +30,7 @@ namespace fenriFen
                     }
                     else
                     {
-                        page_dl.GoBack();                             //当窗体退出后，回退界面到上级界面，退出当前窗体
+                        this.Close();                             //当窗体退出后，回退界面到上级界面，退出当前窗体
                         return;
                     }
                 }
