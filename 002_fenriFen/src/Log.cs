@@ -50,7 +50,7 @@ namespace fenriFen
                     }
                     else
                     {
-                        writer = new StreamWriter(logFile, false, System.Text.Encoding.Default);
+                        writer = new StreamWriter(logFile, true, System.Text.Encoding.Default);
                     }
                     writer.WriteLine(System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + info);
                 }
