@@ -152,12 +152,15 @@ namespace fenriFen
         {
             try
             {
-                // The && chain stops at the first empty required field, so only that one is
-                // reported and focused.
+                // The && chain stops at the first empty required field or invalid number, so only
+                // that one is reported and focused.
                 bool validate = Validate(NameTextBox, "名称");
                 validate = validate && Validate(CodeTextBox, "编号");
                 validate = validate && Validate(QuantityTextBox, "数量");
                 validate = validate && Validate(UnitTextBox, "单位");
+                validate = validate && ValidateInt(QuantityTextBox);
+                validate = validate && ValidateInt(WarningQuantityTextBox);
+                validate = validate && ValidateInt(SparePartQuantityTextBox);
                 Int32 n = 0;
                 // The interval may be left empty. Otherwise it must be an integer above zero, so
                 // "0", "-1" and "abc" are all rejected.
@@ -202,7 +205,7 @@ namespace fenriFen
                         new MySqlParameter("@pic", pic),
                         new MySqlParameter("@id", id)
                     };
-                    // Quantity and the two levels are not checked above; ParamI converts them
+                    // Quantity and the two levels are checked above; ParamI converts them
                     // while the parameters are built.
                     var result = ExecuteWithParameters(id > 0 ? updateSql : insertSql, parameters);
                     // Zero affected rows counts as failure, e.g. when the row was deleted by
@@ -285,6 +288,19 @@ namespace fenriFen
                     }
                 }
             }
+        }
+
+        private bool ValidateInt(TextBox txt)
+        {
+            Int32 v;
+            if (!string.IsNullOrEmpty(txt.Text.Trim()) && !Int32.TryParse(txt.Text.Trim(), out v))
+            {
+                CameraCommands.ShowError("请输入一个有效数值");
+                txt.SelectAll();
+                txt.Focus();
+                return false;
+            }
+            return true;
         }
 
         private bool Validate(TextBox txt, string name)
