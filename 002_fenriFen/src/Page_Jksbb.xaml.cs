@@ -290,14 +290,14 @@ namespace fenriFen
                 {
                     // Update keyed on sel_ID. It rewrites every editable column, including the
                     // password, but leaves czId untouched.
-                    stls.Add("update jksbb set sbId = " + Num(((ComboxItem)t_sblx.SelectedItem).Value.ToString().Trim()) + ",sbmc = '" + Esc(t_sbmc.Text.Trim()) + "',wzmc = '" + Esc(t_wzmc.Text.Trim()) + "',ipdz = '" + Esc(t_IPdz.Text.Trim()) + "',zh = '" + Esc(t_zh.Text.Trim()) + "',bz = '" + Esc(t_bz.Text.Trim()) + "',mm = '" + Esc(t_mm.Text.Trim()) + "',dkh = " + Num(t_dkh.Text.Trim()) + ",yxj = " + Num(t_yxj.Text.Trim()) + ",pxh = " + Num(t_pxh.Text.Trim()) + ",wzxx_h = '"+Esc(t_wzxx_h.Text.Trim())+"',wzxx_v = '"+Esc(t_wzxx_v.Text.Trim())+"',objectId = '"+Esc(t_ObjectId.Text.Trim())+"' where id = "+sel_ID+"");
+                    stls.Add("update jksbb set sbId = " + Num(((ComboxItem)t_sblx.SelectedItem).Value.ToString().Trim()) + ",sbmc = '" + Esc(t_sbmc.Text.Trim()) + "',wzmc = '" + Esc(t_wzmc.Text.Trim()) + "',ipdz = '" + Esc(t_IPdz.Text.Trim()) + "',zh = '" + Esc(t_zh.Text.Trim()) + "',bz = '" + Esc(t_bz.Text.Trim()) + "',mm = '" + Esc(t_mm.Text.Trim()) + "',dkh = " + Num(t_dkh.Text.Trim()) + ",yxj = " + Num(t_yxj.Text.Trim()) + ",pxh = " + (t_pxh.Text.Trim() == "" ? "NULL" : Num(t_pxh.Text.Trim())) + ",wzxx_h = '"+Esc(t_wzxx_h.Text.Trim())+"',wzxx_v = '"+Esc(t_wzxx_v.Text.Trim())+"',objectId = '"+Esc(t_ObjectId.Text.Trim())+"' where id = "+sel_ID+"");
                 }
                 else
                 {
                     // Values follow the column list order, where ObjectId comes before wzxx_v.
                     // Keep both lists aligned when adding a column. czId is set only here, so an
                     // edit never moves a device to another station.
-                    stls.Add("INSERT INTO jksbb (czId,sbId,sbmc,wzmc,ipdz,zh,bz,mm,dkh,yxj,pxh,wzxx_h,ObjectId,wzxx_v) VALUES (" + Num(Convert.ToString(AppState.StationId)) + "," + Num(((ComboxItem)t_sblx.SelectedItem).Value.ToString().Trim()) + ",'"+Esc(t_sbmc.Text.Trim())+"','"+Esc(t_wzmc.Text.Trim())+"','"+Esc(t_IPdz.Text.Trim())+"','"+Esc(t_zh.Text.Trim())+"','"+Esc(t_bz.Text.Trim())+"','"+Esc(t_mm.Text.Trim())+"',"+Num(t_dkh.Text.Trim())+","+Num(t_yxj.Text.Trim())+","+Num(t_pxh.Text.Trim())+",'"+Esc(t_wzxx_h.Text.Trim())+"','"+Esc(t_ObjectId.Text.Trim())+"','"+Esc(t_wzxx_v.Text.Trim())+"')");
+                    stls.Add("INSERT INTO jksbb (czId,sbId,sbmc,wzmc,ipdz,zh,bz,mm,dkh,yxj,pxh,wzxx_h,ObjectId,wzxx_v) VALUES (" + Num(Convert.ToString(AppState.StationId)) + "," + Num(((ComboxItem)t_sblx.SelectedItem).Value.ToString().Trim()) + ",'"+Esc(t_sbmc.Text.Trim())+"','"+Esc(t_wzmc.Text.Trim())+"','"+Esc(t_IPdz.Text.Trim())+"','"+Esc(t_zh.Text.Trim())+"','"+Esc(t_bz.Text.Trim())+"','"+Esc(t_mm.Text.Trim())+"',"+Num(t_dkh.Text.Trim())+","+Num(t_yxj.Text.Trim())+","+(t_pxh.Text.Trim() == "" ? "NULL" : Num(t_pxh.Text.Trim()))+",'"+Esc(t_wzxx_h.Text.Trim())+"','"+Esc(t_ObjectId.Text.Trim())+"','"+Esc(t_wzxx_v.Text.Trim())+"')");
                 }
 
                 if (stls.Count > 0)//添加事务性操作
