@@ -136,11 +136,11 @@ namespace fenriFen
                                     {
                                         System.Windows.Controls.Image img = (System.Windows.Controls.Image)ui1;
                                         string[] str = img.Tag.ToString().Split('|');
-                                        if (str[2] == pub.l_dksb[j].tdh && str[0] == pub.l_dksb[j].ipdz)
+                                        if (str[0] == pub.l_dksb[j].ipdz + "_" + pub.l_dksb[j].tdh)
                                         {
                                             if (pub.l_dksb[j].status == 1)
                                             {
-                                                img.Tag = pub.l_dksb[j].ipdz + "|" + pub.l_dksb[j].dzh + "|" + pub.l_dksb[j].tdh + "|" + pub.l_dksb[j].status;
+                                                img.Tag = str[0] + "|" + str[1] + "|" + pub.l_dksb[j].status;
                                                 BitmapImage image = new BitmapImage(new Uri(@"libs\Light_ON.png", UriKind.Relative));
                                                 img.Source = image;
                                                 bbreak = true;
@@ -731,7 +731,7 @@ namespace fenriFen
         #endregion
 
         /// <summary>
-        /// Stops preview and logs out only for ids above zero. The infrared stop has its own try so
+        /// Stops preview and logs out only for ids that are not negative. The infrared stop has its own try so
         /// its failure does not skip the final collection.
         /// </summary>
         private void Page_Unloaded(object sender, RoutedEventArgs e)
@@ -740,9 +740,9 @@ namespace fenriFen
             {
                 m_drawingCtrl.Close();
                 m_drawingCtrl.CurrentPage.Shaps.Clear();
-                if (m_lRealHandle > 0)
+                if (m_lRealHandle > -1)
                     comm.StopPreview(m_lRealHandle);
-                if (m_lUserID > 0)
+                if (m_lUserID > -1)
                     comm.Logout(m_lUserID);
                 try
                 {
