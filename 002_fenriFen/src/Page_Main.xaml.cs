@@ -301,8 +301,8 @@ namespace fenriFen
                         TcpClient tcp = null;
                         //根据IP地址获取TCP句柄
                         tcp = CameraCommands.getTCP(AppState.l_tcp_dksb, AppState.SwitchDevices[j].IpAddress);
-                        if (tcp != null) AppState.server_dksb.Send(tcp, DoCommandFrames.ReadDO(Convert.ToInt16(dzh), 4));
                         dzh = AppState.SwitchDevices[j].BoardNo;
+                        if (tcp != null) AppState.server_dksb.Send(tcp, DoCommandFrames.ReadDO(Convert.ToInt16(dzh), 4));
                         Thread.Sleep(200);
                     }
                 }
