@@ -152,6 +152,7 @@ namespace fenriFen
                 string str = "";
                 // Only the first selected row counts. With no selection, sel_index keeps its
                 // previous value and the prompt text stays empty.
+                int prev_index = sel_index;
                 int[] rowIndex = grid.GetSelectedRowHandles();
                 foreach (int RowHandle in rowIndex)
                 {
@@ -179,6 +180,10 @@ namespace fenriFen
                             th.IsBackground = true;
                             th.Start();
                         }
+                    }
+                    else
+                    {
+                        sel_index = prev_index;
                     }
                 }
 
