@@ -177,7 +177,7 @@ namespace fenriFen
                 
                 foreach (int rowHandle in rowHandles)
                 {
-                    sel_ID = Convert.ToInt16(grid.GetCellValue(rowHandle, "ID").ToString().Trim());
+                    sel_ID = Convert.ToInt32(grid.GetCellValue(rowHandle, "ID").ToString().Trim());
                     t_bz.Text = grid.GetCellValue(rowHandle, "bz").ToString().Trim();
                     t_IPdz.Text = grid.GetCellValue(rowHandle, "IPdz").ToString().Trim();
                     t_sblx.Text = grid.GetCellValue(rowHandle, "sblx").ToString().Trim();
