@@ -302,7 +302,7 @@ namespace fenriFen
 
                 if(i >= 0)
                 {
-                    sel_index = Convert.ToInt16(grid.GetCellValue(i, "ID").ToString().Trim());
+                    sel_index = Convert.ToInt32(grid.GetCellValue(i, "ID").ToString().Trim());
                     t_bz.Text = grid.GetCellValue(i, "bz").ToString().Trim();
                     t_tdh.Text = grid.GetCellValue(i, "tdh").ToString().Trim();
                     t_sbmc.Text = grid.GetCellValue(i, "sbmc").ToString().Trim();
