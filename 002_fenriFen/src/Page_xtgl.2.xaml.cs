@@ -65,7 +65,7 @@ namespace fenriFen
         {
             try
             {
-                if (!(WPanPos_str == "" && WTiltPos_str != "") || (WZoomPos_str == ""))
+                if (WPanPos_str != "" && WTiltPos_str != "" && WZoomPos_str != "")
                 {
                     comm.PtzSet(m_lUserID, WPanPos_str, WTiltPos_str, WZoomPos_str);
                 }               
@@ -705,7 +705,10 @@ namespace fenriFen
                                     System.Windows.Forms.PictureBox picBox = this.Pic.Child as global::System.Windows.Forms.PictureBox;
                                     if (m_lRealHandle > -1)
                                     {
-                                        comm.StopPreview(m_lRealHandle);
+                                        if (last_Type == 1)
+                                            comm.ClientStop((IntPtr)m_lRealHandle);
+                                        else
+                                            comm.StopPreview(m_lRealHandle);
                                     }
                                     DeviceCfg devinfo = new DeviceCfg();
                                     devinfo.devip = l_jksb[i].ipdz;
@@ -984,6 +987,12 @@ namespace fenriFen
                 {
                     comm.ShowError("请输入用户姓名！");
                     t_userName.Focus();
+                    return;
+                }
+                if (t_gnqx.SelectedItem == null)
+                {
+                    comm.ShowError("请选择角色！");
+                    t_gnqx.Focus();
                     return;
                 }
                 string qx = "";
