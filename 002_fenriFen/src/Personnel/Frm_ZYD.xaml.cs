@@ -61,7 +61,7 @@ namespace fenriFen.Personnel
 
             // Status 0, 1 and 2 map to display names. Any other value, NULL included, gives an
             // empty name.
-            sql = string.Format("select *, case when zyzt=0 then '等待中' when zyzt=1 then '录像中' when zyzt=2 then '已结束' else '' end zyzt_name, (select GROUP_CONCAT(t.sbmc) from jksbb t where INSTR(concat(',', t.id, ','), concat(',', zyb.id, ',')) > 0) jksb_name from zyb where zybh={0}", zyd.zybh);
+            sql = string.Format("select *, case when zyzt=0 then '等待中' when zyzt=1 then '录像中' when zyzt=2 then '已结束' else '' end zyzt_name, (select GROUP_CONCAT(t.sbmc) from jksbb t where INSTR(concat(',', zyb.jksbId, ','), concat(',', t.id, ',')) > 0) jksb_name from zyb where zybh={0}", zyd.zybh);
             id = DatabaseHelper.DBAPI.QueryEach(sql, sr =>
             {
                 // With no matching row the order keeps its defaults. With several rows, the last
@@ -79,7 +79,7 @@ namespace fenriFen.Personnel
                 zyd.xcphr = sr["xcphr"].ToString();
                 zyd.zhspr = sr["zhspr"].ToString();
                 zyd.bz = sr["bz"].ToString();
-                zyd.zydk = sr["zyxm"].ToString() == "1";
+                zyd.zydk = sr["zydk"].ToString() == "1";
                 // A missing status becomes -1.
                 zyd.zyzt = (sr["zyzt"] == null || sr["zyzt"] is DBNull) ? -1 : Convert.ToInt32(sr["zyzt"]);
                 zyd.zyzt_name = sr["zyzt_name"].ToString();
