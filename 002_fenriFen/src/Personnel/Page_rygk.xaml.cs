@@ -119,14 +119,12 @@ namespace fenriFen.Personnel
             try
             {
                 string name = "";
-                // Only the first selected row is used. ID must fit Convert.ToInt16 (at most
-                // 32767); a larger value throws, and the empty catch ends the click without a
-                // message.
+                // Only the first selected row is used.
                 int[] rowHandles = grid.GetSelectedRowHandles(); /*列表选中数量*/
                 for (int i = 0; i < rowHandles.Length; i++)/*列表选中数量遍历*/
                 {
                     int rowHandle = rowHandles[i];
-                    sel_index = Convert.ToInt16((grid.GetCellValue(rowHandle, "ID")).ToString().Trim());
+                    sel_index = Convert.ToInt32((grid.GetCellValue(rowHandle, "ID")).ToString().Trim());
                     name = (grid.GetCellValue(rowHandle, "ryxm")).ToString().Trim();
                     break;
                 }
@@ -240,7 +238,7 @@ namespace fenriFen.Personnel
                 for (int i = 0; i < rowHandles.Length; i++)/*列表选中数量遍历*/
                 {
                     int rowHandle = rowHandles[i];
-                    sel_index = Convert.ToInt16((grid.GetCellValue(rowHandle, "ID")).ToString().Trim());
+                    sel_index = Convert.ToInt32((grid.GetCellValue(rowHandle, "ID")).ToString().Trim());
                     t_rybh.Text = (grid.GetCellValue(rowHandle, "rybh")).ToString().Trim();
                     t_ryxm.Text = (grid.GetCellValue(rowHandle, "ryxm")).ToString().Trim();
                     t_rylx.Text = (grid.GetCellValue(rowHandle, "rylx")).ToString().Trim();
@@ -613,11 +611,11 @@ namespace fenriFen.Personnel
                         }
                         CameraCommands.ShowWarning("保存成功！");
                         CameraCommands.saveLog(1, "作业计划保存", "zyb", log, 0);
+                        UpdateZYSJ(zybh, qssj.DateTimeStr, zzsj.DateTimeStr, "edit");
                         zy_Init();//初始化参数
                         System.Threading.Thread Thrs = new System.Threading.Thread(LoadData_zy);
                         Thrs.IsBackground = true;
                         Thrs.Start();
-                        UpdateZYSJ(zybh, qssj.DateTimeStr, zzsj.DateTimeStr, "edit");
                     }
                     else
                     {
@@ -646,7 +644,7 @@ namespace fenriFen.Personnel
                 for (int i = 0; i < rowHandles.Length; i++)/*列表选中数量遍历*/
                 {
                     int rowHandle = rowHandles[i];
-                    // Same first-row-only rule and Int16 limit as the personnel delete.
+                    // Same first-row-only rule as the personnel delete; the ID must fit Int16.
                     zy_sel_index = Convert.ToInt16((grid_zy.GetCellValue(rowHandle, "ID")).ToString().Trim());
                     zybh = (grid_zy.GetCellValue(rowHandle, "zybh")).ToString().Trim();
                     break;
@@ -849,6 +847,8 @@ namespace fenriFen.Personnel
                         }
                     }
                     sdr.Close();
+                    if (l_zyry.Count == 0)
+                        grid_zyry.RefreshData();
                     if (l_zyry.Count > 0)
                     {
                         if (grid_zyry.ItemsSource != null)
@@ -879,9 +879,9 @@ namespace fenriFen.Personnel
                 {
                     int rowHandle = rowHandles[i];
                     name = (grid_zyry.GetCellValue(rowHandle, "PersonName")).ToString().Trim();
-                    // The row handle is used as the index into l_zyry, so grid row order must
-                    // match list order.
-                    rindex = rowHandle;
+                    // The row's object is looked up in l_zyry, so grid sorting does not change
+                    // which entry is used.
+                    rindex = l_zyry.IndexOf(grid_zyry.GetRow(rowHandle) as DetaineeRecord);
                     break;
                 }
                 if (l_zyry.Count > 0)
@@ -893,9 +893,9 @@ namespace fenriFen.Personnel
                             // A worker that already has a stored ID is deleted from zyxb at once,
                             // outside the save transaction. A worker added in this session only
                             // leaves the list.
-                            if ((grid_zyry.GetCellValue(rindex, "ID")).ToString().Trim() != "")
+                            if ((l_zyry[rindex].ID).ToString().Trim() != "")
                             {
-                                int id = Convert.ToInt16((grid_zyry.GetCellValue(rindex, "ID")).ToString().Trim());
+                                int id = Convert.ToInt16((l_zyry[rindex].ID).ToString().Trim());
                                 DatabaseHelper.DBAPI.ExecuteSQL("delete from zyxb where ID = " + id + "");
                                 CameraCommands.saveLog(1, "删除用户数据", "ryxb", "删除用户数据" + id, 0);
                             }                           
@@ -939,13 +939,14 @@ namespace fenriFen.Personnel
                     bool? b = f.ShowDialog();
                     if (b == true)
                     {
-                        // Copies the dialog result back into the same list entry by row handle.
+                        // Copies the dialog result back into the list entry shown by this row.
                         // The grid is then rebound because a List raises no change notifications.
-                        l_zyry[rowHandle].ID = f.Worker.ID;
-                        l_zyry[rowHandle].PersonName = f.Worker.PersonName;
-                        l_zyry[rowHandle].IdCardNo = f.Worker.IdCardNo;
-                        l_zyry[rowHandle].DetaineeNo = f.Worker.DetaineeNo;
-                        l_zyry[rowHandle].DetaineeSupervisor = f.Worker.DetaineeSupervisor;
+                        int lindex = l_zyry.IndexOf(grid_zyry.GetRow(rowHandle) as DetaineeRecord);
+                        l_zyry[lindex].ID = f.Worker.ID;
+                        l_zyry[lindex].PersonName = f.Worker.PersonName;
+                        l_zyry[lindex].IdCardNo = f.Worker.IdCardNo;
+                        l_zyry[lindex].DetaineeNo = f.Worker.DetaineeNo;
+                        l_zyry[lindex].DetaineeSupervisor = f.Worker.DetaineeSupervisor;
                         if (grid_zyry.ItemsSource != null)
                         {
                             grid_zyry.ItemsSource = null;
