@@ -90,7 +90,7 @@ namespace fenriFen
         {
             try
             {
-                if (WPanPos_str != "" || WTiltPos_str == "" || WZoomPos_str == "")
+                if (m_lUserID > -1 && WPanPos_str != "" && WTiltPos_str != "" && WZoomPos_str != "")
                 {
                     CameraCommands.PtzSet(m_lUserID, WPanPos_str, WTiltPos_str, WZoomPos_str);
                 }
