@@ -111,7 +111,7 @@ namespace fenriFen.RYGK
                 foreach (var item in rowHandle)
                 {
                     // Only the first selected row is used. The loop exits after one pass.
-                    sel_index = Convert.ToInt16(grid.GetCellValue(item, "ID").ToString().Trim());
+                    sel_index = Convert.ToInt32(grid.GetCellValue(item, "ID").ToString().Trim());
                     ryxm = grid.GetCellValue(item, "ryxm").ToString().Trim();
                     break;
                 }
@@ -208,7 +208,7 @@ namespace fenriFen.RYGK
                 {
                     // Clicking a row switches the form to edit mode. sel_index then holds that
                     // row's ID for the next save.
-                    sel_index = Convert.ToInt16(grid.GetCellValue(item, "ID").ToString().Trim());
+                    sel_index = Convert.ToInt32(grid.GetCellValue(item, "ID").ToString().Trim());
                     t_rybh.Text = grid.GetCellValue(item, "rybh").ToString().Trim();
                     t_ryxm.Text = grid.GetCellValue(item, "ryxm").ToString().Trim();
                     t_rylx.Text = grid.GetCellValue(item, "rylx").ToString().Trim();
@@ -691,7 +691,7 @@ namespace fenriFen.RYGK
                 //取选中的rowhandle，然后取得对应列的文本
                 foreach (var item in rowHandle)
                 {
-                    zy_sel_index = Convert.ToInt16(grid_zy.GetCellValue(item, "ID").ToString().Trim());
+                    zy_sel_index = Convert.ToInt32(grid_zy.GetCellValue(item, "ID").ToString().Trim());
                     zybh = grid_zy.GetCellValue(item, "zybh").ToString().Trim();
                     break;
                 }
@@ -737,7 +737,7 @@ namespace fenriFen.RYGK
                 {
                     // Clicking a plan row switches the plan form to edit mode and reloads its crew
                     // by work number.
-                    zy_sel_index = Convert.ToInt16(grid_zy.GetCellValue(item, "ID").ToString().Trim());
+                    zy_sel_index = Convert.ToInt32(grid_zy.GetCellValue(item, "ID").ToString().Trim());
                     t_zybh.Text = grid_zy.GetCellValue(item, "zybh").ToString().Trim();
                     t_zyxm.Text = grid_zy.GetCellValue(item, "zyxm").ToString().Trim();
                     //"zysj"
@@ -806,6 +806,10 @@ namespace fenriFen.RYGK
                         // statements, so the grid and the saved crew stay one collection.
                         grid_zyry.ItemsSource = l_zyry;
                     }
+                    else
+                    {
+                        grid_zyry.RefreshData();
+                    }
                 }
             }
             catch
@@ -861,12 +865,12 @@ namespace fenriFen.RYGK
                             // exists in the list.
                             if (grid_zyry.GetCellValue(index, "ID").ToString().Trim() != "")
                             {
-                                int ID = Convert.ToInt16(grid_zyry.GetCellValue(index, "ID").ToString().Trim());
+                                int ID = Convert.ToInt32(grid_zyry.GetCellValue(index, "ID").ToString().Trim());
                                 DB_Con.DBAPI.ExecuteSQL("delete from zyxb where ID = " + ID + "");
                                 comm.saveLog(1, "删除用户数据", "ryxb", "删除用户数据" + ID + "", 0);
                             }
-                            // The grid row handle is used as the position in l_zyry.
-                            l_zyry.RemoveAt(index);
+                            // The grid row handle is mapped to its position in l_zyry.
+                            l_zyry.RemoveAt(grid_zyry.GetRowListIndex(index));
                             grid_zyry.RefreshData();
                         }
                     }
@@ -908,11 +912,12 @@ namespace fenriFen.RYGK
                     {
                         // The ID is copied back as well, so a row keeps its insert-or-update
                         // choice at save time.
-                        l_zyry[item].ID = windows.zy.ID;
-                        l_zyry[item].ryxm = windows.zy.ryxm;
-                        l_zyry[item].sfzh = windows.zy.sfzh;
-                        l_zyry[item].zybh = windows.zy.zybh;
-                        l_zyry[item].zy_sgz = windows.zy.zy_sgz;
+                        int listIndex = grid_zyry.GetRowListIndex(item);
+                        l_zyry[listIndex].ID = windows.zy.ID;
+                        l_zyry[listIndex].ryxm = windows.zy.ryxm;
+                        l_zyry[listIndex].sfzh = windows.zy.sfzh;
+                        l_zyry[listIndex].zybh = windows.zy.zybh;
+                        l_zyry[listIndex].zy_sgz = windows.zy.zy_sgz;
                         if (grid_zyry.ItemsSource != null)
                             grid_zyry.ItemsSource = null;
                         grid_zyry.ItemsSource = l_zyry;
