@@ -568,6 +568,13 @@ namespace fenriFen
                     // The last camera goes back to its home position. It is still logged in at
                     // this point.
                     CamMove(m_userId, currWZ, false);
+                    if (playID > -1)
+                    {
+                        CameraCommands.StopPreview(playID);
+                        playID = -1;
+                    }
+                    CameraCommands.Logout(m_userId);
+                    m_userId = -1;
                 }
             }
         }
@@ -660,8 +667,8 @@ namespace fenriFen
         }
 
         /// <summary>
-        /// args is "ip|kg". Only the first connection whose remote address equals ip, or contains
-        /// it as a substring, gets the frame. With no match nothing is sent.
+        /// args is "ip|kg". Only the first connection whose remote address equals ip, or ends with
+        /// ':' followed by it, gets the frame. With no match nothing is sent.
         /// </summary>
         private void dk_SendAll(object args)
         {
@@ -672,7 +679,7 @@ namespace fenriFen
                 string kg = l_args[1];
                 foreach (TcpClient tcpdk in AppState.l_tcp_dksb)
                 {
-                    if (((IPEndPoint)tcpdk.Client.RemoteEndPoint).Address.ToString().Trim() == ip || ((IPEndPoint)tcpdk.Client.RemoteEndPoint).Address.ToString().Contains(ip))
+                    if (((IPEndPoint)tcpdk.Client.RemoteEndPoint).Address.ToString().Trim() == ip || ((IPEndPoint)tcpdk.Client.RemoteEndPoint).Address.ToString().EndsWith(":" + ip))
                     {
                         byte[] SendByte = new byte[10];
                         int SendLength = 0;
