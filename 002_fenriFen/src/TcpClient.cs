@@ -1,6 +1,7 @@
 using System;
 using System.Net.Sockets;
 using System.Net;
+using System.IO;
 
 namespace fenriFen
 {
@@ -85,6 +86,10 @@ namespace fenriFen
                     {
                         // 4. 接收数据
                         int rece = receiver.NetworkStream.EndRead(ar);
+                        if (rece == 0)
+                        {
+                            return;
+                        }
                         // Chunks are passed on as the stream delivers them, with no message
                         // framing. One send may arrive split or merged.
                         byte[] data = new byte[rece];
@@ -94,7 +99,7 @@ namespace fenriFen
                         OnReceived(data);
 
                         // 5. 完成本次接收，开始下次接收
-                        client.GetStream().BeginRead(receiver.ReceiveBuffer/*注意此处*/ ,
+                        receiver.NetworkStream.BeginRead(receiver.ReceiveBuffer/*注意此处*/ ,
                               0,
                               receiver.ReceiveBuffer.Length,
                               Receive,
@@ -104,6 +109,14 @@ namespace fenriFen
                     catch(SocketException ex)
                     {
                         Log.WriteLogEntry("Reconnect",ex.SocketErrorCode.ToString().Trim());
+                    }
+                    catch (IOException ex)
+                    {
+                        Log.WriteLogEntry("Reconnect", ex.Message);
+                    }
+                    catch (ObjectDisposedException ex)
+                    {
+                        Log.WriteLogEntry("Reconnect", ex.Message);
                     }
                 }
             }
@@ -119,6 +132,13 @@ namespace fenriFen
             {
                 client = new TcpClient();
                 client.Connect(remoteEP);
+                Receiver receiver = new Receiver(client);
+                client.GetStream().BeginRead(receiver.ReceiveBuffer,
+                    0,
+                    receiver.ReceiveBuffer.Length,
+                    Receive,
+                    receiver
+                    );
             }
             catch (SocketException ex)
             {
@@ -210,6 +230,10 @@ namespace fenriFen
                 catch (SocketException ex)
                 {
                     Log.WriteLogEntry("Send",ex.SocketErrorCode.ToString().Trim());
+                }
+                catch (IOException ex)
+                {
+                    Log.WriteLogEntry("Send", ex.Message);
                 }
                
             }
