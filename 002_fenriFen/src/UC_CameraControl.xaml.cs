@@ -17,12 +17,16 @@ namespace fenriFen
         public int m_lUserID = -1;
         public int last = 0;
         IntPtr mUserID = IntPtr.Zero;
-        public CameraInfo Settings = new CameraInfo();
+        private CameraInfo settings = new CameraInfo();
         /// <summary>
-        /// Load_SJG runs here against the CameraInfo made by the field initializer, and nothing
-        /// else calls it. Assigning Settings later does not change whether the lift buttons are
-        /// visible.
+        /// Each assignment runs Load_SJG, so the camera assigned last decides whether the lift
+        /// buttons are visible; null hides them.
         /// </summary>
+        public CameraInfo Settings
+        {
+            get { return settings; }
+            set { settings = value; Load_SJG(); }
+        }
         public UC_CameraControl()
         {
             InitializeComponent();
@@ -35,7 +39,7 @@ namespace fenriFen
         /// </summary>
         private void Load_SJG()
         {
-            if (!string.IsNullOrEmpty(Settings.Init_cz_wz))
+            if (!string.IsNullOrEmpty(Settings?.Init_cz_wz))
             {
                 up.Visibility = System.Windows.Visibility.Visible;
                 stop.Visibility = System.Windows.Visibility.Visible;
