@@ -54,7 +54,7 @@ namespace fenriFen
 
             byte[] array = new byte[hexString.Length / 2];
 
-            for (int i = 0; i < array.Length - 2; i++)
+            for (int i = 0; i < array.Length; i++)
             {
                 array[i] = Convert.ToByte(hexString.Substring(i * 2, 2), 16);
             }
