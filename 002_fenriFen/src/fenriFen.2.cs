@@ -514,11 +514,19 @@ namespace fenriFen
                             return;
                         }
                         //开始新的异步读取操作
-                        client.GetStream().BeginRead(r.ReceiveBuffer, 0, r.ReceiveBuffer.Length, Receive, r);
+                        r.NetworkStream.BeginRead(r.ReceiveBuffer, 0, r.ReceiveBuffer.Length, Receive, r);
                     }
                     catch (SocketException se)
                     {
                         Log.log("Reconnect", se.SocketErrorCode.ToString().Trim());
+                    }
+                    catch (System.IO.IOException ioe)
+                    {
+                        Log.log("Reconnect", ioe.Message.Trim());
+                    }
+                    catch (ObjectDisposedException ode)
+                    {
+                        Log.log("Reconnect", ode.Message.Trim());
                     }
                 }
             }
@@ -539,9 +547,11 @@ namespace fenriFen
             try
             {
                 // A new TcpClient is created because a closed one cannot be connected again.
-                // Unlike Connect, this starts no read loop.
+                // Like Connect, this starts the read loop on the new connection.
                 client = new TcpClient();
                 client.Connect(remoteEP);
+                Receiver r = new Receiver(client);
+                client.GetStream().BeginRead(r.ReceiveBuffer, 0, r.ReceiveBuffer.Length, Receive, r);
             }
             catch (SocketException se)
             {
@@ -655,6 +665,10 @@ namespace fenriFen
                     catch (SocketException se)
                     {
                         Log.log("Send", se.SocketErrorCode.ToString().Trim());
+                    }
+                    catch (System.IO.IOException ioe)
+                    {
+                        Log.log("Send", ioe.Message.Trim());
                     }
 
                 }
