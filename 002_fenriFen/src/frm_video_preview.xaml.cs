@@ -98,6 +98,7 @@ namespace fenriFen
                         CameraCommands.Logout(m_lUserID);
 
                         m_lUserID = -1;
+                        m_lRealHandle = -1;
                      }
                 }
                 // Setting DialogResult closes a window shown with ShowDialog. Otherwise WPF throws
@@ -131,7 +132,10 @@ namespace fenriFen
                     if (m_lUserID > -1)
                         CameraCommands.Logout(m_lUserID);
                     if (mUserID != IntPtr.Zero)
+                    {
                         CameraCommands.ClientStop(mUserID);
+                        mUserID = IntPtr.Zero;
+                    }
                     m_lUserID = -1;
                 }
                 m_lUserID = -1;
