@@ -152,6 +152,7 @@ namespace fenriFen.norrifen
                 thrdLoadData = new System.Threading.Thread(LoadData_sd);
                 thrdLoadData.IsBackground = true;
                 thrdLoadData.Start();
+                bw.DoWork -= new System.ComponentModel.DoWorkEventHandler(Bw_DoWork);
                 bw.DoWork += new System.ComponentModel.DoWorkEventHandler(Bw_DoWork);
                 cmbBeginHour.Items.Clear();
                 cmbEndHour.Items.Clear();
@@ -216,6 +217,7 @@ namespace fenriFen.norrifen
                         CameraCommands.StopPreview(ucCamCtlAuto.m_lRealHandle);
                     }
                     CameraCommands.Logout(ucCamCtlAuto.m_lUserID);
+                    ucCamCtlAuto.m_lUserID = -1;
                 }
 
                 if (ucCamCtlManual.m_lUserID > -1)
@@ -452,6 +454,11 @@ namespace fenriFen.norrifen
                                         ucCamCtlAuto.m_lRealHandle = -1;
                                     }
                                     CameraCommands.Logout(m_userId);
+                                    if (ucCamCtlAuto.m_lUserID > -1 && ucCamCtlAuto.m_lUserID != m_userId)
+                                    {
+                                        CameraCommands.Logout(ucCamCtlAuto.m_lUserID);
+                                        ucCamCtlAuto.m_lUserID = -1;
+                                    }
                                     if (sxtId != "")
                                     {
                                         if (AppState.SwitchPulseMs == 0)
@@ -667,6 +674,7 @@ namespace fenriFen.norrifen
             {
                 using (MySqlConnection conn = new MySqlConnection(DatabaseHelper.DBConfig.ConString))
                 {
+                    this.Dispatcher.Invoke(new Action(() => l_rwlb.Items.Clear()));
                     string sqlstr = "select ID,rwmc from rwb where czId = " + AppState.StationId ?? "";
 
                     MySqlDataReader sr = DatabaseHelper.DBAPI.GetDataReader(conn, sqlstr);
@@ -763,7 +771,7 @@ namespace fenriFen.norrifen
                     c_sxtlb.Items.Add(new ComboxItem("全部", "0"));
                 }));
 
-                if (l_sxtxx.Count > 0) l_sxtxx.Clear();
+                if (l_sxtxx.Count > 0 && !ReferenceEquals(l_sxtxx, AppState.CameraInfos)) l_sxtxx.Clear();
                 l_sxtxx = AppState.CameraInfos;
 
                 if (l_sxtxx.Count > 0)
@@ -1089,6 +1097,7 @@ namespace fenriFen.norrifen
         {
             var dvr = edtDVR.EditValue as DVRHelper.DVR;
             var ch = edtChannel.EditValue as DVRHelper.Channel;
+            if (dvr == null || ch == null) return;
             // Begin is taken at second 00 and end at second 59, so the end minute is included
             // whole; for example, 08:30 to 17:45 searches 08:30:00 to 17:45:59.
             var begin = DateTime.Parse(edtDailyDate.EditValue.ToString() + $" {edtBeginHour.EditValue}:{edtBeginMinute.EditValue}:00");
