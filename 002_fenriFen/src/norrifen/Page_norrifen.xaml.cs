@@ -67,7 +67,7 @@ namespace fenriFen.norrifen
         {
             try
             {
-                if ((WPanPos_str != "" || WTiltPos_str == "") || WZoomPos_str == "")
+                if (WPanPos_str != "" && WTiltPos_str != "" && WZoomPos_str != "")
                 {
                     comm.PtzSet(m_lUserID, WPanPos_str, WTiltPos_str, WZoomPos_str);
                 }
@@ -209,7 +209,7 @@ namespace fenriFen.norrifen
         {
             try
             {
-                if ((WPanPos_str_sd != "" || WTiltPos_str_sd == "") || WZoomPos_str_sd == "")
+                if (WPanPos_str_sd != "" && WTiltPos_str_sd != "" && WZoomPos_str_sd != "")
                 {
                     comm.PtzSet(m_lUserID_sd, WPanPos_str_sd, WTiltPos_str_sd, WZoomPos_str_sd);
                 }
@@ -459,6 +459,7 @@ namespace fenriFen.norrifen
                 t = new Thread(LoadData_sd);
                 t.IsBackground = true;
                 t.Start();
+                bw.DoWork -= Bw_DoWork;
                 bw.DoWork += Bw_DoWork;
             }
             catch
@@ -477,6 +478,7 @@ namespace fenriFen.norrifen
                         comm.StopPreview(m_lRealHandle);
                     }
                     comm.Logout(m_lUserID);
+                    m_lUserID = -1;
                 }
 
                 if (m_lUserID_sd > -1)
@@ -648,6 +650,11 @@ namespace fenriFen.norrifen
                                     {
                                         comm.StopPreview(m_lRealHandle);
                                         m_lRealHandle = -1;
+                                    }
+                                    if (m_lUserID > -1)
+                                    {
+                                        comm.Logout(m_lUserID);
+                                        m_lUserID = -1;
                                     }
                                     comm.Logout(lUserID);
                                     lUserID = -1;
@@ -871,6 +878,7 @@ namespace fenriFen.norrifen
             {
                 using (MySqlConnection DBCon = new MySqlConnection(DB_Con.DBConfig.ConString))
                 {
+                    this.Dispatcher.Invoke(() => l_rwlb.Items.Clear());
                     MySqlDataReader sr = DB_Con.DBAPI.GetDataReader(DBCon, "select ID,rwmc from rwb where czId = " + pub.u_cz + "");
                     if (sr.HasRows)
                     {
@@ -1643,15 +1651,15 @@ namespace fenriFen.norrifen
 
         /// <summary>
         /// Reloads the headers for the new date and clears the details so they do not show a
-        /// previous day's rows. A null EditValue throws before the try and is not caught.
+        /// previous day's rows. A null EditValue throws inside the try and is caught.
         /// </summary>
         private void sel_data_EditValueChanged(object sender, RoutedEventArgs e)
         {
-            Thread t = new Thread(LoadData_rwLog);
-            t.IsBackground = true;
-            t.Start(((Object)this.sel_data.EditValue).ToString().Trim());
             try
             {
+                Thread t = new Thread(LoadData_rwLog);
+                t.IsBackground = true;
+                t.Start(((Object)this.sel_data.EditValue).ToString().Trim());
                 if (this.grid_xb.ItemsSource != null) this.grid_xb.ItemsSource = null;
             }
             catch
