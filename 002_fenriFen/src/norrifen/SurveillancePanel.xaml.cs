@@ -87,6 +87,7 @@ namespace fenriFen.norrifen
         /// </summary>
         public void Unload()
         {
+            AppState.CameraInfos.ForEach(c => displayer.Stop(c));
             pnlPagination.Children.Clear();
         }
 
