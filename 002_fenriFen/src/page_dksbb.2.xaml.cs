@@ -143,23 +143,24 @@ namespace fenriFen
             try
             {
                 string szkz = "";
+                int del_id = 0;
                 int[] selrow = grid.GetSelectedRowHandles();
                 for (int i = 0; i < selrow.Length; i++)
                 {
                     int j = selrow[i];
                     // Convert.ToInt16 throws once ID exceeds 32767; the empty catch then swallows
                     // it and nothing is deleted.
-                    sel_index = Convert.ToInt16(grid.GetCellValue(j, "ID").ToString().Trim());
+                    del_id = Convert.ToInt16(grid.GetCellValue(j, "ID").ToString().Trim());
                     szkz = grid.GetCellValue(j, "szp").ToString().Trim() + " " + grid.GetCellValue(j, "szl").ToString().Trim();
                     break;
                 }
 
-                if (sel_index > 0)
+                if (del_id > 0)
                 {
                     if (comm.ShowAsk("是否删除： " + szkz + "灯控设备？", "删除警告"))
                     {
                         int iret = -1;
-                        iret = DBAPI.ExecuteSQL("delete from dksbb where ID = " + sel_index + "");
+                        iret = DBAPI.ExecuteSQL("delete from dksbb where ID = " + del_id + "");
                         // The form is reset and the grid reloaded only when a row was actually
                         // removed.
                         if (iret > 0)
