@@ -102,8 +102,8 @@ namespace fenriFen
         }
 
         /// <summary>
-        /// Deletes only the first selected row after confirmation. Convert.ToInt16 fails once ID
-        /// exceeds 32767.
+        /// Deletes only the first selected row after confirmation. The ID is read as a 32-bit
+        /// integer.
         /// </summary>
         private void BarButtonItem_ItemClick_1(object sender, DevExpress.Xpf.Bars.ItemClickEventArgs e)
         {
@@ -114,7 +114,7 @@ namespace fenriFen
                 for (int i = 0; i < selrow.Length; i++)
                 {
                     int j = selrow[i];
-                    sel_ID = Convert.ToInt16(grid.GetCellValue(j, "ID").ToString().Trim());
+                    sel_ID = Convert.ToInt32(grid.GetCellValue(j, "ID").ToString().Trim());
                     sbmc = grid.GetCellValue(j, "sbmc").ToString().Trim();
                     break;
                 }
@@ -150,7 +150,7 @@ namespace fenriFen
                 for (int i = 0; i < selrow.Length; i++)
                 {
                     int j = selrow[i];
-                    sel_ID = Convert.ToInt16(grid.GetCellValue(j, "ID").ToString().Trim());
+                    sel_ID = Convert.ToInt32(grid.GetCellValue(j, "ID").ToString().Trim());
                     t_bz.Text = grid.GetCellValue(j, "bz").ToString().Trim();
                     t_IPdz.Text = grid.GetCellValue(j, "IPdz").ToString().Trim();
                     t_sblx.Text = grid.GetCellValue(j, "sblx").ToString().Trim();
