@@ -329,11 +329,11 @@ namespace fenriFen
             try
             {
                 // This reads the camera's current pan/tilt/zoom through the SDK, logging in with
-                // the address in t_IPdz.
-                if (t_IPdz.Text.Trim() == "")
+                // the address in t_kjgIP.
+                if (t_kjgIP.Text.Trim() == "")
                 {
                     comm.ShowError("请输入登录地址");
-                    t_IPdz.Focus();
+                    t_kjgIP.Focus();
                     return;
                 }
                 if (t_zh.Text.Trim() == "")
@@ -356,10 +356,10 @@ namespace fenriFen
                 }
                 if (t_sblx.Text.Trim().IndexOf("红外") >= 0)
                 {
-                    if (t_kjgIP.Text.Trim() == "")
+                    if (t_IPdz.Text.Trim() == "")
                     {
                         comm.ShowError("请输入可见光登录地址");
-                        t_kjgIP.Focus();
+                        t_IPdz.Focus();
                         return;
                     }
                 }
@@ -370,7 +370,7 @@ namespace fenriFen
                 string str2 = "";
                 CHCNetSDK.NET_DVR_USER_LOGIN_INFO struLoginInfo = new CHCNetSDK.NET_DVR_USER_LOGIN_INFO();
                 CHCNetSDK.NET_DVR_DEVICEINFO_V40 DeviceInfo = new CHCNetSDK.NET_DVR_DEVICEINFO_V40();
-                b = comm.Login(ref lUserID, t_IPdz.Text.Trim(), t_zh.Text.Trim(), t_mm.Text.Trim(), t_dkh.Text.Trim(), ref struLoginInfo, ref DeviceInfo);
+                b = comm.Login(ref lUserID, t_kjgIP.Text.Trim(), t_zh.Text.Trim(), t_mm.Text.Trim(), t_dkh.Text.Trim(), ref struLoginInfo, ref DeviceInfo);
                 if (b == true)
                 {
                     b = comm.PtzGet(lUserID, ref str, ref str1, ref str2);
