@@ -141,7 +141,7 @@ namespace fenriFen
             {
                 foreach (int rowHandle in grid.GetSelectedRowHandles())
                 {
-                    sel_index = System.Convert.ToInt16(grid.GetCellValue(rowHandle, "ID").ToString().Trim());
+                    sel_index = System.Convert.ToInt32(grid.GetCellValue(rowHandle, "ID").ToString().Trim());
                     t_bz.Text = grid.GetCellValue(rowHandle, "bz").ToString().Trim();
                     t_tdh.Text = grid.GetCellValue(rowHandle, "tdh").ToString().Trim();
                     t_sbmc.Text = grid.GetCellValue(rowHandle, "sbmc").ToString().Trim();
