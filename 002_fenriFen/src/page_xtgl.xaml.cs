@@ -490,6 +490,13 @@ namespace fenriFen
                     return;
                 }
 
+                if (t_gnqx.SelectedItem == null)
+                {
+                    CameraCommands.ShowError("请选择功能权限！");
+                    t_gnqx.Focus();
+                    return;
+                }
+
                 string qxStr = "";
 
                 qxStr = getRole(t_qx);
