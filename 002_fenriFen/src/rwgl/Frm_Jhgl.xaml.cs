@@ -245,6 +245,8 @@ namespace fenriFen.rwgl
                     qdsj = grid.GetCellValue(r, "qdsj").ToString().Trim();
                     jssj = grid.GetCellValue(r, "jssj").ToString().Trim();
                     zxcs = grid.GetCellValue(r, "zxcs").ToString().Trim();
+                    object bzVal = grid.GetCellValue(r, "bz");
+                    t_bz.Text = bzVal == null ? "" : bzVal.ToString().Trim();
                     // qdsj is expected as "HH:mm". If there is no colon, time[1] throws and the
                     // loading stops partway.
                     string[] time = qdsj.Split(':');
