@@ -54,6 +54,7 @@ namespace fenriFen.rwgl
                 using (MySql.Data.MySqlClient.MySqlConnection con = new MySql.Data.MySqlClient.MySqlConnection(DB_Con.DBConfig.ConString))
                 {
                     MySql.Data.MySqlClient.MySqlDataReader rd = DBAPI.GetDataReader(con, stsql);
+                    l_lb.Clear();
                     if (rd.HasRows)
                     {
                         while (rd.Read())
@@ -390,6 +391,7 @@ namespace fenriFen.rwgl
             try
             {
                 string rwmc = "";
+                string prev = Sel_index;
                 int[] rowHandles = grid.GetSelectedRowHandles();
                 foreach (var row in rowHandles)
                 {
@@ -413,6 +415,8 @@ namespace fenriFen.rwgl
                             thd.Start();
                         }
                     }
+                    else
+                        Sel_index = prev;
                 }
             }
             catch
