@@ -211,13 +211,13 @@ namespace fenriFen
             string dec = Convert.ToString(input, 2).PadLeft(12, '0');
 
             var i = 0;
-            var sum = dec.GroupBy(v => i++ % 3).Select(c => Convert.ToInt32(string.Join("", c), 2)).Sum();
+            var sum = dec.GroupBy(v => i++ / 3).Select(c => Convert.ToInt32(string.Join("", c), 2)).Sum();
             // (~sum + 1) is -sum; masking to 0xF keeps the low nibble, so a sum of 16 gives 0.
             var y = (~sum + 1) & 0xF;
             // Adding rather than OR-ing means any input bits above bit 11 carry into the checksum
             // nibble.
             int z = (y << 12) + input;
-            var tt = Convert.ToString(z, 16).ToUpper();
+            var tt = Convert.ToString(z, 16).ToUpper().PadLeft(4, '0');
             return tt;
         }
 
@@ -230,10 +230,9 @@ namespace fenriFen
             var s1 = (v1.a / 16 + v1.a % 16 + v1.b / 16 + v1.b % 16) % 16;
 
 
-            // OR places the negated nibble sum in the top four bits; "X" drops leading zeros, so
-            // results below 0x1000 come out with fewer than four digits and the pairing loop then
-            // splits them unevenly.
-            string s3 = ((ushort)(v1.sum | ((ushort)((~(ushort)s1 + 1) & 0x0F) << 12))).ToString("X");
+            // OR places the negated nibble sum in the top four bits; "X4" keeps leading zeros, so
+            // every result comes out as four digits and the pairing loop splits it evenly.
+            string s3 = ((ushort)(v1.sum | ((ushort)((~(ushort)s1 + 1) & 0x0F) << 12))).ToString("X4");
 
             return s3;
         }
