@@ -104,7 +104,10 @@ namespace fenriFen
                 }));
 
             }
-            catch { }
+            catch (Exception ex)
+            {
+                comm.saveLog(2, "加载数据出错", "SHPolice", "加载数据出错" + ex.Message, 0);
+            }
         }
 
         private void SelectAll_Unchecked(object sender, RoutedEventArgs e)

@@ -21,7 +21,7 @@ namespace fenriFen
                     { pub.u_cz = czg.czId; }
                     else
                     {
-                        page_dl.GoBack();
+                        this.Close();
                         return;
                     }
                 }
