@@ -161,8 +161,7 @@ namespace DataTranLib
         private Dictionary<string, bool> GetColumnAllowDBNull(string tableName)
         {
             // One row is fetched only to read column metadata. Keys are the database's column
-            // names and lookups are case-sensitive. On failure the map is empty and the shared
-            // connection is closed, so this run's inserts fail row by row.
+            // names and lookups are case-sensitive. On failure the map is empty.
             Dictionary<string, bool> result = new Dictionary<string, bool>();
             try
             {
@@ -177,7 +176,6 @@ namespace DataTranLib
             catch (Exception ex)
             {
                 Log.Error(this, ex);
-                conn.Close();
             }
             return result;
         }
