@@ -142,6 +142,18 @@ public class DataTranLibTests : IDisposable
     }
 
     [Fact]
+    public void Import_StillWorks_AfterASchemaQueryFailedOnTheSameImporter()
+    {
+        MiniExcel.SaveAs(path, new Dictionary<string, object> { ["设备类型"] = new[] {
+            new Dictionary<string, object> { ["编号"] = 901, ["设备名称"] = "温湿度", ["设备类型"] = "传感器" } } });
+        var importer = new Importer(Conn);
+        typeof(Importer).GetMethod("GetColumnAllowDBNull", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+            .Invoke(importer, new object[] { "NO_SUCH_TABLE" });
+
+        Assert.Equal(1, importer.Import("whb_sb", path, "设备类型", true, false, new StringBuilder()));
+    }
+
+    [Fact]
     public void Import_SheetWithNoRows_ReturnsMinusOne_AfterClearingTheTable()
     {
         MiniExcel.SaveAs(path, new Dictionary<string, object> { ["设备类型"] = new Dictionary<string, object>[0] });

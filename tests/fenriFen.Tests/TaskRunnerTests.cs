@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -51,6 +54,31 @@ namespace fenriFen.Tests
                     Assert.True(Net.Silent(relay));
                 else
                     Assert.Equal(DoCommandFrames.WriteDO(2, expected == 0xFF), Net.Read(relay, 8));
+            }
+        }
+
+        [Fact]
+        public void Dk_Init_xt_switches_only_the_unit_with_that_exact_address()
+        {
+            int port = Net.FreePort();
+            var server = new AsyncTcpServer(port);
+            var conns = new List<TcpClient>();
+            server.ClientConnected += (s, e) => { lock (conns) conns.Add(e.TcpClient); };
+            server.Start();
+            using (var other = new TcpClient(new IPEndPoint(IPAddress.Parse("127.0.0.12"), 0)))
+            using (var unit = new TcpClient(new IPEndPoint(IPAddress.Parse("127.0.0.1"), 0)))
+            {
+                other.Connect("127.0.0.1", port);
+                Assert.True(SpinWait.SpinUntil(() => conns.Count == 1, 5000));
+                unit.Connect("127.0.0.1", port);
+                Assert.True(SpinWait.SpinUntil(() => conns.Count == 2, 5000));
+                AppState.server_dksb = server;
+                AppState.l_tcp_dksb = conns;
+
+                new TaskRunner().dk_Init_xt(new List<string> { "127.0.0.1" }, new List<string>(), 0);
+
+                Assert.Equal(new byte[] { 0xFE, 0x0F, 0, 0, 0, 0x04, 0x01, 0xFF }, Net.Read(unit, 10).Take(8));
+                Assert.True(Net.Silent(other));
             }
         }
 
