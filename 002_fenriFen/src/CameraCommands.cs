@@ -250,7 +250,7 @@ public static class CameraCommands
         {
             foreach (int id in ids)
             {
-                SwitchDevice d = AppState.SwitchDevices.Find(s => Convert.ToInt16(s.ID) == id);
+                SwitchDevice d = AppState.SwitchDevices.Find(s => Convert.ToInt32(s.ID) == id);
                 if (d != null) l.Add(d);
             }
         }

@@ -294,7 +294,7 @@ namespace fenriFen
                 {
                     if (grid1.GetCellValue(handle, "tableName").ToString().Trim() == "jksb_recordtest")
                     {
-                        Frm_JK_Police_View win_jk_police = new Frm_JK_Police_View(Convert.ToInt16(grid1.GetCellValue(handle, "ID").ToString().Trim()));
+                        Frm_JK_Police_View win_jk_police = new Frm_JK_Police_View(Convert.ToInt32(grid1.GetCellValue(handle, "ID").ToString().Trim()));
                         win_jk_police.Show();
                         break;
                     }

@@ -144,7 +144,7 @@ namespace fenriFen
                 foreach (int rowHandle in rows)
                 {
 
-                    sel_ID = Convert.ToInt16(grid.GetCellValue(rowHandle, "ID").ToString().Trim());
+                    sel_ID = Convert.ToInt32(grid.GetCellValue(rowHandle, "ID").ToString().Trim());
                     sel_name = grid.GetCellValue(rowHandle, "sbmc").ToString().Trim();
                     break;
                 }
@@ -196,7 +196,7 @@ namespace fenriFen
                 int[] rows = grid.GetSelectedRowHandles();
                 foreach (int rowHandle in rows)
                 {
-                    sel_ID = Convert.ToInt16(grid.GetCellValue(rowHandle, "ID").ToString().Trim());
+                    sel_ID = Convert.ToInt32(grid.GetCellValue(rowHandle, "ID").ToString().Trim());
                     t_bz.Text = grid.GetCellValue(rowHandle, "bz").ToString().Trim();
                     t_dkh.Text = grid.GetCellValue(rowHandle, "dkh").ToString().Trim();
                     t_IPdz.Text = grid.GetCellValue(rowHandle, "IPdz").ToString().Trim();

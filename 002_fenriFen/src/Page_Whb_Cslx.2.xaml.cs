@@ -136,7 +136,7 @@ namespace fenriFen
                 {
                     // Only the first selected row is loaded, because the loop breaks after one
                     // pass.
-                    sel_ID = Convert.ToInt16(grid.GetCellValue(item, "ID").ToString().Trim());
+                    sel_ID = Convert.ToInt32(grid.GetCellValue(item, "ID").ToString().Trim());
                     t_sbmc.Text = grid.GetCellValue(item, "sbmc").ToString().Trim();
                     t_csmc.Text = grid.GetCellValue(item, "csmc").ToString().Trim();
                     t_csdw.Text = grid.GetCellValue(item, "csdw").ToString().Trim();
@@ -202,7 +202,7 @@ namespace fenriFen
                 var rowhandle = grid.GetSelectedRowHandles();
                 foreach (var item in rowhandle)
                 {
-                    sel_ID = Convert.ToInt16(grid.GetCellValue(item, "ID").ToString().Trim());
+                    sel_ID = Convert.ToInt32(grid.GetCellValue(item, "ID").ToString().Trim());
                     csmc = grid.GetCellValue(item, "csmc").ToString().Trim();
                     break;
                 }

@@ -155,7 +155,7 @@ namespace fenriFen
 
                 foreach (var item in indices)
                 {
-                    SelectedId = Convert.ToInt16(grid.GetCellValue(item, "ID").ToString().Trim());
+                    SelectedId = Convert.ToInt32(grid.GetCellValue(item, "ID").ToString().Trim());
                     // The device is matched by its displayed name, which selects the combo entry
                     // with that text so Save can read its ComboxItem value.
                     DeviceCombo.Text = grid.GetCellValue(item, "sbmc").ToString().Trim();
@@ -234,7 +234,7 @@ namespace fenriFen
                 {
                     // The target is read fresh from the first selected row; csmc is kept only for
                     // the confirmation text.
-                    SelectedId = Convert.ToInt16(grid.GetCellValue(item, "ID").ToString().Trim());
+                    SelectedId = Convert.ToInt32(grid.GetCellValue(item, "ID").ToString().Trim());
                     sbmc = grid.GetCellValue(item, "csmc").ToString().Trim();
                     break;
                 }

@@ -109,7 +109,7 @@ namespace fenriFen
                 {
                     // Only the first selected row is loaded, because the loop breaks after one
                     // pass.
-                    sel_ID = Convert.ToInt16(grid.GetCellValue(item, "ID").ToString().Trim());
+                    sel_ID = Convert.ToInt32(grid.GetCellValue(item, "ID").ToString().Trim());
                     t_sbmc.Text = grid.GetCellValue(item, "sbmc").ToString().Trim();
                     t_xynr_f.Text = grid.GetCellValue(item, "xynr_f").ToString().Trim();
                     t_xynr_s.Text = grid.GetCellValue(item, "xynr_s").ToString().Trim();
@@ -141,7 +141,7 @@ namespace fenriFen
                 var rowhandle = grid.GetSelectedRowHandles();
                 foreach (var item in rowhandle)
                 {
-                    sel_ID = Convert.ToInt16(grid.GetCellValue(item, "ID").ToString().Trim());
+                    sel_ID = Convert.ToInt32(grid.GetCellValue(item, "ID").ToString().Trim());
                     sbmc = grid.GetCellValue(item, "sbmc").ToString().Trim();
                     break;
                 }

@@ -136,7 +136,7 @@ namespace fenriFen
 
                 foreach (var item in indices)
                 {
-                    sel_ID = Convert.ToInt16(grid.GetCellValue(item, "ID").ToString().Trim());
+                    sel_ID = Convert.ToInt32(grid.GetCellValue(item, "ID").ToString().Trim());
                     DeviceNameBox.Text = grid.GetCellValue(item, "sbmc").ToString().Trim();
                     SendProtocolBox.Text = grid.GetCellValue(item, "xynr_f").ToString().Trim();
                     ReceiveProtocolBox.Text = grid.GetCellValue(item, "xynr_s").ToString().Trim();
@@ -170,7 +170,7 @@ namespace fenriFen
                 {
                     // The target comes from the first selected row; in add mode sel_ID is -1 and
                     // no delete runs.
-                    sel_ID = Convert.ToInt16(grid.GetCellValue(item, "ID").ToString().Trim());
+                    sel_ID = Convert.ToInt32(grid.GetCellValue(item, "ID").ToString().Trim());
                     sbmc = grid.GetCellValue(item, "sbmc").ToString().Trim();
                     break;
                 }

@@ -199,9 +199,7 @@ namespace fenriFen
 
                 foreach (int item in s_czid)
                 {
-                    // Convert.ToInt16 throws for an ID above 32767, which ends the handler in the
-                    // catch without deleting anything.
-                    czid = Convert.ToInt16(grid.GetCellValue(item, "czId").ToString().Trim());
+                    czid = Convert.ToInt32(grid.GetCellValue(item, "czId").ToString().Trim());
                     czmc = grid.GetCellValue(item, "czmc").ToString().Trim();
                     break;
                 }

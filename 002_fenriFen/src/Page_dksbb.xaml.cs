@@ -156,7 +156,7 @@ namespace fenriFen
                 int[] rowIndex = grid.GetSelectedRowHandles();
                 foreach (int RowHandle in rowIndex)
                 {
-                    sel_index = Convert.ToInt16(grid.GetCellValue(RowHandle, "ID").ToString().Trim());
+                    sel_index = Convert.ToInt32(grid.GetCellValue(RowHandle, "ID").ToString().Trim());
 
                     // The prompt names the device by position; for example, 第3行 and 第12列 give 第3行
                     // 第12列.
@@ -213,7 +213,7 @@ namespace fenriFen
                 int[] rowIndex = grid.GetSelectedRowHandles();
                 foreach (int RowHandle in rowIndex)
                 {
-                    sel_index = Convert.ToInt16(grid.GetCellValue(RowHandle, "ID").ToString().Trim());
+                    sel_index = Convert.ToInt32(grid.GetCellValue(RowHandle, "ID").ToString().Trim());
                     t_bz.Text = grid.GetCellValue(RowHandle, "bz").ToString().Trim();
                     t_tdh.Text = grid.GetCellValue(RowHandle, "tdh").ToString().Trim();
                     t_szp.Text = grid.GetCellValue(RowHandle, "szp").ToString().Trim();

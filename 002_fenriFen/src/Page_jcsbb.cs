@@ -124,7 +124,7 @@ namespace fenriFen
                 foreach (int rowHandle in rowHandles)
                 {
                     // Only the first selected row is used; the break ends the loop after it.
-                    sel_ID = Convert.ToInt16(grid.GetCellValue(rowHandle, "ID").ToString().Trim());
+                    sel_ID = Convert.ToInt32(grid.GetCellValue(rowHandle, "ID").ToString().Trim());
                     pdname = grid.GetCellValue(rowHandle, "sbmc").ToString().Trim();
                     break;
                 }

@@ -93,7 +93,7 @@ namespace fenriFen
 
                 foreach (var r in rows)
                 {
-                    sel_index = Convert.ToInt16(grid.GetCellValue(r, "ID").ToString().Trim());
+                    sel_index = Convert.ToInt32(grid.GetCellValue(r, "ID").ToString().Trim());
                     sbmc = grid.GetCellValue(r, "sbmc").ToString().Trim();
 
                     break;

@@ -98,7 +98,7 @@ namespace fenriFen
             if (this.grid.GetSelectedRowHandles().Length != 0)
             {
                 int rowHandle = this.grid.GetSelectedRowHandles()[0];
-                int num2 = Convert.ToInt16(this.grid.GetCellValue(rowHandle, "ID").ToString().Trim());
+                int num2 = Convert.ToInt32(this.grid.GetCellValue(rowHandle, "ID").ToString().Trim());
                 string str = this.grid.GetCellValue(rowHandle, "mc").ToString().Trim();
                 if (CameraCommands.ShowAsk($"是否删除：{str}？", "删除警告"))
                 {

@@ -260,7 +260,7 @@ namespace fenriFen
                 for (int i = 0; i < view.Length; i++)
                 {
                     int rowHandle = view[i];
-                    roles_Sel = Convert.ToInt16(grid_roles.GetCellValue(rowHandle, "ID").ToString().Trim());
+                    roles_Sel = Convert.ToInt32(grid_roles.GetCellValue(rowHandle, "ID").ToString().Trim());
                     roleName = grid_roles.GetCellValue(rowHandle, "RoleName").ToString().Trim();
                     break;
                 }
@@ -300,7 +300,7 @@ namespace fenriFen
                 for (int i = 0; i < view.Length; i++)
                 {
                     int rowHandle = view[i];
-                    roles_Sel = Convert.ToInt16(grid_roles.GetCellValue(rowHandle, "ID").ToString().Trim());
+                    roles_Sel = Convert.ToInt32(grid_roles.GetCellValue(rowHandle, "ID").ToString().Trim());
                     t_r_mc.Text = grid_roles.GetCellValue(rowHandle, "RoleName").ToString().Trim();
                     String gnmk = grid_roles.GetCellValue(rowHandle, "gnmk").ToString().Trim();
                     t_r_bz.Text = grid_roles.GetCellValue(rowHandle, "bz").ToString().Trim();
@@ -522,7 +522,7 @@ namespace fenriFen
                 for (int i = 0; i < view.Length; i++)
                 {
                     int rowHandle = view[i];
-                    user_Sel = Convert.ToInt16(grid.GetCellValue(rowHandle, "ID").ToString().Trim());
+                    user_Sel = Convert.ToInt32(grid.GetCellValue(rowHandle, "ID").ToString().Trim());
                     userName = grid.GetCellValue(rowHandle, "u_name").ToString().Trim();
                     break;
                 }
@@ -608,7 +608,7 @@ namespace fenriFen
                 for (int i = 0; i < view.Length; i++)
                 {
                     int rowHandle = view[i];
-                    user_Sel = Convert.ToInt16(grid.GetCellValue(rowHandle, "ID").ToString().Trim());
+                    user_Sel = Convert.ToInt32(grid.GetCellValue(rowHandle, "ID").ToString().Trim());
                     t_dlzh.Text = grid.GetCellValue(rowHandle, "u_name").ToString().Trim();
                     t_dlmm.Password = "8888888888888888";
                     t_userName.Text = grid.GetCellValue(rowHandle, "userName").ToString().Trim();
@@ -776,7 +776,7 @@ namespace fenriFen
                 for (int i = 0; i < view.Length; i++)
                 {
                     int rowHandle = view[i];
-                    sxt_Sel = Convert.ToInt16(grid_sxt.GetCellValue(rowHandle, "ID").ToString().Trim());
+                    sxt_Sel = Convert.ToInt32(grid_sxt.GetCellValue(rowHandle, "ID").ToString().Trim());
                     delstr = grid_sxt.GetCellValue(rowHandle, "sbmc").ToString().Trim();
                     break;
                 }
@@ -834,7 +834,7 @@ namespace fenriFen
                 for (int i = 0; i < view.Length; i++)
                 {
                     int rowHandle = view[i];
-                    sxt_Sel = Convert.ToInt16(grid_sxt.GetCellValue(rowHandle, "ID").ToString().Trim());
+                    sxt_Sel = Convert.ToInt32(grid_sxt.GetCellValue(rowHandle, "ID").ToString().Trim());
                     t_sbmc.Text = grid_sxt.GetCellValue(rowHandle, "sbmc").ToString().Trim();
                     t_wzms.Text = grid_sxt.GetCellValue(rowHandle, "wzms").ToString().Trim();
                     t_wzxx_h.Text = grid_sxt.GetCellValue(rowHandle, "wzxx_h").ToString().Trim();
@@ -1271,7 +1271,7 @@ namespace fenriFen
                 for (int i = 0; i < view.Length; i++)
                 {
                     int rowHandle = view[i];
-                    bj_sel_index = Convert.ToInt16(grid_bj.GetCellValue(rowHandle, "ID").ToString().Trim());
+                    bj_sel_index = Convert.ToInt32(grid_bj.GetCellValue(rowHandle, "ID").ToString().Trim());
                     delstr = grid_bj.GetCellValue(rowHandle, "cslx").ToString().Trim();
                     break;
                 }
@@ -1389,7 +1389,7 @@ namespace fenriFen
                 for (int i = 0; i < view.Length; i++)
                 {
                     int rowHandle = view[i];
-                    bj_sel_index = Convert.ToInt16(grid_bj.GetCellValue(rowHandle, "ID").ToString().Trim());
+                    bj_sel_index = Convert.ToInt32(grid_bj.GetCellValue(rowHandle, "ID").ToString().Trim());
                     t_cslx.Text = grid_bj.GetCellValue(rowHandle, "cslx").ToString().Trim();
                     t_MaxValue.Text = grid_bj.GetCellValue(rowHandle, "MaxValue").ToString().Trim();
                     t_bj_bz.Text = grid_bj.GetCellValue(rowHandle, "bz").ToString().Trim();

@@ -274,7 +274,7 @@ namespace fenriFen
                 {
                     for (int j = 0; j < AppState.SwitchDevices.Count; j++)
                     {
-                        if (l_dkId[i] == Convert.ToInt16(AppState.SwitchDevices[j].ID))
+                        if (l_dkId[i] == Convert.ToInt32(AppState.SwitchDevices[j].ID))
                         {
                             l_dk.Add(AppState.SwitchDevices[j]);
                             break;

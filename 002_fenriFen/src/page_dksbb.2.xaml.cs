@@ -148,9 +148,7 @@ namespace fenriFen
                 for (int i = 0; i < selrow.Length; i++)
                 {
                     int j = selrow[i];
-                    // Convert.ToInt16 throws once ID exceeds 32767; the empty catch then swallows
-                    // it and nothing is deleted.
-                    del_id = Convert.ToInt16(grid.GetCellValue(j, "ID").ToString().Trim());
+                    del_id = Convert.ToInt32(grid.GetCellValue(j, "ID").ToString().Trim());
                     szkz = grid.GetCellValue(j, "szp").ToString().Trim() + " " + grid.GetCellValue(j, "szl").ToString().Trim();
                     break;
                 }
@@ -188,7 +186,7 @@ namespace fenriFen
                 for (int i = 0; i < selrow.Length; i++)
                 {
                     int j = selrow[i];
-                    sel_index = Convert.ToInt16(grid.GetCellValue(j, "ID").ToString().Trim());
+                    sel_index = Convert.ToInt32(grid.GetCellValue(j, "ID").ToString().Trim());
                     t_bz.Text = grid.GetCellValue(j, "bz").ToString().Trim();
                     t_tdh.Text = grid.GetCellValue(j, "tdh").ToString().Trim();
                     t_szp.Text = grid.GetCellValue(j, "szp").ToString().Trim();

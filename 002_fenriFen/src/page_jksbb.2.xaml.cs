@@ -102,10 +102,8 @@ namespace fenriFen
                 string sbmc = "";
                 foreach (int i in grid.GetSelectedRowHandles())
                 {
-                    // Only the first selected row is used, because of the break. Convert.ToInt16
-                    // throws for an ID above 32767; the catch then swallows it and nothing is
-                    // deleted.
-                    sel_ID = Convert.ToInt16(grid.GetCellValue(i, "ID").ToString().Trim());
+                    // Only the first selected row is used, because of the break.
+                    sel_ID = Convert.ToInt32(grid.GetCellValue(i, "ID").ToString().Trim());
                     sbmc = grid.GetCellValue(i, "sbmc").ToString().Trim();
                     break;
                 }
@@ -137,7 +135,7 @@ namespace fenriFen
                 {
                     // The editor is filled from the first selected row only. Setting sel_ID here
                     // switches Save from insert to update.
-                    sel_ID = Convert.ToInt16(grid.GetCellValue(i, "ID").ToString().Trim());
+                    sel_ID = Convert.ToInt32(grid.GetCellValue(i, "ID").ToString().Trim());
                     t_bz.Text = grid.GetCellValue(i, "bz").ToString().Trim();
                     t_dkh.Text = grid.GetCellValue(i, "dkh").ToString().Trim();
                     t_kjgIP.Text = grid.GetCellValue(i, "kjgIP").ToString().Trim();

@@ -106,9 +106,7 @@ namespace fenriFen
                 // grid is reloaded only when the delete affected at least one row.
                 foreach (int rowHandle in grid.GetSelectedRowHandles())
                 {
-                    // Convert.ToInt16 limits the IDs that can be handled to 32767; a larger ID
-                    // throws, and the empty catch drops it silently.
-                    sel_index = System.Convert.ToInt16(grid.GetCellValue(rowHandle, "ID").ToString().Trim());
+                    sel_index = System.Convert.ToInt32(grid.GetCellValue(rowHandle, "ID").ToString().Trim());
                     mc = grid.GetCellValue(rowHandle, "sbmc").ToString().Trim();
                     break;
                 }

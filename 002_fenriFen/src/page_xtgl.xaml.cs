@@ -95,7 +95,7 @@ namespace fenriFen
 
                 foreach (int rowHandle in grid_roles.GetSelectedRowHandles())
                 {
-                    roles_Sel = Convert.ToInt16(grid_roles.GetCellValue(rowHandle, "ID").ToString().Trim());
+                    roles_Sel = Convert.ToInt32(grid_roles.GetCellValue(rowHandle, "ID").ToString().Trim());
                     s1 = grid_roles.GetCellValue(rowHandle, "RoleName").ToString().Trim();
                     break;
                 }
@@ -127,7 +127,7 @@ namespace fenriFen
             {
                 foreach (int rowHandle in grid_roles.GetSelectedRowHandles())
                 {
-                    roles_Sel = Convert.ToInt16(grid_roles.GetCellValue(rowHandle, "ID").ToString().Trim());
+                    roles_Sel = Convert.ToInt32(grid_roles.GetCellValue(rowHandle, "ID").ToString().Trim());
                     t_r_mc.Text = grid_roles.GetCellValue(rowHandle, "RoleName").ToString().Trim();
 
                     string gnmk = grid_roles.GetCellValue(rowHandle, "gnmk").ToString().Trim();
@@ -341,7 +341,7 @@ namespace fenriFen
 
                  foreach (int rowHandle in grid.GetSelectedRowHandles())
                  {
-                     user_Sel = Convert.ToInt16(grid.GetCellValue(rowHandle, "ID").ToString().Trim());
+                     user_Sel = Convert.ToInt32(grid.GetCellValue(rowHandle, "ID").ToString().Trim());
                      s1 = grid.GetCellValue(rowHandle, "u_name").ToString().Trim();
                      break;
                  }
@@ -425,7 +425,7 @@ namespace fenriFen
             {
                 foreach (int rowHandle in grid.GetSelectedRowHandles())
                 {
-                    user_Sel = Convert.ToInt16(grid.GetCellValue(rowHandle, "ID").ToString().Trim());
+                    user_Sel = Convert.ToInt32(grid.GetCellValue(rowHandle, "ID").ToString().Trim());
                     t_dlzh.Text = grid.GetCellValue(rowHandle, "u_name").ToString().Trim();
                     t_dlmm.Password = "8888888888888888";
                     t_userName.Text = grid.GetCellValue(rowHandle, "userName").ToString().Trim();
@@ -702,7 +702,7 @@ namespace fenriFen
 
                  foreach (int rowHandle in grid_bj.GetSelectedRowHandles())
                  {
-                     bj_sel_index = Convert.ToInt16(grid_bj.GetCellValue(rowHandle, "ID").ToString().Trim());
+                     bj_sel_index = Convert.ToInt32(grid_bj.GetCellValue(rowHandle, "ID").ToString().Trim());
                      s1 = grid_bj.GetCellValue(rowHandle, "cslx").ToString().Trim();
                      break;
                  }
@@ -814,7 +814,7 @@ namespace fenriFen
             {
                  foreach (int rowHandle in grid_bj.GetSelectedRowHandles())
                  {
-                     bj_sel_index = Convert.ToInt16(grid_bj.GetCellValue(rowHandle, "ID").ToString().Trim());
+                     bj_sel_index = Convert.ToInt32(grid_bj.GetCellValue(rowHandle, "ID").ToString().Trim());
                      t_cslx.Text = grid_bj.GetCellValue(rowHandle, "cslx").ToString().Trim();
 
                      t_MaxValue.Text = grid_bj.GetCellValue(rowHandle, "MaxValue").ToString().Trim();

@@ -13,6 +13,7 @@ namespace fenriFen.Tests
         {
             AppState.server_dksb = null;
             AppState.l_tcp_dksb = null;
+            AppState.SwitchDevices = new List<SwitchDevice>();
         }
 
         [Fact]
@@ -35,6 +36,15 @@ namespace fenriFen.Tests
 
                 Assert.Equal(DoCommandFrames.WriteDO(2, true), Net.Read(relay, 8));
             }
+        }
+
+        [Fact]
+        public void Relay_lookup_finds_a_unit_whose_id_is_above_32767()
+        {
+            AppState.SwitchDevices = new List<SwitchDevice> { new SwitchDevice { ID = "40000" } };
+
+            Assert.Single(new TaskRunner().GetRelayDevices(new List<int> { 40000 }));
+            Assert.Single(CameraCommands.getdksb(new List<int> { 40000 }));
         }
     }
 }

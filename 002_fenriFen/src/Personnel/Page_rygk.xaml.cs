@@ -644,8 +644,8 @@ namespace fenriFen.Personnel
                 for (int i = 0; i < rowHandles.Length; i++)/*列表选中数量遍历*/
                 {
                     int rowHandle = rowHandles[i];
-                    // Same first-row-only rule as the personnel delete; the ID must fit Int16.
-                    zy_sel_index = Convert.ToInt16((grid_zy.GetCellValue(rowHandle, "ID")).ToString().Trim());
+                    // Same first-row-only rule as the personnel delete.
+                    zy_sel_index = Convert.ToInt32((grid_zy.GetCellValue(rowHandle, "ID")).ToString().Trim());
                     zybh = (grid_zy.GetCellValue(rowHandle, "zybh")).ToString().Trim();
                     break;
                 }
@@ -788,7 +788,7 @@ namespace fenriFen.Personnel
                 if (grid_zy.GetSelectedRowHandles().Length >0)
                 {
                     int rowHandle = grid_zy.GetSelectedRowHandles()[0];
-                    zy_sel_index = Convert.ToInt16((grid_zy.GetCellValue(rowHandle, "ID")).ToString().Trim());
+                    zy_sel_index = Convert.ToInt32((grid_zy.GetCellValue(rowHandle, "ID")).ToString().Trim());
                     t_zybh.Text = (grid_zy.GetCellValue(rowHandle, "zybh")).ToString().Trim();
                     t_zyxm.Text = (grid_zy.GetCellValue(rowHandle, "zyxm")).ToString().Trim();
                     string zysj = (grid_zy.GetCellValue(rowHandle, "zysj")).ToString().Trim();
@@ -895,7 +895,7 @@ namespace fenriFen.Personnel
                             // leaves the list.
                             if ((l_zyry[rindex].ID).ToString().Trim() != "")
                             {
-                                int id = Convert.ToInt16((l_zyry[rindex].ID).ToString().Trim());
+                                int id = Convert.ToInt32((l_zyry[rindex].ID).ToString().Trim());
                                 DatabaseHelper.DBAPI.ExecuteSQL("delete from zyxb where ID = " + id + "");
                                 CameraCommands.saveLog(1, "删除用户数据", "ryxb", "删除用户数据" + id, 0);
                             }                           

@@ -260,8 +260,7 @@ namespace fenriFen.norrifen
         /// <summary>
         /// Maps relay IDs to AppState.SwitchDevices entries, keeping the order of l_dkId and the
         /// first device per ID. IDs with no device are skipped. Device IDs go through
-        /// Convert.ToInt16, so a non-numeric ID or one beyond 32767 throws and the list built so
-        /// far is returned.
+        /// Convert.ToInt32, so a non-numeric ID throws and the list built so far is returned.
         /// </summary>
         public List<SwitchDevice> getdksb(List<int> l_dkId)
         {
@@ -272,7 +271,7 @@ namespace fenriFen.norrifen
                 {
                     for (int j = 0; j < AppState.SwitchDevices.Count; j++)
                     {
-                        if (l_dkId[i] == Convert.ToInt16(AppState.SwitchDevices[j].ID))
+                        if (l_dkId[i] == Convert.ToInt32(AppState.SwitchDevices[j].ID))
                         {
                             l_dksb.Add(AppState.SwitchDevices[j]);
                             break;

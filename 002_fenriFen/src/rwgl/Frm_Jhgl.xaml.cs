@@ -236,9 +236,7 @@ namespace fenriFen.rwgl
                 string zxcs = "";
                 foreach (int r in grid.GetSelectedRowHandles())
                 {
-                    // Convert.ToInt16 limits plan IDs to 32767; a larger ID throws, and the empty
-                    // catch leaves the panel in add mode.
-                    sel_Index = Convert.ToInt16(grid.GetCellValue(r, "ID").ToString().Trim());
+                    sel_Index = Convert.ToInt32(grid.GetCellValue(r, "ID").ToString().Trim());
                     jhlx = grid.GetCellValue(r, "jhlx").ToString().Trim();
                     zxzq = grid.GetCellValue(r, "zxzq").ToString().Trim();
                     lxf = grid.GetCellValue(r, "lxf").ToString().Trim();
@@ -369,7 +367,7 @@ namespace fenriFen.rwgl
                 string sbh = "";
                 foreach (int r in grid.GetSelectedRowHandles())
                 {
-                    sel_Index = Convert.ToInt16(grid.GetCellValue(r, "ID").ToString().Trim());
+                    sel_Index = Convert.ToInt32(grid.GetCellValue(r, "ID").ToString().Trim());
                     str_name = grid.GetCellValue(r, "rwmc").ToString().Trim();
                     sbh = grid.GetCellValue(r, "jhlx").ToString().Trim();
                     break;
