@@ -139,6 +139,7 @@ namespace fenriFen
             try
             {
                 String sel_name = "";
+                int prev_index = sel_ID;
                 int[] rows = grid.GetSelectedRowHandles();
                 // Only the first selected row is used. The loop breaks after it.
                 foreach (int rowHandle in rows)
@@ -162,6 +163,10 @@ namespace fenriFen
                             th.IsBackground = true;//设置后台运行线程
                             th.Start();
                         }
+                    }
+                    else
+                    {
+                        sel_ID = prev_index;
                     }
                 }
             }

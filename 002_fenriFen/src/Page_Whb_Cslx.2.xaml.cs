@@ -199,6 +199,7 @@ namespace fenriFen
             try
             {
                 string csmc = "";
+                int prev_index = sel_ID;
                 var rowhandle = grid.GetSelectedRowHandles();
                 foreach (var item in rowhandle)
                 {
@@ -222,6 +223,10 @@ namespace fenriFen
                             t1.IsBackground = true;
                             t1.Start();
                         }
+                    }
+                    else
+                    {
+                        sel_ID = prev_index;
                     }
                 }
             }

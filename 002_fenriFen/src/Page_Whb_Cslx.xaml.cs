@@ -228,6 +228,7 @@ namespace fenriFen
             try
             {
                 string sbmc = "";
+                int prev_index = SelectedId;
                 int[] indices = grid.GetSelectedRowHandles();
 
                 foreach (var item in indices)
@@ -255,6 +256,10 @@ namespace fenriFen
                             myThread1.IsBackground = true;
                             myThread1.Start();
                         }
+                    }
+                    else
+                    {
+                        SelectedId = prev_index;
                     }
                 }
             }

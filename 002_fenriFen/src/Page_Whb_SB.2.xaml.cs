@@ -138,6 +138,7 @@ namespace fenriFen
             try
             {
                 string sbmc = "";
+                int prev_index = sel_ID;
                 var rowhandle = grid.GetSelectedRowHandles();
                 foreach (var item in rowhandle)
                 {
@@ -164,6 +165,10 @@ namespace fenriFen
                             t1.IsBackground = true;
                             t1.Start();
                         }
+                    }
+                    else
+                    {
+                        sel_ID = prev_index;
                     }
                 }
             }

@@ -164,6 +164,7 @@ namespace fenriFen
             try
             {
                 string sbmc = "";
+                int prev_index = sel_ID;
                 int[] indices = grid.GetSelectedRowHandles();
 
                 foreach (var item in indices)
@@ -190,6 +191,10 @@ namespace fenriFen
                             myThread1.IsBackground = true;
                             myThread1.Start();
                         }
+                    }
+                    else
+                    {
+                        sel_ID = prev_index;
                     }
                 }
             }

@@ -112,6 +112,7 @@ namespace fenriFen
             try
             {
                 string sbmc = "";
+                int prev_index = sel_index;
                 int[] selected_rows = grid.GetSelectedRowHandles();
                 for (int i = 0; i < selected_rows.Length; i++)
                 {
@@ -137,6 +138,10 @@ namespace fenriFen
                             t.IsBackground = true;
                             t.Start();
                         }
+                    }
+                    else
+                    {
+                        sel_index = prev_index;
                     }
                 }
             }

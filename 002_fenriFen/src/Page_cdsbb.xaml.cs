@@ -123,6 +123,7 @@ namespace fenriFen
                 string str = "";
                 // Only the first selected row is used. With nothing selected the loop body never
                 // runs, so sel_index keeps its earlier value and str stays empty.
+                int prev_index = sel_index;
                 int[] rowIndex = grid.GetSelectedRowHandles();
                 foreach (int RowHandle in rowIndex)
                 {
@@ -152,6 +153,10 @@ namespace fenriFen
                             th.IsBackground = true;
                             th.Start();
                         }
+                    }
+                    else
+                    {
+                        sel_index = prev_index;
                     }
                 }
 

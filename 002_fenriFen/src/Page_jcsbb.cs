@@ -119,6 +119,7 @@ namespace fenriFen
             try
             {
                 string pdname = "";
+                int prev_index = sel_ID;
                 int[] rowHandles = grid.GetSelectedRowHandles();
 
                 foreach (int rowHandle in rowHandles)
@@ -143,6 +144,10 @@ namespace fenriFen
                             m_thread.IsBackground = true;
                             m_thread.Start();
                         }
+                    }
+                    else
+                    {
+                        sel_ID = prev_index;
                     }
                 }
             }

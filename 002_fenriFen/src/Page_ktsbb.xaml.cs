@@ -89,6 +89,7 @@ namespace fenriFen
             {
                 string sbmc = "";
 
+                int prev_index = sel_index;
                 int[] rows = grid.GetSelectedRowHandles();
 
                 foreach (var r in rows)
@@ -113,6 +114,10 @@ namespace fenriFen
                             t.IsBackground = true;
                             t.Start();
                         }
+                    }
+                    else
+                    {
+                        sel_index = prev_index;
                     }
                 }
 

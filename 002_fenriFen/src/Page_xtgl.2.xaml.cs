@@ -256,6 +256,7 @@ namespace fenriFen
             {
 
                 string roleName = "";
+                int prev_index = roles_Sel;
                 int[] view = grid_roles.GetSelectedRowHandles();
                 for (int i = 0; i < view.Length; i++)
                 {
@@ -278,6 +279,10 @@ namespace fenriFen
                             t.IsBackground = true;
                             t.Start();
                         }
+                    }
+                    else
+                    {
+                        roles_Sel = prev_index;
                     }
                 }
 
@@ -518,6 +523,7 @@ namespace fenriFen
             {
 
                 string userName = "";
+                int prev_index = user_Sel;
                 int[] view = grid.GetSelectedRowHandles();
                 for (int i = 0; i < view.Length; i++)
                 {
@@ -540,6 +546,10 @@ namespace fenriFen
                             t.IsBackground = true;
                             t.Start();
                         }
+                    }
+                    else
+                    {
+                        user_Sel = prev_index;
                     }
                 }
             }
@@ -772,6 +782,7 @@ namespace fenriFen
             {
 
                 string delstr = "";
+                int prev_index = sxt_Sel;
                 int[] view = grid_sxt.GetSelectedRowHandles();
                 for (int i = 0; i < view.Length; i++)
                 {
@@ -795,6 +806,10 @@ namespace fenriFen
                             int a = sxtlb.SelectedIndex;
                             t.Start(a);
                         }
+                    }
+                    else
+                    {
+                        sxt_Sel = prev_index;
                     }
                 }
 
@@ -1267,6 +1282,7 @@ namespace fenriFen
             {
 
                 string delstr = "";
+                int prev_index = bj_sel_index;
                 int[] view = grid_bj.GetSelectedRowHandles();
                 for (int i = 0; i < view.Length; i++)
                 {
@@ -1289,6 +1305,10 @@ namespace fenriFen
                             t.IsBackground = true;
                             t.Start();
                         }
+                    }
+                    else
+                    {
+                        bj_sel_index = prev_index;
                     }
                 }
             }

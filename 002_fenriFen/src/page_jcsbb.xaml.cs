@@ -110,6 +110,7 @@ namespace fenriFen
             try
             {
                 string sbmc = "";
+                int prev_index = sel_ID;
                 int[] selrow = grid.GetSelectedRowHandles();
                 for (int i = 0; i < selrow.Length; i++)
                 {
@@ -132,6 +133,10 @@ namespace fenriFen
                             t.IsBackground = true;
                             t.Start();
                         }
+                    }
+                    else
+                    {
+                        sel_ID = prev_index;
                     }
                 }
             }

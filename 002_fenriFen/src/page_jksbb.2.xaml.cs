@@ -100,6 +100,7 @@ namespace fenriFen
             try
             {
                 string sbmc = "";
+                int prev_index = sel_ID;
                 foreach (int i in grid.GetSelectedRowHandles())
                 {
                     // Only the first selected row is used, because of the break.
@@ -121,6 +122,10 @@ namespace fenriFen
                             t.IsBackground = true;
                             t.Start();
                         }
+                    }
+                    else
+                    {
+                        sel_ID = prev_index;
                     }
                 }
             }

@@ -104,6 +104,7 @@ namespace fenriFen
                 string mc = "";
                 // Only the first selected row is deleted, and only after the user confirms. The
                 // grid is reloaded only when the delete affected at least one row.
+                int prev_index = sel_index;
                 foreach (int rowHandle in grid.GetSelectedRowHandles())
                 {
                     sel_index = System.Convert.ToInt32(grid.GetCellValue(rowHandle, "ID").ToString().Trim());
@@ -123,6 +124,10 @@ namespace fenriFen
                             thd.IsBackground = true;
                             thd.Start();
                         }
+                    }
+                    else
+                    {
+                        sel_index = prev_index;
                     }
                 }
             }

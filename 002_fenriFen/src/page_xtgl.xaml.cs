@@ -93,6 +93,7 @@ namespace fenriFen
             {
                 string s1 = "";
 
+                int prev_index = roles_Sel;
                 foreach (int rowHandle in grid_roles.GetSelectedRowHandles())
                 {
                     roles_Sel = Convert.ToInt32(grid_roles.GetCellValue(rowHandle, "ID").ToString().Trim());
@@ -114,6 +115,10 @@ namespace fenriFen
                             th.IsBackground = true;
                             th.Start();
                         }
+                    }
+                    else
+                    {
+                        roles_Sel = prev_index;
                     }
                 }
             }
@@ -339,6 +344,7 @@ namespace fenriFen
             {
                  string s1 = "";
 
+                 int prev_index = user_Sel;
                  foreach (int rowHandle in grid.GetSelectedRowHandles())
                  {
                      user_Sel = Convert.ToInt32(grid.GetCellValue(rowHandle, "ID").ToString().Trim());
@@ -360,6 +366,10 @@ namespace fenriFen
                              th.IsBackground = true;
                              th.Start();
                          }
+                     }
+                     else
+                     {
+                         user_Sel = prev_index;
                      }
                  }
             }
@@ -700,6 +710,7 @@ namespace fenriFen
             {
                  string s1 = "";
 
+                 int prev_index = bj_sel_index;
                  foreach (int rowHandle in grid_bj.GetSelectedRowHandles())
                  {
                      bj_sel_index = Convert.ToInt32(grid_bj.GetCellValue(rowHandle, "ID").ToString().Trim());
@@ -721,6 +732,10 @@ namespace fenriFen
                              th.IsBackground = true;
                              th.Start();
                          }
+                     }
+                     else
+                     {
+                         bj_sel_index = prev_index;
                      }
                  }
            }

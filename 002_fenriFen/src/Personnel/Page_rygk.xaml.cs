@@ -120,6 +120,7 @@ namespace fenriFen.Personnel
             {
                 string name = "";
                 // Only the first selected row is used.
+                int prev_index = sel_index;
                 int[] rowHandles = grid.GetSelectedRowHandles(); /*列表选中数量*/
                 for (int i = 0; i < rowHandles.Length; i++)/*列表选中数量遍历*/
                 {
@@ -147,6 +148,10 @@ namespace fenriFen.Personnel
                             Thrs.IsBackground = true;
                             Thrs.Start();
                         }
+                    }
+                    else
+                    {
+                        sel_index = prev_index;
                     }
                 }               
             }
@@ -640,6 +645,7 @@ namespace fenriFen.Personnel
             try
             {
                 string zybh = "";
+                int prev_index = zy_sel_index;
                 int[] rowHandles = grid_zy.GetSelectedRowHandles(); /*列表选中数量*/
                 for (int i = 0; i < rowHandles.Length; i++)/*列表选中数量遍历*/
                 {
@@ -671,6 +677,10 @@ namespace fenriFen.Personnel
                             // in AppState.DetaineeSlots.
                             UpdateZYSJ(zybh, "", "","del");
                         }
+                    }
+                    else
+                    {
+                        zy_sel_index = prev_index;
                     }
                 }
             }

@@ -106,6 +106,7 @@ namespace fenriFen.RYGK
             try
             {
                 string ryxm = "";
+                int prev_index = sel_index;
                 int[] rowHandle = grid.GetSelectedRowHandles();
                 //取选中的rowhandle，然后取得对应列的文本
                 foreach (var item in rowHandle)
@@ -130,6 +131,10 @@ namespace fenriFen.RYGK
                             th.IsBackground = true;
                             th.Start();
                         }
+                    }
+                    else
+                    {
+                        sel_index = prev_index;
                     }
                 }
             }
@@ -687,6 +692,7 @@ namespace fenriFen.RYGK
             try
             {
                 string zybh = "";
+                int prev_index = zy_sel_index;
                 int[] rowHandle = grid_zy.GetSelectedRowHandles();
                 //取选中的rowhandle，然后取得对应列的文本
                 foreach (var item in rowHandle)
@@ -718,6 +724,10 @@ namespace fenriFen.RYGK
                             // missing entry adds nothing.
                             UpdateZYSJ(zybh, "", "","del");
                         }
+                    }
+                    else
+                    {
+                        zy_sel_index = prev_index;
                     }
                 }
             }

@@ -365,6 +365,7 @@ namespace fenriFen.rwgl
             {
                 string str_name = "";
                 string sbh = "";
+                int prev_index = sel_Index;
                 foreach (int r in grid.GetSelectedRowHandles())
                 {
                     sel_Index = Convert.ToInt32(grid.GetCellValue(r, "ID").ToString().Trim());
@@ -390,6 +391,10 @@ namespace fenriFen.rwgl
                             thr_Load.IsBackground = true;
                             thr_Load.Start();
                         }
+                    }
+                    else
+                    {
+                        sel_Index = prev_index;
                     }
                 }
             }

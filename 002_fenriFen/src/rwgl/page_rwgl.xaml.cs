@@ -347,6 +347,7 @@ namespace fenriFen.rwgl
             try
             {
                 string rwmc = "";
+                string prev = Sel_index;
                 int[] selectedRowHandles = this.grid.GetSelectedRowHandles();
                 for (int i = 0; i < selectedRowHandles.Length; i++)
                 {
@@ -375,6 +376,10 @@ namespace fenriFen.rwgl
                             t1.IsBackground = true;
                             t1.Start();
                         }
+                    }
+                    else
+                    {
+                        Sel_index = prev;
                     }
                 }
             }
