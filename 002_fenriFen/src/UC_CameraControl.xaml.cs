@@ -64,10 +64,10 @@ namespace fenriFen
             {
                 Image i = (Image)sender;
                 // For names containing "可见光", both pan and tilt are reversed. In this branch Right
-                // sends 23 and Up sends 22, while the other branch sends 23 for Left and 21 for
-                // Up, and the diagonals swap the same way. Zoom and focus are identical in both
-                // branches. A null CameraName throws here, the catch drops it, and nothing is
-                // sent.
+                // sends PAN_LEFT and Up sends TILT_DOWN, while the other branch sends PAN_LEFT for
+                // Left and TILT_UP for Up, and the diagonals swap the same way. Zoom and focus are
+                // identical in both branches. A null CameraName throws here, the catch drops it,
+                // and nothing is sent.
                 if (Settings.CameraName.IndexOf("可见光") > -1)
                 {
                     switch (i.Tag.ToString().Trim())
@@ -76,43 +76,43 @@ namespace fenriFen
                             // Pan, tilt, zoom and focus commands go to the live-view handle
                             // m_lRealHandle, not m_lUserID. That handle stays -1 until it is set
                             // from outside this class.
-                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 23, 1, 5);
+                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.PAN_LEFT, 1, 5);
                             break;
                         case "Left":
-                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 24, 1, 5);
+                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.PAN_RIGHT, 1, 5);
                             break;
                         case "Auto":
-                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 29, 1, 5);
+                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.PAN_AUTO, 1, 5);
                             break;
                         case "Down":
-                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 21, 1, 5);
+                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.TILT_UP, 1, 5);
                             break;
                         case "Up":
-                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 22, 1, 5);
+                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.TILT_DOWN, 1, 5);
                             break;
                         case "RightDown":
-                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 25, 1, 5);
+                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.UP_LEFT, 1, 5);
                             break;
                         case "LeftDown":
-                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 26, 1, 5);
+                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.UP_RIGHT, 1, 5);
                             break;
                         case "RightUp":
-                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 27, 1, 5);
+                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.DOWN_LEFT, 1, 5);
                             break;
                         case "LeftUp":
-                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 28, 1, 5);
+                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.DOWN_RIGHT, 1, 5);
                             break;
                         case "ZoomIn":
-                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 11, 1, 5);
+                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.ZOOM_IN, 1, 5);
                             break;
                         case "ZoomOut":
-                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 12, 1, 5);
+                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.ZOOM_OUT, 1, 5);
                             break;
                         case "FOCUS_NEAR":
-                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 13, 1, 5);
+                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.FOCUS_NEAR, 1, 5);
                             break;
                         case "FOCUS_FAR":
-                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 14, 1, 5);
+                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.FOCUS_FAR, 1, 5);
                             break;
                     }
                 }
@@ -121,43 +121,43 @@ namespace fenriFen
                     switch (i.Tag.ToString().Trim())
                     {
                         case "Left":
-                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 23, 1, 5);
+                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.PAN_LEFT, 1, 5);
                             break;
                         case "Right":
-                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 24, 1, 5);
+                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.PAN_RIGHT, 1, 5);
                             break;
                         case "Auto":
-                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 29, 1, 5);
+                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.PAN_AUTO, 1, 5);
                             break;
                         case "Up":
-                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 21, 1, 5);
+                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.TILT_UP, 1, 5);
                             break;
                         case "Down":
-                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 22, 1, 5);
+                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.TILT_DOWN, 1, 5);
                             break;
                         case "LeftUp":
-                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 25, 1, 5);
+                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.UP_LEFT, 1, 5);
                             break;
                         case "RightUp":
-                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 26, 1, 5);
+                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.UP_RIGHT, 1, 5);
                             break;
                         case "LeftDown":
-                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 27, 1, 5);
+                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.DOWN_LEFT, 1, 5);
                             break;
                         case "RightDown":
-                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 28, 1, 5);
+                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.DOWN_RIGHT, 1, 5);
                             break;
                         case "ZoomIn":
-                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 11, 1, 5);
+                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.ZOOM_IN, 1, 5);
                             break;
                         case "ZoomOut":
-                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 12, 1, 5);
+                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.ZOOM_OUT, 1, 5);
                             break;
                         case "FOCUS_NEAR":
-                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 13, 1, 5);
+                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.FOCUS_NEAR, 1, 5);
                             break;
                         case "FOCUS_FAR":
-                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 14, 1, 5);
+                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.FOCUS_FAR, 1, 5);
                             break;
                     }
                 }
@@ -181,43 +181,43 @@ namespace fenriFen
                     switch (i.Tag.ToString().Trim())
                     {
                         case "Right":
-                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 23, 0, 5);
+                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.PAN_LEFT, 0, 5);
                             break;
                         case "Left":
-                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 24, 0, 5);
+                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.PAN_RIGHT, 0, 5);
                             break;
                         case "Auto":
-                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 29, 0, 5);
+                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.PAN_AUTO, 0, 5);
                             break;
                         case "Down":
-                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 21, 0, 5);
+                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.TILT_UP, 0, 5);
                             break;
                         case "Up":
-                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 22, 0, 5);
+                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.TILT_DOWN, 0, 5);
                             break;
                         case "RightDown":
-                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 25, 0, 5);
+                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.UP_LEFT, 0, 5);
                             break;
                         case "LeftDown":
-                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 26, 0, 5);
+                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.UP_RIGHT, 0, 5);
                             break;
                         case "RightUp":
-                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 27, 0, 5);
+                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.DOWN_LEFT, 0, 5);
                             break;
                         case "LeftUp":
-                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 28, 0, 5);
+                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.DOWN_RIGHT, 0, 5);
                             break;
                         case "ZoomIn":
-                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 11, 0, 5);
+                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.ZOOM_IN, 0, 5);
                             break;
                         case "ZoomOut":
-                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 12, 0, 5);
+                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.ZOOM_OUT, 0, 5);
                             break;
                         case "FOCUS_NEAR":
-                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 13, 0, 5);
+                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.FOCUS_NEAR, 0, 5);
                             break;
                         case "FOCUS_FAR":
-                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 14, 0, 5);
+                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.FOCUS_FAR, 0, 5);
                             break;
                     }
                 }
@@ -226,43 +226,43 @@ namespace fenriFen
                     switch (i.Tag.ToString().Trim())
                     {
                         case "Left":
-                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 23, 0, 5);
+                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.PAN_LEFT, 0, 5);
                             break;
                         case "Right":
-                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 24, 0, 5);
+                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.PAN_RIGHT, 0, 5);
                             break;
                         case "Auto":
-                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 29, 0, 5);
+                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.PAN_AUTO, 0, 5);
                             break;
                         case "Up":
-                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 21, 0, 5);
+                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.TILT_UP, 0, 5);
                             break;
                         case "Down":
-                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 22, 0, 5);
+                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.TILT_DOWN, 0, 5);
                             break;
                         case "LeftUp":
-                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 25, 0, 5);
+                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.UP_LEFT, 0, 5);
                             break;
                         case "RightUp":
-                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 26, 0, 5);
+                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.UP_RIGHT, 0, 5);
                             break;
                         case "LeftDown":
-                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 27, 0, 5);
+                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.DOWN_LEFT, 0, 5);
                             break;
                         case "RightDown":
-                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 28, 0, 5);
+                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.DOWN_RIGHT, 0, 5);
                             break;
                         case "ZoomIn":
-                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 11, 0, 5);
+                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.ZOOM_IN, 0, 5);
                             break;
                         case "ZoomOut":
-                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 12, 0, 5);
+                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.ZOOM_OUT, 0, 5);
                             break;
                         case "FOCUS_NEAR":
-                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 13, 0, 5);
+                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.FOCUS_NEAR, 0, 5);
                             break;
                         case "FOCUS_FAR":
-                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 14, 0, 5);
+                            CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.FOCUS_FAR, 0, 5);
                             break;
                     }
                 }
