@@ -46,43 +46,43 @@ namespace fenriFen
                 switch (b.Tag.ToString().Trim())
                 {
                     case "Left":
-                        CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 23, 1, 5);
+                        CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.PAN_LEFT, 1, 5);
                         break;
                     case "Right":
-                        CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 24, 1, 5);
+                        CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.PAN_RIGHT, 1, 5);
                         break;
                     case "Auto":
-                        CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 29, 1, 5);
+                        CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.PAN_AUTO, 1, 5);
                         break;
                     case "Up":
-                        CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 21, 1, 5);
+                        CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.TILT_UP, 1, 5);
                         break;
                     case "Down":
-                        CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 22, 1, 5);
+                        CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.TILT_DOWN, 1, 5);
                         break;
                     case "LeftUp":
-                        CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 25, 1, 5);
+                        CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.UP_LEFT, 1, 5);
                         break;
                     case "RightUp":
-                        CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 26, 1, 5);
+                        CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.UP_RIGHT, 1, 5);
                         break;
                     case "LeftDown":
-                        CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 27, 1, 5);
+                        CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.DOWN_LEFT, 1, 5);
                         break;
                     case "RightDown":
-                        CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 28, 1, 5);
+                        CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.DOWN_RIGHT, 1, 5);
                         break;
                     case "ZoomIn":
-                        CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 11, 1, 5);
+                        CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.ZOOM_IN, 1, 5);
                         break;
                     case "ZoomOut":
-                        CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 12, 1, 5);
+                        CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.ZOOM_OUT, 1, 5);
                         break;
                     case "FOCUS_NEAR":
-                        CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 13, 1, 5);
+                        CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.FOCUS_NEAR, 1, 5);
                         break;
                     case "FOCUS_FAR":
-                        CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 14, 1, 5);
+                        CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.FOCUS_FAR, 1, 5);
                         break;
                 }
             }
@@ -104,43 +104,43 @@ namespace fenriFen
                 switch (b.Tag.ToString().Trim())
                 {
                     case "Left":
-                        CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 23, 0, 5);
+                        CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.PAN_LEFT, 0, 5);
                         break;
                     case "Right":
-                        CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 24, 0, 5);
+                        CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.PAN_RIGHT, 0, 5);
                         break;
                     case "Auto":
-                        CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 29, 0, 5);
+                        CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.PAN_AUTO, 0, 5);
                         break;
                     case "Up":
-                        CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 21, 0, 5);
+                        CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.TILT_UP, 0, 5);
                         break;
                     case "Down":
-                        CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 22, 0, 5);
+                        CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.TILT_DOWN, 0, 5);
                         break;
                     case "LeftUp":
-                        CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 25, 0, 5);
+                        CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.UP_LEFT, 0, 5);
                         break;
                     case "RightUp":
-                        CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 26, 0, 5);
+                        CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.UP_RIGHT, 0, 5);
                         break;
                     case "LeftDown":
-                        CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 27, 0, 5);
+                        CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.DOWN_LEFT, 0, 5);
                         break;
                     case "RightDown":
-                        CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 28, 0, 5);
+                        CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.DOWN_RIGHT, 0, 5);
                         break;
                     case "ZoomIn":
-                        CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 11, 0, 5);
+                        CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.ZOOM_IN, 0, 5);
                         break;
                     case "ZoomOut":
-                        CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 12, 0, 5);
+                        CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.ZOOM_OUT, 0, 5);
                         break;
                     case "FOCUS_NEAR":
-                        CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 13, 0, 5);
+                        CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.FOCUS_NEAR, 0, 5);
                         break;
                     case "FOCUS_FAR":
-                        CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, 14, 0, 5);
+                        CHCNetSDK.NET_DVR_PTZControlWithSpeed(m_lRealHandle, CHCNetSDK.FOCUS_FAR, 0, 5);
                         break;
                 }
             }
