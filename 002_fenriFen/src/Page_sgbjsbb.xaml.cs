@@ -20,7 +20,7 @@ namespace fenriFen
         /// Assumes the grid rows are DataRowView; any other row type makes the indexer throw.
         /// </summary>
         private object RowValue(int row, string fieldName) => 
-            (((DataControlBase) this.grid).GetRow(row) as DataRowView)[fieldName];
+            (this.grid.GetRow(row) as DataRowView)[fieldName];
 
         /// <summary>
         /// Empty or blank input becomes the SQL literal null, not a quoted value. Non-numeric text
@@ -195,7 +195,7 @@ namespace fenriFen
                 this.t_cmd_on.Text = this.RowValue(rowHandle, "cmd_on").ToString();
                 this.t_cmd_off.Text = this.RowValue(rowHandle, "cmd_off").ToString();
                 // Any stored value other than "1", including null, leaves the box unchecked.
-                this.t_disabled.IsChecked = new bool?(this.RowValue(rowHandle, "disabled").ToString() == "1");
+                this.t_disabled.IsChecked = this.RowValue(rowHandle, "disabled").ToString() == "1";
                 this.t_ObjectId.Text = this.RowValue(rowHandle, "ObjectId").ToString();
                 this.t_bz.Text = this.RowValue(rowHandle, "bz").ToString();
             }
