@@ -940,7 +940,7 @@ namespace fenriFen.norrifen
                 switch (selIndex)
                 {
                     case 3:
-                        LoadData_rwLog(((Object)this.sel_data.EditValue).ToString().Trim());
+                        LoadData_rwLog(this.sel_data.EditValue.ToString().Trim());
                         break;
                 }
             }
@@ -1064,15 +1064,15 @@ namespace fenriFen.norrifen
                 for (int i = 0; i < rows.Length; i++)
                 {
                     int row = rows[i];
-                    xh = Convert.ToInt16(((Object)this.grid_xb.GetCellValue(row, "xh")).ToString().Trim());
-                    filename = ((Object)this.grid_xb.GetCellValue(row, "FileName")).ToString().Trim();
+                    xh = Convert.ToInt16(this.grid_xb.GetCellValue(row, "xh").ToString().Trim());
+                    filename = this.grid_xb.GetCellValue(row, "FileName").ToString().Trim();
                     break;
                 }
                 int[] rows1 = this.grid_Log.GetSelectedRowHandles();
                 for (int i = 0; i < rows1.Length; i++)
                 {
                     int row = rows1[i];
-                    dir = ((Object)this.grid_Log.GetCellValue(row, "Dir")).ToString().Trim();
+                    dir = this.grid_Log.GetCellValue(row, "Dir").ToString().Trim();
                     break;
                 }
                 string picPath = pub.FilePath + "\\rwjl\\" + dir + "\\" + filename;
@@ -1104,7 +1104,7 @@ namespace fenriFen.norrifen
                 {
                     //行的锁引
                     int row = rows[i];
-                    jkId = ((Object)this.grid_Log.GetCellValue(row, "jkId")).ToString().Trim();
+                    jkId = this.grid_Log.GetCellValue(row, "jkId").ToString().Trim();
                     break;
                 }
                 if (jkId != "")
@@ -1604,7 +1604,7 @@ namespace fenriFen.norrifen
         {
             try
             {
-                DateTime dt= Convert.ToDateTime((Object)this.sel_data.EditValue);
+                DateTime dt= Convert.ToDateTime(this.sel_data.EditValue);
                 this.sel_data.EditValue = dt.AddDays(-1).ToString("yyyy-MM-dd");
             }
             catch
@@ -1616,7 +1616,7 @@ namespace fenriFen.norrifen
         {
             try
             {
-                DateTime dt = Convert.ToDateTime((Object)this.sel_data.EditValue);
+                DateTime dt = Convert.ToDateTime(this.sel_data.EditValue);
                 this.sel_data.EditValue = dt.AddDays(1).ToString("yyyy-MM-dd");
             }
             catch
@@ -1659,7 +1659,7 @@ namespace fenriFen.norrifen
             {
                 Thread t = new Thread(LoadData_rwLog);
                 t.IsBackground = true;
-                t.Start(((Object)this.sel_data.EditValue).ToString().Trim());
+                t.Start(this.sel_data.EditValue.ToString().Trim());
                 if (this.grid_xb.ItemsSource != null) this.grid_xb.ItemsSource = null;
             }
             catch
@@ -1681,7 +1681,7 @@ namespace fenriFen.norrifen
                 {
                     //行的锁引
                     int row = rows[i];
-                    dir = ((Object)this.grid_Log.GetCellValue(row, "Dir")).ToString().Trim();
+                    dir = this.grid_Log.GetCellValue(row, "Dir").ToString().Trim();
                     break;
                 }
                 mp4File = pub.FilePath + "\\rwjl\\" + dir + "\\0.mp4";
