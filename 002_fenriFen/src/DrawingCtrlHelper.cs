@@ -236,9 +236,7 @@ namespace fenriFen
 
                     // Each device is wrapped in its own try, so one failing device is logged and
                     // the remaining devices are still listed.
-                    var flag = AppState.dictJCTestData.ContainsKey(info.ID);
-
-                    if (flag)
+                    if (AppState.dictJCTestData.ContainsKey(info.ID))
                     {
                         JC_TestRecord rec = AppState.dictJCTestData[info.ID];
                         int rank = Convert.ToInt32(rec.PoliceRankID);

@@ -95,8 +95,7 @@ namespace fenriFen
         /// </summary>
         public static bool CamPTZGoto(int userId, int pan, int tilt, int zoom, PTZAction action = PTZAction.PTZ)
         {
-            var n = (int)action;
-            return CamPTZGoto(userId, pan, tilt, zoom, n);
+            return CamPTZGoto(userId, pan, tilt, zoom, (int)action);
         }
 
         [DllImport("MStationLib.dll")]
@@ -188,8 +187,7 @@ namespace fenriFen
         /// </summary>
         public static int DVRPlayerState(int handler, DVRStateCode code, int data = 0)
         {
-            var c = (byte)code;
-            return DVRPlayerState(handler, c, data);
+            return DVRPlayerState(handler, (byte)code, data);
         }
 
         /// <summary>

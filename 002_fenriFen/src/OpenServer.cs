@@ -67,8 +67,7 @@ namespace fenriFen
                     {
                         for (int i = conns.Count - 1; i >= 0; i--)
                         {
-                            var boo = ip == ((System.Net.IPEndPoint)conns[i].tcpClient.Client.RemoteEndPoint).Address.ToString();
-                            if (boo)
+                            if (ip == ((System.Net.IPEndPoint)conns[i].tcpClient.Client.RemoteEndPoint).Address.ToString())
                             {
                                 try { conns[i].tcpClient.Close(); }
                                 catch (Exception) { }
@@ -106,8 +105,7 @@ namespace fenriFen
                 // The buffer holds 1024 bytes. If a chunk would fill it, earlier unparsed bytes
                 // are discarded and the chunk is copied to offset 0. For example, 1000 bytes held
                 // plus 30 received leaves only those 30.
-                bool f = count + conn.dataLength >= 1024;
-                if (f)
+                if (count + conn.dataLength >= 1024)
                 {
                     #region 清空
                     Array.Clear(conn.buffer, 0, 1024);
@@ -119,9 +117,8 @@ namespace fenriFen
                 {
                     Array.Copy(data, offset, conn.buffer, conn.dataLength, count);
                 }
-                int n;
                 conn.dataLength += count;
-                n = ConsumeCacheData(conn);
+                ConsumeCacheData(conn);
                 offset += count;
             }
 

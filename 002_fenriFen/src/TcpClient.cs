@@ -149,8 +149,7 @@ namespace fenriFen
         public void Close()
         {
             // 如果连接了，则断开，否则无占用通道无需断开
-            var c = client.Connected;
-            if (c)
+            if (client.Connected)
             {
                 client.Client.Shutdown(SocketShutdown.Both);
                 client.Close();
@@ -219,9 +218,8 @@ namespace fenriFen
                 {
                     // 2. 获取网络流
                     NetworkStream stream = client.GetStream();
-                    var res = stream.CanWrite;
                     // 3. 异步发送
-                    if (res)
+                    if (stream.CanWrite)
                     {
                         Sender sender = new Sender(stream, data);
                         stream.BeginWrite(sender.SendBuffer, 0, sender.SendBuffer.Length, Sender, sender);
