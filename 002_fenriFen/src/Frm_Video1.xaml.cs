@@ -457,7 +457,7 @@ namespace fenriFen
                 // DXWindow_Closed checks for that before logging out.
                 bln = CameraCommands.Login(ref m_lUserID, Camera.IpAddress, Camera.Account, Camera.Password, Camera.PortNo, ref struLoginInfo, ref deviceInfo);
                 // The SDK draws the live video into the hosted Windows Forms PictureBox.
-                CameraCommands.Preview((DevExpress.Xpf.Core.DXWindow)this, Pic.Child as System.Windows.Forms.PictureBox, m_lUserID, ref ptrChannel, ref m_lRealHandle, 1);
+                CameraCommands.Preview(this, Pic.Child as System.Windows.Forms.PictureBox, m_lUserID, ref ptrChannel, ref m_lRealHandle, 1);
                 LoadZoomFocus();
             }
             catch (Exception ex)

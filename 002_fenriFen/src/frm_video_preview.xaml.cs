@@ -359,7 +359,7 @@ namespace fenriFen
                     IntPtr intptr = new IntPtr();
                     // Draws into the main PictureBox in column 0 and fills m_lRealHandle, which
                     // the PTZ handlers need.
-                    CameraCommands.Preview((DXWindow)this, Pic.Child as System.Windows.Forms.PictureBox, m_lUserID, ref intptr, ref m_lRealHandle, 1);
+                    CameraCommands.Preview(this, Pic.Child as System.Windows.Forms.PictureBox, m_lUserID, ref intptr, ref m_lRealHandle, 1);
                 }
                 else
                 {
@@ -377,7 +377,7 @@ namespace fenriFen
                 {
                     IntPtr intptr = new IntPtr();
                     // The secondary camera is drawn into Pic1, the 360-wide middle column.
-                    CameraCommands.Preview((DXWindow)this, Pic1.Child as System.Windows.Forms.PictureBox, m_lUserID, ref intptr, ref m_lRealHandle, 1);
+                    CameraCommands.Preview(this, Pic1.Child as System.Windows.Forms.PictureBox, m_lUserID, ref intptr, ref m_lRealHandle, 1);
                     System.Windows.Forms.PictureBox pictureBox1 = Pic.Child as System.Windows.Forms.PictureBox;
                     // The second client targets DeviceIp on the fixed port 3000, with credentials
                     // set here rather than taken from the window's UserName and Password.

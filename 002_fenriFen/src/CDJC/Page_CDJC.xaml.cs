@@ -267,7 +267,7 @@ namespace fenriFen.CDJC
                     {
                         series2D1.Points.Add(l_p[i]);
                     }
-                    XYDiagram.Series.Add((Series)series2D1);
+                    XYDiagram.Series.Add(series2D1);
                 })));
             }
             catch { }
