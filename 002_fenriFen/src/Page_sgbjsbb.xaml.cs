@@ -98,12 +98,12 @@ namespace fenriFen
             if (this.grid.GetSelectedRowHandles().Length != 0)
             {
                 int rowHandle = this.grid.GetSelectedRowHandles()[0];
-                int num2 = Convert.ToInt32(this.grid.GetCellValue(rowHandle, "ID").ToString().Trim());
-                string str = this.grid.GetCellValue(rowHandle, "mc").ToString().Trim();
-                if (CameraCommands.ShowAsk($"是否删除：{str}？", "删除警告"))
+                int id = Convert.ToInt32(this.grid.GetCellValue(rowHandle, "ID").ToString().Trim());
+                string name = this.grid.GetCellValue(rowHandle, "mc").ToString().Trim();
+                if (CameraCommands.ShowAsk($"是否删除：{name}？", "删除警告"))
                 {
-                    int num3 = DatabaseHelper.DBAPI.ExecuteSQL($"delete from sgbjsbb where ID ={num2} ");
-                    if (num3 > 0)
+                    int ret = DatabaseHelper.DBAPI.ExecuteSQL($"delete from sgbjsbb where ID ={id} ");
+                    if (ret > 0)
                     {
                         base.Dispatcher.Invoke(new Action(this.LoadData));
                         this.Init();
@@ -138,12 +138,12 @@ namespace fenriFen
                     // With no selected row, id is -1 and the insert branch runs; only a positive
                     // id takes the update.
                     int id = (Enumerable.Count<int>(this.grid.GetSelectedRowHandles()) > 0) ? Convert.ToInt32(this.grid.GetCellValue(this.grid.GetSelectedRowHandles()[0], "ID").ToString()) : -1;
-                    string str = $"update sgbjsbb set mc='{this.SafeS(this.t_mc)}', sbId={this.SafeI(this.t_sblx)}, ipdz='{this.SafeS(this.t_ipdz)}', dkh={this.SafeI(this.t_dkh)}, " + $" dzh={this.SafeI(this.t_dzh)}, tdh={this.SafeI(this.t_tdh)}, duration={this.SafeI(this.t_duration)}, jksbId={this.SafeI(this.t_jksbId)}, cmd_on='{this.SafeS(this.t_cmd_on)}', cmd_off='{this.SafeS(this.t_cmd_off)}', " + $" ObjectId='{this.SafeS(this.t_ObjectId)}', bz='{this.SafeS(this.t_bz)}', disabled={this.SafeI(this.t_disabled)} where id={id} ";
+                    string updateSql = $"update sgbjsbb set mc='{this.SafeS(this.t_mc)}', sbId={this.SafeI(this.t_sblx)}, ipdz='{this.SafeS(this.t_ipdz)}', dkh={this.SafeI(this.t_dkh)}, " + $" dzh={this.SafeI(this.t_dzh)}, tdh={this.SafeI(this.t_tdh)}, duration={this.SafeI(this.t_duration)}, jksbId={this.SafeI(this.t_jksbId)}, cmd_on='{this.SafeS(this.t_cmd_on)}', cmd_off='{this.SafeS(this.t_cmd_off)}', " + $" ObjectId='{this.SafeS(this.t_ObjectId)}', bz='{this.SafeS(this.t_bz)}', disabled={this.SafeI(this.t_disabled)} where id={id} ";
                     // czId is set from the current station so that LoadData, which filters on
                     // czId, shows the new row.
-                    string str2 = "insert into sgbjsbb(sbId, jksbId, ipdz, dkh, dzh, tdh, duration, cmd_on, cmd_off, czId, ObjectId, mc, bz, disabled) " + $" values({this.SafeI(this.t_sblx)}, {this.SafeI(this.t_jksbId)}, '{this.SafeS(this.t_ipdz)}', {this.SafeI(this.t_dkh)}, {this.SafeI(this.t_dzh)}, {this.SafeI(this.t_tdh)}, {this.SafeI(this.t_duration)}, " + $" '{this.SafeS(this.t_cmd_on)}', '{this.SafeS(this.t_cmd_off)}', {AppState.StationId}, '{this.SafeS(this.t_ObjectId)}', '{this.SafeS(this.t_mc)}', '{this.SafeS(this.t_bz)}', {this.SafeI(this.t_disabled)}) ";
-                    int num2 = DatabaseHelper.DBAPI.ExecuteSQL((id > 0) ? str : str2);
-                    if (num2 >= 1)
+                    string insertSql = "insert into sgbjsbb(sbId, jksbId, ipdz, dkh, dzh, tdh, duration, cmd_on, cmd_off, czId, ObjectId, mc, bz, disabled) " + $" values({this.SafeI(this.t_sblx)}, {this.SafeI(this.t_jksbId)}, '{this.SafeS(this.t_ipdz)}', {this.SafeI(this.t_dkh)}, {this.SafeI(this.t_dzh)}, {this.SafeI(this.t_tdh)}, {this.SafeI(this.t_duration)}, " + $" '{this.SafeS(this.t_cmd_on)}', '{this.SafeS(this.t_cmd_off)}', {AppState.StationId}, '{this.SafeS(this.t_ObjectId)}', '{this.SafeS(this.t_mc)}', '{this.SafeS(this.t_bz)}', {this.SafeI(this.t_disabled)}) ";
+                    int ret = DatabaseHelper.DBAPI.ExecuteSQL((id > 0) ? updateSql : insertSql);
+                    if (ret >= 1)
                     {
                         CameraCommands.ShowWarning("保存成功！");
                         this.LoadData();
@@ -179,7 +179,7 @@ namespace fenriFen
         private void grid_SelectionChanged(object sender, GridSelectionChangedEventArgs e)
         {
             int rowHandle = (Enumerable.Count<int>(this.grid.GetSelectedRowHandles()) > 0) ? this.grid.GetSelectedRowHandles()[0] : -1;
-            int num2 = (rowHandle >= 0) ? Convert.ToInt32(this.grid.GetCellValue(rowHandle, "ID").ToString()) : -1;
+            int id = (rowHandle >= 0) ? Convert.ToInt32(this.grid.GetCellValue(rowHandle, "ID").ToString()) : -1;
             if (rowHandle >= 0)
             {
                 this.t_mc.Text = this.RowValue(rowHandle, "mc").ToString();
