@@ -50,13 +50,13 @@ namespace DataTranLib
         {
             // The file must exist before the size check, which reads its length.
             if(!File.Exists(path)) File.Create(path).Close();
-            SafeWriteAsync(msg);
+            SafeWrite(msg);
             // Past 512000 bytes the log is renamed to the .~log backup, replacing the previous
             // backup, and a fresh empty log starts.
             BackupAndDeleteWhenOversize(512000);//文件大小超过阈值时备份旧日志
         }
 
-        private static void SafeWriteAsync(string msg)
+        private static void SafeWrite(string msg)
         {
             // ReadWrite sharing lets another reader keep the file open during appends.
             using (FileStream fs=File.Open(path, FileMode.Append,FileAccess.Write,FileShare.ReadWrite))

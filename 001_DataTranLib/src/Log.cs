@@ -60,13 +60,13 @@ namespace DataTranLib
             if (!File.Exists(path))
                 File.Create(path).Close();
 
-            SafeWriteAsync(msg);
+            SafeWrite(msg);
             // After each write, a log over 512000 bytes is moved to ".~log", replacing the
             // previous backup, and a new empty log is started. At most one backup is kept.
             BackupAndDeleteWhenOversize(512000);
         }
 
-        private static void SafeWriteAsync(string msg)
+        private static void SafeWrite(string msg)
         {
             //System.IO.FileStream文件是否复用右边2个参数决定
             using (FileStream fileStream = File.Open(path, FileMode.Append, FileAccess.Write, FileShare.ReadWrite))
