@@ -636,13 +636,13 @@ namespace fenriFen
         /// Started on a background thread, but all drawing work is marshalled to the UI thread with
         /// Invoke because the control belongs to it.
         /// </summary>
-        void qd(object e)
+        void qd(object path)
         {
             try
             {
                 this.Dispatcher.Invoke(new Action(() =>
                 {
-                    this.m_drawingCtrl.Open(e.ToString().Trim());
+                    this.m_drawingCtrl.Open(path.ToString().Trim());
 
                     // Raises the zoom in 5% compound steps until the first page is at least 1080
                     // wide, passing the cumulative factor each time. For example, width 1000 takes

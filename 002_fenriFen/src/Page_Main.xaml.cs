@@ -432,13 +432,13 @@ namespace fenriFen
             }
         }
 
-        private void qd(Object e)
+        private void qd(Object path)
         {
             try
             {
                 Dispatcher.Invoke(() =>
                 {
-                    m_drawingCtrl.Open(e.ToString().Trim());
+                    m_drawingCtrl.Open(path.ToString().Trim());
                     // Centring is done only on first load, using the grid's current size.
                     if (AppState.isFirstLoad) m_drawingCtrl.getCneter(CameraCommands.Convert16(AppState.center), new Point(grid_dxf.ActualWidth, grid_dxf.ActualHeight));
                     // Forces a collection after opening the drawing file.
