@@ -213,7 +213,7 @@ namespace fenriFen
             { }
         }
 
-        private void Dispose_Data(object e)
+        private void Dispose_Data(object clyj)
         {
             try
             {
@@ -237,7 +237,7 @@ namespace fenriFen
                         }
 
                         strSql.Add("INSERT INTO jscb_log (testId,czId,clr,clsj,clyj) VALUES (" + l_jc_Record[i].ID + ","
-                            + AppState.StationId + ",'" + MySqlHelper.EscapeString(AppState.u_name ?? "") + "','" + d_nowtime + "','" + MySqlHelper.EscapeString(e.ToString().Trim()) + "')");
+                            + AppState.StationId + ",'" + MySqlHelper.EscapeString(AppState.u_name ?? "") + "','" + d_nowtime + "','" + MySqlHelper.EscapeString(clyj.ToString().Trim()) + "')");
                     }
                 }
                 if (l_jcId.Count > 0 || l_jkId.Count > 0)

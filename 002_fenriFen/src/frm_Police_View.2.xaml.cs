@@ -184,7 +184,7 @@ namespace fenriFen
             catch { }
         }
 
-        private void Dispose_Data(object e)
+        private void Dispose_Data(object clyj)
         {
             try
             {
@@ -204,7 +204,7 @@ namespace fenriFen
                         {
                             jksb.Add(Convert.ToInt32(l_jc_Record[i].ID));
                         }
-                        sql.Add("INSERT INTO jscb_log (testId,czId,clr,clsj,clyj) VALUES (" + l_jc_Record[i].ID + "," + pub.u_cz + ",'" + pub.u_name + "','" + czsj + "','" + MySqlHelper.EscapeString(e.ToString().Trim()) + "')");
+                        sql.Add("INSERT INTO jscb_log (testId,czId,clr,clsj,clyj) VALUES (" + l_jc_Record[i].ID + "," + pub.u_cz + ",'" + pub.u_name + "','" + czsj + "','" + MySqlHelper.EscapeString(clyj.ToString().Trim()) + "')");
                     }
                 }
 
