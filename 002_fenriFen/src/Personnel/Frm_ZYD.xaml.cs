@@ -54,7 +54,7 @@ namespace fenriFen.Personnel
         private ZYD GetOneZYD(string bh)
         {
             string sql;
-            int id = 0;
+            int count = 0;
             // A non-numeric entry, including the empty one from ",,", throws here before any query
             // runs.
             ZYD zyd = new ZYD() { zybh = Convert.ToInt64(bh) };
@@ -62,7 +62,7 @@ namespace fenriFen.Personnel
             // Status 0, 1 and 2 map to display names. Any other value, NULL included, gives an
             // empty name.
             sql = string.Format("select *, case when zyzt=0 then '等待中' when zyzt=1 then '录像中' when zyzt=2 then '已结束' else '' end zyzt_name, (select GROUP_CONCAT(t.sbmc) from jksbb t where INSTR(concat(',', zyb.jksbId, ','), concat(',', t.id, ',')) > 0) jksb_name from zyb where zybh={0}", zyd.zybh);
-            id = DatabaseHelper.DBAPI.QueryEach(sql, sr =>
+            count = DatabaseHelper.DBAPI.QueryEach(sql, sr =>
             {
                 // With no matching row the order keeps its defaults. With several rows, the last
                 // one wins.
