@@ -157,10 +157,9 @@ namespace fenriFen
             {
                 // Turning the switches on runs on a background thread so that loading does not
                 // wait on the per-device delays.
-                Thread tt = new Thread(new ParameterizedThreadStart(dk_Ctrl));
-                tt.IsBackground = true;
-                ctrlThread = tt;
-                tt.Start(1);
+                ctrlThread = new Thread(new ParameterizedThreadStart(dk_Ctrl));
+                ctrlThread.IsBackground = true;
+                ctrlThread.Start(1);
                 // Preview runs before LoadData. Load_Move runs last, synchronously, since Invoke
                 // is called on the UI thread.
                 Preview();
