@@ -107,8 +107,8 @@ namespace fenriFen {
             PtzCameraWindow frm = new PtzCameraWindow();
             frm.CameraNameText.Text = t_dwmc.Text;
             frm.txtData.Text = "";
-            // The camera box is cleared before the dialog opens. If the dialog is cancelled, it
-            // stays empty and a later save writes sxtId as null.
+            // The camera box is cleared before the dialog opens and given back if it is cancelled.
+            string sxtId = t_sxtId.Text;
             t_sxtId.Text = "";
             if (frm.ShowDialog() == true) {
                 t_data.Text = frm.txtData.Text;
@@ -127,6 +127,8 @@ namespace fenriFen {
                         }
                     }
                 }
+            } else {
+                t_sxtId.Text = sxtId;
             }
         }
 
