@@ -28,8 +28,8 @@ namespace fenriFen
 
 
             this.pnlVidoes.Children.Clear();
-            // Creates thumbnail slots 0 and 1.
-            for (int i = 0; i < 2; ++i)
+            // Creates thumbnail slots 0 to 2, one for each of the three thumbnails.
+            for (int i = 0; i < 3; ++i)
                 this.CreateOneDisplayer(i, "");
 
             // First tick after one second, then every second, on a thread-pool thread.
@@ -51,19 +51,19 @@ namespace fenriFen
 
                 // Existing entries are matched by UserID, not by ID; a match moves to the front
                 // with a fresh Time.
-                if (this.lstCamera.Exists(c => c.UserID == camUserId))
+                lock (locker)
                 {
-                    var cam = this.lstCamera.Find(c => c.UserID == camUserId);
-                    lock (locker)
+                    if (this.lstCamera.Exists(c => c.UserID == camUserId))
                     {
+                        var cam = this.lstCamera.Find(c => c.UserID == camUserId);
                         this.lstCamera.Remove(cam);
                         cam.Time = DateTime.Now;
                         this.lstCamera.Insert(0, cam);
                     }
-                }
-                else
-                {
-                    this.lstCamera.Insert(0, new HotCamera(camId, camUserId, name));
+                    else
+                    {
+                        this.lstCamera.Insert(0, new HotCamera(camId, camUserId, name));
+                    }
                 }
                 // Posted to the UI thread because the reload touches controls and window handles.
                 this.Dispatcher.BeginInvoke(new Action(() => this.ReloadVideos()));
@@ -126,11 +126,14 @@ namespace fenriFen
 
         private void ReloadVideos()
         {
-            if (this.lstCamera.Count > 0)
+            lock (locker)
             {
-                this.LoadLargeVideo();
+                if (this.lstCamera.Count > 0)
+                {
+                    this.LoadLargeVideo();
+                }
+                this.LoadAllSmallVideos();
             }
-            this.LoadAllSmallVideos();
         }
 
         private bool LoadLargeVideo()
@@ -363,9 +366,11 @@ namespace fenriFen
                         if ((DateTime.Now - this.lstCamera[i].Time).TotalSeconds >= 5 * 60)       //清小视频
                         {
                             // The timer fires on a pool thread, so the thumbnail controls are
-                            // reached through the dispatcher; Invoke waits, so the entry is still
-                            // at index i when it is removed.
-                            this.Dispatcher.Invoke(new Func<bool>(() => this.CloseOneSmallVideo(i - 1, this.lstCamera[i])));
+                            // reached through the dispatcher; BeginInvoke does not wait, as the UI
+                            // thread may be waiting for this lock.
+                            var cam = this.lstCamera[i];
+                            int slot = i - 1;
+                            this.Dispatcher.BeginInvoke(new Func<bool>(() => this.CloseOneSmallVideo(slot, cam)));
                             this.lstCamera.RemoveAt(i);
                         }
                     }
@@ -378,7 +383,7 @@ namespace fenriFen
                         {
                             bool result = MStationLib.CamStopPreview(this.lstCamera[0].HandlerID);
                             this.lstCamera.Clear();
-                            this.Dispatcher.Invoke(new Action(() =>
+                            this.Dispatcher.BeginInvoke(new Action(() =>
                             {
                                 this.txtTitle.Text = "";
                                 this.Hide();
