@@ -39,7 +39,7 @@ namespace fenriFen.iRNet
         public static extern bool IRNET_ClientSetWnd(System.IntPtr hHandle, System.IntPtr hWnd);
         [DllImport(dllname, EntryPoint = "IRNET_ClientRegTempCallBack")]
 
-        public static extern bool IRNET_ClientRegTempCallBack(System.IntPtr hHandle, TEMPCALLBACK pCallBack, ref string context);
+        public static extern bool IRNET_ClientRegTempCallBack(System.IntPtr hHandle, TEMPCALLBACK pCallBack, System.IntPtr context);
 
         /* 停止取流 */
 

@@ -57,7 +57,7 @@ namespace fenriFen.iRNet
 
         // 注册测温回调
         [DllImport(dllname, EntryPoint = "IRNET_ClientRegTempCallBack")]
-        public static extern bool IRNET_ClientRegTempCallBack(IntPtr hHandle, TEMPCALLBACK pCallBack, ref string context);
+        public static extern bool IRNET_ClientRegTempCallBack(IntPtr hHandle, TEMPCALLBACK pCallBack, IntPtr context);
 
         // 关闭句柄
         [DllImport(dllname, EntryPoint = "IRNET_ClientStop")]
