@@ -282,7 +282,7 @@ public static class CameraCommands
     /// </summary>
     public static byte[] GetKTSendByte(int tdh, string gnm, string com = "00 00")
     {
-        string[] arr = ("21 " + tdh.ToString().PadLeft(2, '0') + " 60 " + gnm.PadLeft(2, '0') + " " + com).Split(' ');
+        string[] arr = ("21 " + tdh.ToString("X2") + " 60 " + gnm.PadLeft(2, '0') + " " + com).Split(' ');
         if (arr[4] != "00") arr[4] = GetValue1((ushort)Convert.ToInt16(arr[4]));
         string command = string.Join("", arr);
         command += CheckSum(command);

@@ -127,15 +127,14 @@ namespace fenriFen
         /// <summary>
         /// Builds one frame: 0x7E, then the ASCII text of the hex fields and their checksum, then
         /// 0x0D. For example, tdh 3 and gnm "42" give the text "21036042" + "0000" + checksum. tdh
-        /// is zero-padded in decimal, not hex, so a value of 10 or more yields more than two
-        /// characters.
+        /// is written as two hex digits, so 10 gives "0A".
         /// </summary>
         public byte[] getSendByte(int tdh, string gnm, string com = "00 00")
         {
             byte[] bt = null;
             try
             {
-                string command = "21 " + tdh.ToString().PadLeft(2, '0') + " 60 " + gnm.ToString().PadLeft(2, '0') + " " + com;
+                string command = "21 " + tdh.ToString("X2") + " 60 " + gnm.ToString().PadLeft(2, '0') + " " + com;
                 string[] arr1 = command.Split(' ');
 
                 //基准温度处理

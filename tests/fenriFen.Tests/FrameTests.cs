@@ -28,6 +28,8 @@ namespace fenriFen.Tests
             Assert.Equal(Encoding.ASCII.GetBytes("~210160420000FDB0\r"), CameraCommands.GetKTSendByte(1, "42"));
             // Power on (DrawingCtrlHelper): INFO "10" is 2 chars, so LENGTH is E002.
             Assert.Equal(Encoding.ASCII.GetBytes("~21016045E00210FD35\r"), CameraCommands.GetKTSendByte(1, "45", "02 10"));
+            // ADR is the unit's channel number in hex: channel 10 is "0A", as replies read it.
+            Assert.Equal(Encoding.ASCII.GetBytes("~210A60420000FDA0\r"), CameraCommands.GetKTSendByte(10, "42"));
         }
     }
 
