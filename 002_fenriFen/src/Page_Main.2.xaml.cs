@@ -96,7 +96,8 @@ namespace fenriFen
             }
             CreatePanel();
             Add_H();
-            if (pub.l_ktsb.Count > 0)
+            // Loaded runs on each visit: the air-con panel, with its handlers and timer, is made once.
+            if (pub.l_ktsb.Count > 0 && p_kt.Content == null)
                 p_kt.Navigate(new Page_ktkz(pub.l_ktsb[0].ID));
             Thread thd1 = new Thread(Login);
             thd1.IsBackground = true;
