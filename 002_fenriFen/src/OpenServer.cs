@@ -55,28 +55,32 @@ namespace fenriFen
             {
                 var ip = ((System.Net.IPEndPoint)e.TcpClient.Client.RemoteEndPoint).Address.ToString().Trim();
 
-                if (e.TcpClient != null)
+                // Connections arrive and send on pool threads, so the list is used under its lock.
+                lock (conns)
                 {
-                    // Keeps one connection per remote IP. A new connection closes and replaces any
-                    // older one from the same address.
-                    if (conns.Count == 0)
+                    if (e.TcpClient != null)
                     {
-                        conns.Add(new Connection() { ip = ip, tcpClient = e.TcpClient });
-                    }
-                    else
-                    {
-                        for (int i = conns.Count - 1; i >= 0; i--)
+                        // Keeps one connection per remote IP. A new connection closes and replaces any
+                        // older one from the same address.
+                        if (conns.Count == 0)
                         {
-                            if (ip == ((System.Net.IPEndPoint)conns[i].tcpClient.Client.RemoteEndPoint).Address.ToString())
-                            {
-                                try { conns[i].tcpClient.Close(); }
-                                catch (Exception) { }
-                                conns.RemoveAt(i);
-                            }
+                            conns.Add(new Connection() { ip = ip, tcpClient = e.TcpClient });
                         }
-                        conns.Add(new Connection() { ip = ip, tcpClient = e.TcpClient });
-                    }
+                        else
+                        {
+                            for (int i = conns.Count - 1; i >= 0; i--)
+                            {
+                                if (ip == conns[i].ip)
+                                {
+                                    try { conns[i].tcpClient.Close(); }
+                                    catch (Exception) { }
+                                    conns.RemoveAt(i);
+                                }
+                            }
+                            conns.Add(new Connection() { ip = ip, tcpClient = e.TcpClient });
+                        }
                     
+                    }
                 }
             }
             catch (Exception ex)
@@ -89,7 +93,8 @@ namespace fenriFen
         {
             string ip = ((System.Net.IPEndPoint)e.TcpClient.Client.RemoteEndPoint).Address.ToString().Trim();//连接对象的ip
             // Data from an IP with no registered connection is dropped.
-            var conn = conns.Find(c => c.ip == ip);
+            Connection conn;
+            lock (conns) conn = conns.Find(c => c.ip == ip);
             if (conn != null)
             {
                 ReceiveData(conn, e.Datagram);

@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -53,6 +54,26 @@ namespace fenriFen.Tests
                 Assert.Equal(good, Net.Read(client, 7));
                 Assert.True(reports.TryTake(out var r, 5000));
                 Assert.Equal("127.0.0.1 1-3", r);
+            }
+        }
+
+        [Fact]
+        public void OpenServer_answers_a_device_that_connects_again_after_its_first_connection_closed()
+        {
+            int port = Net.FreePort();
+            var server = new OpenServer(port);
+            byte[] good = { 0xFE, 0xDC, 0x01, 0x00, 0x03, 0x27, 0x85 };
+            using (var first = new TcpClient("127.0.0.1", port))
+            {
+                first.GetStream().Write(good);
+                Assert.Equal(good, Net.Read(first, 7));
+            }
+            // The server sees the close and closes its side of the first connection.
+            Thread.Sleep(500);
+            using (var second = new TcpClient("127.0.0.1", port))
+            {
+                second.GetStream().Write(good);
+                Assert.Equal(good, Net.Read(second, 7));
             }
         }
     }
