@@ -321,9 +321,13 @@ namespace fenriFen
                     thread_1.IsBackground = true;
                     thread_1.Start();
                 }
+                else
+                    CameraCommands.ShowError("保存失败！");
             }
-            catch
+            catch (Exception ex)
             {
+                Log.WriteLogEntry("Page_czgl.Button_Click()", ex.Message);
+                CameraCommands.ShowError("保存失败！");
                 return;
             }
         }
