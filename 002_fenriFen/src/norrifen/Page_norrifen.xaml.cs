@@ -1090,11 +1090,9 @@ namespace fenriFen.norrifen
         }
 
         /// <summary>
-        /// A click on a header row loads its details on a background thread. The MouseDown fires
-        /// before the grid updates its selection, so the details may belong to the row that was
-        /// selected before the click.
+        /// Selecting a header row loads its details on a background thread.
         /// </summary>
-        private void grid_Log_MouseDown(object sender, MouseButtonEventArgs e)
+        private void grid_Log_SelectionChanged(object sender, DevExpress.Xpf.Grid.GridSelectionChangedEventArgs e)
         {
             try
             {
