@@ -297,8 +297,8 @@ namespace fenriFen
                         DeviceCfg devcfg_ = new DeviceCfg();
                         devcfg_.devip = this.sxtxx.Ipdz;
                         devcfg_.devname = "红外摄像头";
-                        devcfg_.pwd = "YOUR_IR_PASSWORD";
-                        devcfg_.usr = "YOUR_IR_USER";
+                        devcfg_.pwd = System.Configuration.ConfigurationManager.AppSettings["IR_PWD"];
+                        devcfg_.usr = System.Configuration.ConfigurationManager.AppSettings["IR_USER"];
                         devcfg_.port = 3000;
                         // The infrared login needs the PictureBox window handle, which is read on
                         // the UI thread.

@@ -396,8 +396,8 @@ namespace fenriFen
                     DeviceCfg devcfg_ = new DeviceCfg();
                     devcfg_.devip = ipdz;
                     devcfg_.devname = "红外摄像头";
-                    devcfg_.pwd = "<device-password>";
-                    devcfg_.usr = "<device-user>";
+                    devcfg_.pwd = System.Configuration.ConfigurationManager.AppSettings["IR_PWD"];
+                    devcfg_.usr = System.Configuration.ConfigurationManager.AppSettings["IR_USER"];
                     // The infrared login uses a fixed port of 3000 and the same address as ipdz.
                     devcfg_.port = 3000;
                     this.Dispatcher.Invoke(new Action(

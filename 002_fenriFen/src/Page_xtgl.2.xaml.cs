@@ -723,8 +723,8 @@ namespace fenriFen
                                     DeviceCfg devinfo = new DeviceCfg();
                                     devinfo.devip = l_jksb[i].ipdz;
                                     devinfo.devname = l_jksb[i].sbmc;
-                                    devinfo.pwd = "888888";
-                                    devinfo.usr = "888888";
+                                    devinfo.pwd = System.Configuration.ConfigurationManager.AppSettings["IR_PWD"];
+                                    devinfo.usr = System.Configuration.ConfigurationManager.AppSettings["IR_USER"];
                                     devinfo.port = 3000;
                                     IntPtr irNet_HD = new IntPtr();
                                     bool b = false;

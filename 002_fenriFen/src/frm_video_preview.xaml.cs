@@ -379,13 +379,13 @@ namespace fenriFen
                     // The secondary camera is drawn into Pic1, the 360-wide middle column.
                     CameraCommands.Preview(this, Pic1.Child as System.Windows.Forms.PictureBox, m_lUserID, ref intptr, ref m_lRealHandle, 1);
                     System.Windows.Forms.PictureBox pictureBox1 = Pic.Child as System.Windows.Forms.PictureBox;
-                    // The second client targets DeviceIp on the fixed port 3000, with credentials
-                    // set here rather than taken from the window's UserName and Password.
+                    // The second client targets DeviceIp on the fixed port 3000, with the credentials
+                    // of the settings IR_USER and IR_PWD rather than the window's UserName and Password.
                     DeviceCfg devcfg_ = new DeviceCfg();
                     devcfg_.devip = DeviceIp;
                     devcfg_.devname = "红外摄像头";
-                    devcfg_.pwd = "<ir-camera-password>";
-                    devcfg_.usr = "<ir-camera-user>";
+                    devcfg_.pwd = System.Configuration.ConfigurationManager.AppSettings["IR_PWD"];
+                    devcfg_.usr = System.Configuration.ConfigurationManager.AppSettings["IR_USER"];
                     devcfg_.port = 3000;
                     // Invoke runs synchronously on the UI thread, so mUserID is set before Login
                     // returns. The native client draws into pictureBox1 through its window Handle.

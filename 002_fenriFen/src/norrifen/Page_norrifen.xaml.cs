@@ -1271,8 +1271,8 @@ namespace fenriFen.norrifen
                                 DeviceCfg dev = new DeviceCfg();
                                 dev.devip = l_sxtxx[i].Ipdz;
                                 dev.devname = ((ComboxItem)c_sxtlb_1.Items[c_sxtlb_1.SelectedIndex]).Text.ToString().Trim();
-                                dev.pwd = "<password>";
-                                dev.usr = "888888";
+                                dev.pwd = System.Configuration.ConfigurationManager.AppSettings["IR_PWD"];
+                                dev.usr = System.Configuration.ConfigurationManager.AppSettings["IR_USER"];
                                 dev.port = 3000;
                                 IntPtr pUser = new IntPtr();
                                 isOk = comm.iR_Login(dev, b.Handle, ref pUser);
@@ -1342,8 +1342,8 @@ namespace fenriFen.norrifen
                                 DeviceCfg dev = new DeviceCfg();
                                 dev.devip = l_sxtxx[i].Ipdz;
                                 dev.devname = c_sxtlb_2.Text.Trim();
-                                dev.pwd = "<password>";
-                                dev.usr = "888888";
+                                dev.pwd = System.Configuration.ConfigurationManager.AppSettings["IR_PWD"];
+                                dev.usr = System.Configuration.ConfigurationManager.AppSettings["IR_USER"];
                                 dev.port = 3000;
                                 IntPtr pUser = new IntPtr();
                                 isOk = comm.iR_Login(dev, b.Handle, ref pUser);
@@ -1408,8 +1408,8 @@ namespace fenriFen.norrifen
                                 DeviceCfg dev = new DeviceCfg();
                                 dev.devip = l_sxtxx[i].Ipdz;
                                 dev.devname = c_sxtlb_3.Text.Trim();
-                                dev.pwd = "<password>";
-                                dev.usr = "888888";
+                                dev.pwd = System.Configuration.ConfigurationManager.AppSettings["IR_PWD"];
+                                dev.usr = System.Configuration.ConfigurationManager.AppSettings["IR_USER"];
                                 dev.port = 3000;
                                 IntPtr pUser = new IntPtr();
                                 isOk = comm.iR_Login(dev, b.Handle, ref pUser);
@@ -1474,8 +1474,8 @@ namespace fenriFen.norrifen
                                 DeviceCfg dev = new DeviceCfg();
                                 dev.devip = l_sxtxx[i].Ipdz;
                                 dev.devname = c_sxtlb_4.Text.Trim();
-                                dev.pwd = "<password>";
-                                dev.usr = "888888";
+                                dev.pwd = System.Configuration.ConfigurationManager.AppSettings["IR_PWD"];
+                                dev.usr = System.Configuration.ConfigurationManager.AppSettings["IR_USER"];
                                 dev.port = 3000;
                                 IntPtr pUser = new IntPtr();
                                 isOk = comm.iR_Login(dev, b.Handle, ref pUser);
