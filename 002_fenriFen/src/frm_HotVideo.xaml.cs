@@ -415,8 +415,8 @@ namespace fenriFen
 
         #region 摄像头信息实体
         /// <summary>
-        /// Time is set when the camera is created and when it is selected again. HandlerID stays 0
-        /// until a preview is started.
+        /// Time is set when the camera is created and when it is selected again. HandlerID stays -1
+        /// until a preview is started, as 0 is a valid preview handle.
         /// </summary>
         public class HotCamera
         {
@@ -435,6 +435,7 @@ namespace fenriFen
                 this.ID = camId;
                 this.Name = name;
                 this.UserID = camUserId;
+                this.HandlerID = -1;
                 this.Time = DateTime.Now;
             }
         }
