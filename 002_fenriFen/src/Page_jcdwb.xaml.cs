@@ -64,6 +64,7 @@ namespace fenriFen {
                 t_jflx.SelectedIndex = -1;
                 t_yz0.Text = t_yz1.Text = t_yz2.Text = t_yz3.Text = "";
                 t_ObjectId.Text = "";
+                t_sxtId.Text = "";
                 t_data.Text = "";
                 title.Header = "新增";
             } catch { }
